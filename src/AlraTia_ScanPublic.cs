@@ -1,6 +1,4 @@
 using DBACCESS;
-using ZENVIVEL.ZenvivelPUB.Common;
-using ZENVIVEL.ZenvivelPUB.PublicData;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

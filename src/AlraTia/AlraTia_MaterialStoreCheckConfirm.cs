@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using LgcPUB;
 using LanguageResource;
 using DBACCESS;
-using SQLPUB;
 using AlraTia;
 
 namespace AlraTia

@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 using DBACCESS;
-using TopSdk.ApiSdk.Util;
 using System.Resources;
 namespace AlraTia
 {
@@ -55,7 +54,7 @@ namespace AlraTia
                     ds.Clear();
                     dtetp.Columns.Clear();
                     dtetp.Columns.Add();
-                    dtetp.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                     hasError = true;
                     trans.Rollback();
@@ -72,7 +71,7 @@ namespace AlraTia
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -158,7 +157,7 @@ namespace AlraTia
                     ds.Clear();
                     dtetp.Columns.Clear();
                     dtetp.Columns.Add();
-                    dtetp.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                     hasError = true;
                     trans.Rollback();
@@ -175,7 +174,7 @@ namespace AlraTia
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -359,7 +358,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -617,7 +616,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
                     ds.Clear();
                     dtetp.Columns.Clear();
                     dtetp.Columns.Add();
-                    dtetp.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                     hasError = true;
                     trans.Rollback();
@@ -634,7 +633,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -756,7 +755,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
                     ds.Clear();
                     dtetp.Columns.Clear();
                     dtetp.Columns.Add();
-                    dtetp.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                     hasError = true;
                     trans.Rollback();
@@ -773,7 +772,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -850,7 +849,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
                     ds.Clear();
                     dtetp.Columns.Clear();
                     dtetp.Columns.Add();
-                    dtetp.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                     hasError = true;
                     trans.Rollback();
@@ -867,7 +866,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -967,7 +966,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
                     ds.Clear();
                     dtetp.Columns.Clear();
                     dtetp.Columns.Add();
-                    dtetp.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                     hasError = true;
                     trans.Rollback();
@@ -984,7 +983,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }
@@ -1048,7 +1047,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
 
                 if (hasError)
                 {
-                    dt.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     trans.Rollback();
                     return ds;
                 }

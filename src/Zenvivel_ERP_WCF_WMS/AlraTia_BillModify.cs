@@ -10,7 +10,7 @@ namespace AlraTia
     /// <summary>
     /// 单据修改
     /// </summary>
-    public class AlraTia_BillModify : Zenvivel_Bill_SubBase
+    public class AlraTia_BillModify : Lgc_Bill_SubBase
     {
         #region 相关虚方法
 

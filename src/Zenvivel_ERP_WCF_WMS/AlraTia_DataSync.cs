@@ -9,7 +9,7 @@ namespace AlraTia
     /// <summary>
     /// 数据同步
     /// </summary>
-    class AlraTia_DataSync : Zenvivel_Bill_SubBase
+    class AlraTia_DataSync : Lgc_Bill_SubBase
     {
         #region 相关虚方法
 

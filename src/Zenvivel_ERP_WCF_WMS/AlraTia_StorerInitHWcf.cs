@@ -7,7 +7,7 @@ using DBACCESS;
 
 namespace AlraTia
 {
-    public class AlraTia_StorerInitHWcf : Zenvivel_Bill_SubBase
+    public class AlraTia_StorerInitHWcf : Lgc_Bill_SubBase
     {
         #region wcf
         public override string ExecEspecialOperate(string connString, string sysLang, string optionType, string[] dsParameter)

@@ -5,9 +5,7 @@ using System.Text;
 using System.Data;
 using LanguageResource;
 using System.Collections;
-using WMS.PKCS.DTO.DTOPDAPRO;
 using DBACCESS;
-using SQLPUB;
 
 namespace AlraTia
 {
@@ -73,7 +71,7 @@ namespace AlraTia
                     dsResult.Clear();
                     dtCheck.Columns.Clear();
                     dtCheck.Columns.Add();
-                    dtCheck.Rows.Add(new string[] { ZenvivelGetRes.GetInfo("ckSaveError") });
+                    dtCheck.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveError") });
                     isSave = true;
                     _ITransaction.Rollback();
                     return dsResult;
@@ -87,7 +85,7 @@ namespace AlraTia
                 dtResult.Columns.Add();
                 if (isSave)
                 {
-                    dtResult.Rows.Add(new string[] { ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet") });
+                    dtResult.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveBill2ResultDataSet") });
                     _ITransaction.Rollback();
                     return dsResult;
                 }
@@ -286,7 +284,7 @@ namespace AlraTia
                 dtResult.Columns.Add();
                 if (isSave)
                 {
-                    dtResult.Rows.Add(new string[] { ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet") });
+                    dtResult.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveBill2ResultDataSet") });
                     _ITransaction.Rollback();
                     return dsResult;
                 }
@@ -338,7 +336,7 @@ namespace AlraTia
                     dsResult.Clear();
                     dtCheck.Columns.Clear();
                     dtCheck.Columns.Add();
-                    dtCheck.Rows.Add(new string[] { ZenvivelGetRes.GetInfo("ckSaveError") });
+                    dtCheck.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveError") });
                     isSave = true;
                     _ITransaction.Rollback();
                     return dsResult;
@@ -352,7 +350,7 @@ namespace AlraTia
                 dtResult.Columns.Add();
                 if (isSave)
                 {
-                    dtResult.Rows.Add(new string[] { ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet") });
+                    dtResult.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveBill2ResultDataSet") });
                     _ITransaction.Rollback();
                     return dsResult;
                 }

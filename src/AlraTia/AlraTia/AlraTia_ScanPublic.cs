@@ -1,15 +1,8 @@
 using System;
 using System.Data;
-using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Web;
 using DBACCESS;
-using SQLPUB;
-using ZenvivelPUB;
-using DAL_LanguageResource;
-using Top.Api;
-using Top.Api.Request;
-using Top.Api.Response;
 using System.Text;
 using AlraTia;
 

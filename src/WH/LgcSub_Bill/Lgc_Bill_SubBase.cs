@@ -125,6 +125,7 @@ namespace AlraTia
                         DataAccess.TranExecuteNonQuery(tran, retList);
                         retList.Clear();
                     }
+                    isOk = MakeAudit(drowMastRow, sysLang, newStateValue, ref ret, drowAuditRow["AuditUserID"].ToString().Trim(), tran);
                 }
 
                 retList.Add(objMakeSql.CreateBillStatusSql(dsInfoDataSet, newStateValue, sqlList));
@@ -216,6 +217,7 @@ namespace AlraTia
                         DataAccess.TranExecuteNonQuery(tran, whereList);
                         whereList.Clear();
                     }
+                    isOk = MakeAudit(drowMastRow, sysLang, newStateValue, ref reData, auditRow["AuditUserID"].ToString().Trim(), tran);
                 }
                 retList.Add(objMakeSql.CreateBillStatusSql(infoDataSet, newStateValue, sqlList));
 

@@ -4,7 +4,7 @@ using DBACCESS;
 
 namespace AlraTia
 {
-    class ZenvivelOMS_DataSync : Zenvivel_Bill_SubBase
+    class ZenvivelOMS_DataSync : Lgc_Bill_SubBase
     {
         public ZenvivelOMS_DataSync()
         {

@@ -1,11 +1,7 @@
 using System;
 using System.Data;
-using System.Data.OleDb;
 using Newtonsoft.Json;
 using DBACCESS;
-using SQLPUB;
-using ZenvivelPUB;
-using TopSdk.Util;
 using LanguageResource;
 using System.Text;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
-using ZenvivelPUB;
+using LgcPUB;
 using DBACCESS;
 using LanguageResource;
 
@@ -12,7 +12,7 @@ namespace AlraTia
     /// <summary>
     /// 盘点INSERT
     /// </summary>
-    public class AlraTia_MaterialStoreCheck2:Zenvivel_Bill_SubBase
+    public class AlraTia_MaterialStoreCheck2:Lgc_Bill_SubBase
     {
         public AlraTia_MaterialStoreCheck2()
 		{
@@ -31,7 +31,7 @@ namespace AlraTia
             IList<string> _sArrListDelete = new List<string>();
             __cErrDataSet.Tables.Add(__cErrDataTable);
             //组织保存数据的sql
-            IList<string> _cArrListSql = ZenvivelBase.objMakeSql.CreateSaveSql(fieldDataSet, changeDataSet);
+            IList<string> _cArrListSql = LgcBase.objMakeSql.CreateSaveSql(fieldDataSet, changeDataSet);
             IDbConnection _cDBConn = DataAccess.GetConn(connString);
             IDbTransaction _cDBTransaction = DataAccess.OpenTrans(_cDBConn);
             try
@@ -59,7 +59,7 @@ namespace AlraTia
                 __cErrDataTable.Columns.Add();
                 if (bHadInserPrice == true)
                 {
-                    __cErrDataTable.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveBill2ResultDataSet"));
+                    __cErrDataTable.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
                     _cDBTransaction.Rollback();
                     return __cErrDataSet;
                 }

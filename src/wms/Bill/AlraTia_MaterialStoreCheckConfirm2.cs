@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
-using ZenvivelPUB;
 using DBACCESS;
 using LanguageResource;
 
@@ -12,7 +11,7 @@ namespace AlraTia
     /// <summary>
     /// 单据确认管理
     /// </summary>
-    public class AlraTia_MaterialStoreCheckConfirm2 : Zenvivel_Bill_SubBase
+    public class AlraTia_MaterialStoreCheckConfirm2 : Lgc_Bill_SubBase
     {
         public AlraTia_MaterialStoreCheckConfirm2()
 		{
@@ -355,7 +354,7 @@ DELETE FROM WmsSD_PickTaskStockCheckDetail WHERE CompanyID = '{0}' AND BillNo IN
                         DataTable detail = dsDetail.Tables[0];
 
                         _sResult = detail.Rows[0]["NewBillNo"].ToString();
-                        if (!isNull(_sResult))
+                        if (!IsNull(_sResult))
                         {
                             _cDBTransaction.Commit();
                         }

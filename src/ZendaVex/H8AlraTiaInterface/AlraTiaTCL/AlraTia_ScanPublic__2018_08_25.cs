@@ -8,9 +8,7 @@ using DBACCESS;
 using LgcPUB;
 using System.Globalization;
 using Newtonsoft.Json;
-using SQLPUB;
 using System.Resources;
-using System.Data.OleDb;
 
 namespace AlraTia
 {

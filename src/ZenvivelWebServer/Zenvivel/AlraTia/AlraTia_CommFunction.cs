@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using DBACCESS;
-using SQLPUB;
 using System.Security.Cryptography;
-using ZenvivelPUB;
 using System.Data;
 
 namespace AlraTia
 {
-  public class AlraTia_Base : Zenvivel_Bill_SubBase
+  public class AlraTia_Base : Lgc_Bill_SubBase
   {
     public static DataTable ExecutQuery(string connString, string sql, IDbDataParameter[] dbParameters)
     {

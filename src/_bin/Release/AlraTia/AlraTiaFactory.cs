@@ -29,16 +29,16 @@ namespace AlraTia
         /// </summary>
         public static LgcPUB.Lgc_Bill_Base Factory(string moduleName)
         {
-            string LgcChildClassKey = string.Format("Lgc{0}", moduleName);
+            string LgcChildClassKey = moduleName;
             if (moduleNameDic.ContainsKey(LgcChildClassKey))
             {
                 string LgcChildClassName = moduleNameDic[LgcChildClassKey];
                 System.Runtime.Remoting.ObjectHandle objChildClass = Activator.CreateInstance(null, LgcChildClassName);
-                return (LgcPUB.Lgc_Bill_SubBase)objChildClass.Unwrap();
+                return (Lgc_Bill_SubBase)objChildClass.Unwrap();
             }
             else
             {
-                return new LgcPUB.Lgc_Bill_SubBase();
+                return new Lgc_Bill_SubBase();
             }
         }
     }

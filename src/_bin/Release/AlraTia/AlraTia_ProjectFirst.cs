@@ -8,12 +8,9 @@ using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-
-using SQLPUB;
-
 namespace AlraTia
 {
-    public class AlraTia_ProjectFirst : LgcPUB.Lgc_Bill_SubBase
+    public class AlraTia_ProjectFirst : Lgc_Bill_SubBase
     {
         public AlraTia_ProjectFirst()
         { }

@@ -7,7 +7,7 @@ using DBACCESS;
 
 namespace AlraTia
 {
-    public class AlraTia_ProjectSecond : LgcPUB.Lgc_Bill_SubBase
+    public class AlraTia_ProjectSecond : Lgc_Bill_SubBase
     {
         public AlraTia_ProjectSecond()
         { }

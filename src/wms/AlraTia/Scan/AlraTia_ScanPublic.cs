@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using ZenvivelPUB;
 using DBACCESS;
 using System.Data;
 using System.Data.SqlTypes;
-using SQLPUB;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 
@@ -210,7 +208,7 @@ namespace AlraTia
                             dsReturn.Clear();
                             dtCheck.Columns.Clear();
                             dtCheck.Columns.Add();
-                            dtCheck.Rows.Add(ZenvivelGetRes.GetInfo("ckSaveError"));
+                            dtCheck.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
 
                             isRollback = true;
                             tran.Rollback();

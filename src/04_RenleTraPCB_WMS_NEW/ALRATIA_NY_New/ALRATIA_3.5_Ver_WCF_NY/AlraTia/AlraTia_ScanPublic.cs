@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using LgcGetRes = LanguageResource.Resource;//为了兼容以前的表达式
 
 using DBACCESS;
 using System.Data.SqlClient;
@@ -16,22 +15,6 @@ namespace AlraTia
 {
     public partial class AlraTia_ScanPublic : AlraTia_Base
     {
-        private static string SqlText(object value)
-        {
-            return Convert.ToString(value).Replace("'", "''");
-        }
-
-        private static string SqlNumber(object value)
-        {
-            string text = Convert.ToString(value);
-            decimal number;
-            if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out number))
-            {
-                return number.ToString(CultureInfo.InvariantCulture);
-            }
-            return "'" + text.Replace("'", "''") + "'";
-        }
-
         #region//物料手工分拣
         private DataSet ExecWMS_MaterialCrStockConfirmWCF(string connString, string optionType, string sysLang, DataSet dsParameter)
         {

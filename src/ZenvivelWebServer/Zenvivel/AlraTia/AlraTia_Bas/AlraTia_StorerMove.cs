@@ -1,16 +1,11 @@
 using System;
 using System.Text;
-using Zenvivel.Busi.ZenvivelBase_Document.Plugin;
 using System.Data;
 using DBACCESS;
-using SQLPUB;
-using Zenvivel.Busi.ZenvivelBase_Document.WF;
-using ZenvivelPUB;
 using System.Security.Cryptography;
-using Zenvivel;
 namespace AlraTia
 {
-  public class AlraTia_StorerMove : Zenvivel_Bill_SubBase
+  public class AlraTia_StorerMove : Lgc_Bill_SubBase
   {
 
     public AlraTia_StorerMove()
