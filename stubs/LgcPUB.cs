@@ -118,7 +118,7 @@ namespace LgcPUB
 
         #region 删除单据的条件
         /// <summary>
-        /// 按主表主键生成删除条件（CompanyID = '..' And BillNo = '..'）
+        /// 按主表主键（无主键时为全部列）生成删除条件（CompanyID = '..' And BillNo = '..'）
         /// </summary>
         protected void DeleteBillWhere(DataTable infoTable, DataRow masterRow, IList<string> whereList)
         {
@@ -147,7 +147,10 @@ namespace LgcPUB
         private static DataColumn[] KeyColumns(DataTable infoTable, DataRow masterRow)
         {
             if (infoTable.PrimaryKey.Length > 0) return infoTable.PrimaryKey;
-            return masterRow.Table.PrimaryKey;
+            if (masterRow.Table.PrimaryKey.Length > 0) return masterRow.Table.PrimaryKey;
+            DataColumn[] columns = new DataColumn[masterRow.Table.Columns.Count];
+            masterRow.Table.Columns.CopyTo(columns, 0);
+            return columns;
         }
         #endregion
     }
