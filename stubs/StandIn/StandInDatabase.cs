@@ -208,7 +208,7 @@ namespace SqlServerStandIn
                     foreach (string name in seeds.Keys)
                     {
                         Match m = Regex.Match(text, @"(?<![\w@#])" + Regex.Escape(name) + @"(?!\w)", RegexOptions.IgnoreCase);
-                        if (m.Success && (m.Index < first || (m.Index == first && name.Length > key.Length)))
+                        if (m.Success && m.Index < first)
                         {
                             first = m.Index;
                             key = name;

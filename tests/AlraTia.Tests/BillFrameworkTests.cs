@@ -121,9 +121,10 @@ namespace AlraTia.Tests
 
             data.Db.SeedError("Wms_TestMaster", "死锁");
             Assert.Equal("死锁", module.SetBillStatus(data.Conn, "CN", TestData.Set(master), new DataTable(), master.Rows[0], AuditRow(""), false, "1", "2", where));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
             DataSet result = module.SetBillStatus2(data.Conn, "CN", TestData.Set(master), new DataTable(), master.Rows[0], AuditRow(""), false, "1", "2", where);
             Assert.Equal("死锁", result.Tables[0].Rows[0][0]);
-            Assert.Equal(new[] { "ROLLBACK", "ROLLBACK" }, data.Texts().Skip(data.Texts().Count - 3).Where(t => t == "ROLLBACK"));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
         }
 
         [Fact]
