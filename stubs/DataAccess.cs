@@ -147,9 +147,15 @@ namespace DBACCESS
             }
         }
 
+        /// <summary>
+        /// 第一张表，不属于任何 DataSet（同 SqlDataAdapter.Fill(DataTable)），调用方可把它加入自己的 DataSet
+        /// </summary>
         private static DataTable FirstTable(DataSet ds)
         {
-            return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+            if (ds.Tables.Count == 0) return new DataTable();
+            DataTable table = ds.Tables[0];
+            ds.Tables.Remove(table);
+            return table;
         }
         #endregion
 
