@@ -92,7 +92,7 @@ namespace AlraTia
         {
 
             string stockCode = arParameter[1];
-            string companycode = arParameter[2];
+            string companycode = arParameter[0];
             string mcompanyID = arParameter[3];
             string sourceBillNo = arParameter[4];
             string sourceBillTypeID = arParameter[5];
