@@ -82,7 +82,7 @@ WHERE  a.CompanyID = '{0}' AND a.WaveBillNo = '{1}' AND a.DataType = '{2}' AND a
                     if ("200" == pr.httpCode)
                     {
                         DBACCESS.DataAccess.ExecuteNonQuery(connString, string.Format(sqlUpDataSend, SF(CompanyID), SF(WaveBillNo), SF(DataType), SF(StorerCode), SF("1"), SF(""), SF(UrlPick), SF(data)));
-                        AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Success", "StorerCode");
+                        AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Success", StorerCode);
                     }
                     else
                     {
