@@ -293,14 +293,13 @@ Begin Catch
 End Catch";
             try
             {
-                DataAccess.ExecuteScalar<string>(connString, string.Format(strSql, EscapeSql(CompanyID), EscapeSql(BillNo), EscapeSql(BillTypeID), "CN"));
+                return DataAccess.ExecuteScalar<string>(connString, string.Format(strSql, EscapeSql(CompanyID), EscapeSql(BillNo), EscapeSql(BillTypeID), "CN"));
             }
             catch (Exception err)
             {
                 AlraTiaPublic.SaveErrorLog(connString, CompanyID, BillNo, BillTypeID, "DelLocalSourceBill", err);
                 return err.Message;
             }
-            return "1";
         }
 
         #endregion
