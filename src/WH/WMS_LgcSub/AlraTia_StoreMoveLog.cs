@@ -94,6 +94,7 @@ namespace AlraTia
             }
             catch (Exception err)
             {
+                dsRe = dtReValue.DataSet;
                 dsRe.Clear();
                 dtReValue.Columns.Clear();
                 dtReValue.Columns.Add();
