@@ -189,6 +189,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();
@@ -290,6 +291,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();
