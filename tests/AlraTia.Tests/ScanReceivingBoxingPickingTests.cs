@@ -296,7 +296,7 @@ namespace AlraTia.Tests
 
             var texts = data.Texts();
             Assert.Equal("SELECT TOP 1 1 FROM WMS_Set_Config WHERE CompanyID = 'C01' AND Type = 1 AND Operator = 'U1'", texts[0]);
-            Assert.Equal("INSERT dbo.WMS_Set_Config( CompanyID , Type,TypeName, Condition ,Operator , Remark, ModifyDTM )\r\nVALUES  ( 'C01' ,1, 'N1' , '{''a'':1}' ,'U1','电商仓储打印设置', GETDATE())".Replace("\r\n", Environment.NewLine), texts[1].Replace("\r\n", Environment.NewLine));
+            Assert.Equal("INSERT dbo.WMS_Set_Config( CompanyID , Type,TypeName, Condition ,Operator , Remark, ModifyDTM )\nVALUES  ( 'C01' ,1, 'N1' , '{''a'':1}' ,'U1','电商仓储打印设置', GETDATE())", texts[1].Replace("\r", ""));
             Assert.Equal("UPDATE WMS_Set_Config SET Condition = '{''a'':1}',ModifyDTM = GETDATE() WHERE CompanyID = 'C01' AND Operator = 'U1' AND Type = 1", texts[4]);
             Assert.Equal(new[] { "COMMIT", "COMMIT" }, new[] { texts[2], texts[5] });
         }
@@ -383,7 +383,7 @@ namespace AlraTia.Tests
 
             data.Db.Seed("Wms_PickTaskPickDetail", TestData.Table("PickQty", "4"));
             Assert.Equal("4", Cell(Run(data, "SearchPickDetail", new[] { "C01", "W'1", "" })));
-            Assert.Contains("SET @CompanyID = 'C01'\r\nSET @BillNo = 'W''1'\r\nSET @StorerCode = ''".Replace("\r\n", "\n"), data.Texts().Last().Replace("\r\n", "\n"));
+            Assert.Contains("SET @CompanyID = 'C01'\nSET @BillNo = 'W''1'\nSET @StorerCode = ''", data.Texts().Last().Replace("\r", ""));
         }
 
         // 过程 @RetVal = -1：回滚，返回一行的 ckSaveError
@@ -476,13 +476,16 @@ namespace AlraTia.Tests
 
             data.Db.SeedError("spWMS_DeleteMaterialPickData", "死锁");
             Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Run(data, "WMS_DeleteMaterialPickData", new[] { "C01", "K1", "U1", "P1", "W1", "2", "5", "1" })).Message);
+            data.Db.SeedError("spWMS_DeleteMaterialBoxUpData", "死锁");
+            Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Run(data, "WMS_DeleteMaterialBoxUpData", new[] { "C01", "K1", "U1", "P1", "W1", "B1" })).Message);
             data.Db.SeedError("spWMS_DeleteStyleRecDetail2", "死锁");
             Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Scan.ExecEspecialOperate(data.Conn, "CN", "Rec_DeleteBoxDetail4Storer", new[] { "C01", "B1", "3", "P1", "U1" })).Message);
-            Assert.Equal(new[] { "spWMS_DeleteMaterialPickData", "ROLLBACK", "spWMS_DeleteStyleRecDetail2", "ROLLBACK" }, data.Texts());
+            Assert.Equal(new[] { "spWMS_DeleteMaterialPickData", "ROLLBACK", "spWMS_DeleteMaterialBoxUpData", "ROLLBACK", "spWMS_DeleteStyleRecDetail2", "ROLLBACK" }, data.Texts());
 
             data.Db.Seed("WMS_Set_Config");
             data.Db.SeedError("WMS_Set_Config", "死锁");
             Assert.Equal("死锁", Scan.ExecEspecialOperate(data.Conn, "CN", "FrmEWMS_PrintParamSet", new[] { "C01", "N1", "x", "U1" }));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
 
             data.Db.SeedError("spWMS_GetPickTaskRecData", "死锁");
             Assert.Null(Run(data, "WMS_GetPickTaskRecData", Enumerable.Range(0, 11).Select(i => "a" + i).ToArray()));
