@@ -409,9 +409,9 @@ namespace AlraTia
                     {
                         throw (new Exception("采购到货单流转大货检验单失败"));
                     }
+                    newBillNo = retDS.Tables[0].Rows[0]["NewBillNo"].ToString();
                     trans.Commit();
 
-                    newBillNo = retDS.Tables[0].Rows[0]["NewBillNo"].ToString();
                 }
                 catch (Exception ex)
                 {
