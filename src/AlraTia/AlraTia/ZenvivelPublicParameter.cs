@@ -550,6 +550,7 @@ FROM   #BoxInfo a
                             string OutBillNoHead = drResult["OutBillNo"].ToString();
                             string OutBillTypeHead = drResult["OutBillType"].ToString();
                             trans.Commit();
+                            BCallPro = true;
                             //根据配置内容进行单据审核
                             //strMsg会返回审核过程中的错误内容，会带入到最终调用方，所以不做异常处理
                             if ("1" == GetSysPara(connString, CompanyID, "WM0007"))
