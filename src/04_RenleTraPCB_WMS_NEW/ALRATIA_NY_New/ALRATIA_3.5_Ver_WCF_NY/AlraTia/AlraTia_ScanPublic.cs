@@ -101,7 +101,7 @@ namespace AlraTia
                 {
                     myTrans.Rollback();
                     myDataTable.Rows.Add(ex.Message);
-                    return myDataSet;
+                    return myDataTable.DataSet;
                 }
             }
             finally
