@@ -483,23 +483,30 @@ namespace AlraTia.Tests
                 Assert.Equal(new[] { job.Item1, "ROLLBACK" }, Tail(2));
             }
 
-            data.Db.Seed("ErrorMsg", TestData.Table("ErrorCode,ErrorMsg"));
-            Assert.Equal(new object[] { "-1", "未知错误001:NULL" }, Exec2("WMS_MaterialOutConfirmWCF", TestData.Set(Bills(), BoxLines())).Tables[0].Rows[1].ItemArray);
-            Assert.Equal("ROLLBACK", data.Texts().Last());
-
             data.Db.Seed("SplitTime", TestData.Table(SplitColumns));
             Assert.Equal(new object[] { "-32", "未知错误001" }, Exec2("OutBoxConfrim_Confirm_Second", SplitBoxes()).Tables[0].Rows[1].ItemArray.Take(2));
             Assert.Equal(new[] { "spWMS_CreateOutBillData2", "ROLLBACK" }, Tail(3).Take(2));
             Assert.EndsWith("'-32' ErrorCode, '未知错误001' ErrorMsg\n", data.Texts().Last());
 
-            Assert.Equal("OB1：自动生效失败", AlraTia_ScanPublic.AuditBillAuto(data.Conn, "CN", "C01", "OB1", "OT", "U1"));
-            Assert.Equal("ROLLBACK", data.Texts().Last());
-            Assert.Equal(new object[] { "-1", "产生任务波次失败!null" }, AlraTia_ScanPublic.CreateWaveBillOut(data.Conn, "CN", new List<string[]> { new[] { "C01", "SO1", "T1", "M1", "S1", "ST1", "2", "K1", "U1", "P1", "SS1" } }).Tables[0].Rows[0].ItemArray);
-            Assert.Equal(new[] { "spWMS_CreateWaveBillOut", "ROLLBACK" }, Tail(2));
+            // 自动生效（spWMS_AuditBillAuto）的 @RetVal -1：拆箱与出库确认各自返回其消息
+            data.Db.Seed("spWMS_CreateOutBillData2", TestData.Table(SplitColumns, "1", "", "SO'1", "T1", "X1", "NS1", "NT", "OB1", "OT", "t1"));
+            data.Db.Seed("Sys_ParameterDetail", TestData.Table("SysParaValue", "1"));
+            Assert.Equal(new object[] { "-1", "OB1：自动生效失败" }, Exec2("OutBoxConfrim_Confirm_Second", SplitBoxes()).Tables[0].Rows[3].ItemArray.Take(2));
+            Assert.Equal(new[] { "spWMS_AuditBillAuto", "ROLLBACK" }, Tail(3).Take(2));
 
+            data.Db.Seed("ErrorMsg", TestData.Table("ErrorCode,ErrorMsg"));
+            Assert.Equal(new object[] { "-1", "未知错误001:NULL" }, Exec2("WMS_MaterialOutConfirmWCF", TestData.Set(Bills(), BoxLines())).Tables[0].Rows[1].ItemArray);
+            Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(2));
             data.Db.Seed("Wms_PickTaskMaster", Bills(), BoxLines());
             ((AlraTia_ScanPublic)data.Module("AlraTia_ScanPublic")).ExecWMS_AutoOutConfirm(data.Conn, new[] { "C01", "S1" });
             Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(2));
+
+            data.Db.Seed("spWMS_CreateOutBillData", TestData.Out("@RetVal", 1), TestData.Table("ErrorCode,OutBillNo,OutBillType", "1", "OB2", "OT"));
+            Assert.Equal(new object[] { "-1", "OB2：自动生效失败" }, Exec2("WMS_MaterialOutConfirmWCF", TestData.Set(Bills(), BoxLines())).Tables[0].Rows[1].ItemArray);
+            Assert.Equal(new[] { "spWMS_AuditBillAuto", "ROLLBACK" }, Tail(2));
+
+            Assert.Equal(new object[] { "-1", "产生任务波次失败!null" }, AlraTia_ScanPublic.CreateWaveBillOut(data.Conn, "CN", new List<string[]> { new[] { "C01", "SO1", "T1", "M1", "S1", "ST1", "2", "K1", "U1", "P1", "SS1" } }).Tables[0].Rows[0].ItemArray);
+            Assert.Equal(new[] { "spWMS_CreateWaveBillOut", "ROLLBACK" }, Tail(2));
         }
 
         [Fact]
@@ -630,7 +637,9 @@ namespace AlraTia.Tests
                 Assert.Empty(Exec2(type, new DataSet()).Tables);
             }
             Assert.Null(data.Module("AlraTia_ScanPublic").ExecEspecialOperate2(data.Conn, "CN", "OutBoxConfrim_Confirm_Third", new[] { "C01" }, new DataSet()));
-            Assert.Empty(data.Texts());
+            data.Db.Seed("SplitTime", TestData.Table(SplitColumns));
+            Assert.Equal(new object[] { "-31", "参数错误" }, Exec2("OutBoxConfrim_Confirm_Second", TestData.Set(Bills())).Tables[0].Rows[0].ItemArray.Take(2));
+            Assert.Single(data.Texts());
         }
     }
 }
