@@ -31,16 +31,6 @@ namespace AlraTia.Tests
 
         private static string Bill2(string sql) { return sql.Replace("'SO''1'", "'SO2'").Replace("'T1'", "'T2'"); }
 
-        /// <summary>
-        /// 两行：每列的值为列名加行号（1、2）
-        /// </summary>
-        private static DataTable Rows(string columns)
-        {
-            DataTable t = TestData.Table(columns);
-            for (int i = 1; i <= 2; i++) t.Rows.Add(t.Columns.Cast<DataColumn>().Select(c => (object)(c.ColumnName + i)).ToArray());
-            return t;
-        }
-
         private static DataTable Bills()
         {
             return TestData.Table("CompanyID,BillNo,SourceBillNo,SourceBillTypeID,OutOperator", "C01", "W1", "SO'1", "T1", "U1", "C01", "W1", "SO2", "T2", "U1");
@@ -66,7 +56,7 @@ namespace AlraTia.Tests
         [Fact]
         public void MaterialCrStock_PassesTheRowsAsInsertSql_AndCommits()
         {
-            DataTable t = Rows("CompanyID,BillNo,Sequence,SourceBillNo,SourceBillTypeID,OutStockID,InStockID,OutStorerID,InStorerID,InStorerCode,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,InQty,PersonnelID,Operator");
+            DataTable t = TestData.Rows("CompanyID,BillNo,Sequence,SourceBillNo,SourceBillTypeID,OutStockID,InStockID,OutStorerID,InStorerID,InStorerCode,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,InQty,PersonnelID,Operator", 2);
             t.Rows[0]["MaterialID"] = "M'1";
             data.Db.Seed("spWMS_MaterialCrStock", TestData.Out("@RetVal", 1));
 
@@ -149,7 +139,7 @@ namespace AlraTia.Tests
         [Fact]
         public void MaterialSowTask_PassesTheRowsAsSowSql_AndCommits()
         {
-            DataTable t = Rows("CompanyID,WaveBillNo,OperType,WaveSequence,OldStorerID,ExpSowingStorerID,SowingStorerID,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,BoxID,BoxSequence,ConfirmQty,StockID,PersonnelID,Operator");
+            DataTable t = TestData.Rows("CompanyID,WaveBillNo,OperType,WaveSequence,OldStorerID,ExpSowingStorerID,SowingStorerID,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,BoxID,BoxSequence,ConfirmQty,StockID,PersonnelID,Operator", 2);
             t.Rows[1]["SizeName"] = "X'L";
             data.Db.Seed("spWMS_UpdateSowingInfo", TestData.Out("@RetVal", 1));
 
@@ -307,7 +297,7 @@ namespace AlraTia.Tests
         [Fact]
         public void GetDetail4Split_SelectsTheGivenBoxesAsOneUnion()
         {
-            DataTable boxes = Rows("CompanyID,StockID,BillNo,SourceBillNo,SourceBillTypeID,BoxCode,Operator,PersonnelID");
+            DataTable boxes = TestData.Rows("CompanyID,StockID,BillNo,SourceBillNo,SourceBillTypeID,BoxCode,Operator,PersonnelID", 2);
             boxes.Rows[0]["BoxCode"] = "X'1";
             data.Db.Seed("Wms_MaterialBoxMaster", TestData.Table("BoxCode"), TestData.Table("BoxCode", "X'1"));
 
@@ -365,7 +355,7 @@ namespace AlraTia.Tests
         [Fact]
         public void ConfirmThird_LinksTheSplitBoxesToTheirNewBills_AndCommits()
         {
-            DataTable t = Rows("NewSourceBillNo,NewSourceBillType,OutBillNo,OutBillType,SplitTime,SourceBillNo,SourceBillTypeID,BoxCode");
+            DataTable t = TestData.Rows("NewSourceBillNo,NewSourceBillType,OutBillNo,OutBillType,SplitTime,SourceBillNo,SourceBillTypeID,BoxCode", 2);
             t.Rows[1]["BoxCode"] = "X'2";
 
             Assert.Null(data.Module("AlraTia_ScanPublic").ExecEspecialOperate2(data.Conn, "CN", "OutBoxConfrim_Confirm_Third", new[] { "C01" }, TestData.Set(t)));
@@ -460,8 +450,8 @@ namespace AlraTia.Tests
         }
 
         // ---- 作业所依赖的分支 ----
-        private DataSet CrStockSet() { return TestData.Set(Rows("CompanyID,BillNo,Sequence,SourceBillNo,SourceBillTypeID,OutStockID,InStockID,OutStorerID,InStorerID,InStorerCode,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,InQty,PersonnelID,Operator")); }
-        private DataSet SowSet() { return TestData.Set(Rows("CompanyID,WaveBillNo,OperType,WaveSequence,OldStorerID,ExpSowingStorerID,SowingStorerID,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,BoxID,BoxSequence,ConfirmQty,StockID,PersonnelID,Operator")); }
+        private DataSet CrStockSet() { return TestData.Set(TestData.Rows("CompanyID,BillNo,Sequence,SourceBillNo,SourceBillTypeID,OutStockID,InStockID,OutStorerID,InStorerID,InStorerCode,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,InQty,PersonnelID,Operator", 2)); }
+        private DataSet SowSet() { return TestData.Set(TestData.Rows("CompanyID,WaveBillNo,OperType,WaveSequence,OldStorerID,ExpSowingStorerID,SowingStorerID,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,BoxID,BoxSequence,ConfirmQty,StockID,PersonnelID,Operator", 2)); }
 
         /// <summary>
         /// 过程、选项类型、参数：同一套“@RetVal / 拒绝行 / 异常”处理的三个作业
@@ -570,7 +560,7 @@ namespace AlraTia.Tests
         public void DatabaseException_InOutConfirmSplitAndWave_ReturnsOrLogsItsMessage()
         {
             data.Db.SeedError("Wms_MaterialOutTranBoxDetail", "死'锁");
-            Exec2("OutBoxConfrim_Confirm_Third", new[] { "C01" }, TestData.Set(Rows("NewSourceBillNo,NewSourceBillType,OutBillNo,OutBillType,SplitTime,SourceBillNo,SourceBillTypeID,BoxCode")));
+            Exec2("OutBoxConfrim_Confirm_Third", new[] { "C01" }, TestData.Set(TestData.Rows("NewSourceBillNo,NewSourceBillType,OutBillNo,OutBillType,SplitTime,SourceBillNo,SourceBillTypeID,BoxCode", 2)));
             Assert.Equal(new[] { "ROLLBACK", "SELECT '-1' ErrorCode, '死''锁' ErrorMsg" }, Tail(2));
 
             data.Db.SeedError("SD_Inv_MoveReqMaster", "死锁");

@@ -21,19 +21,6 @@ namespace AlraTia.Tests
         private const string ModifyCols = "CompanyID,BillNo,BoxID,BoxCode,MaterialID,SizeID,MaterialCode,MaterialShortName,SizeName,BarCode,Qty,NewQty,DifQty,AddQty,DelQty,SumQty,DifSumQty,Operator,PersonnelID,BillTypeID";
         private const string PickCols = "CompanyID,BillNo,Sequence,SourceBillNo,SourceBillTypeID,ExpStorerID,SowingStorerID,VendCustID,VendCustAddress,MaterialID,MaterialCode,MaterialShortName,UnitID,SizeID,SizeName,BarCode,ConfirmQty,StockID,PersonnelID,Operator,BoxCode";
 
-        /// <summary>
-        /// count 行，每格的值为“列名+行号”（从 1 起）
-        /// </summary>
-        private static DataTable Rows(string columns, int count)
-        {
-            DataTable t = TestData.Table(columns);
-            for (int i = 1; i <= count; i++)
-            {
-                t.Rows.Add(t.Columns.Cast<DataColumn>().Select(c => (object)(c.ColumnName + i)).ToArray());
-            }
-            return t;
-        }
-
         private static Func<TestData, DataSet> F(Func<TestData, DataSet> f) { return f; }
 
         private static int Count(object sql, string part)
@@ -63,7 +50,7 @@ namespace AlraTia.Tests
 
         private static DataTable RecRows()
         {
-            DataTable t = Rows(RecCols, 2);
+            DataTable t = TestData.Rows(RecCols, 2);
             t.Rows[0]["MaterialShortName"] = "O'Neil";
             t.Rows[0]["BoxCode"] = ""; t.Rows[0]["ReceiptType"] = "0";
             t.Rows[1]["BoxCode"] = ""; t.Rows[1]["ReceiptType"] = "1";
@@ -95,7 +82,7 @@ namespace AlraTia.Tests
         [Fact]
         public void Receiving_MaterialRecConfirm_MakesErrorStyleBillThenConfirms()
         {
-            DataTable t = Rows(ConfirmCols, 2);
+            DataTable t = TestData.Rows(ConfirmCols, 2);
             data.Db.Seed("WMS_MaterialRecConfirm", TestData.Out("@RetVal", 1));
 
             DataSet r = Run(data, "WMS_MaterialRecConfirm", TestData.Set(t));
@@ -113,7 +100,7 @@ namespace AlraTia.Tests
         [Fact]
         public void Receiving_MaterialRecConfirmWCF_FillsTempDetailAndMakesInvBillPerSourceBill()
         {
-            DataTable master = Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID,InOperator", 2);
+            DataTable master = TestData.Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID,InOperator", 2);
             DataTable detail = TestData.Table("SourceBillNo,SourceBillTypeID,Sequence,MaterialID,SizeID,InQty,RemainQty",
                 "SourceBillNo1", "SourceBillTypeID1", "1", "M'1", "S1", "2", "0",
                 "SourceBillNo2", "SourceBillTypeID2", "1", "M2", "S2", "3", "1",
@@ -145,7 +132,7 @@ namespace AlraTia.Tests
         [Fact]
         public void Receiving_RecConfirmStatus_SetsReceiptStatusOfEachSourceBill()
         {
-            DataTable t = Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID", 2);
+            DataTable t = TestData.Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID", 2);
             t.Rows[1]["SourceBillNo"] = "S'2";
 
             DataSet r = Run(data, "WMS_MaterialRecConfirmStatus", TestData.Set(t));
@@ -199,7 +186,7 @@ namespace AlraTia.Tests
 
         private DataSet BoxRows()
         {
-            DataTable t = Rows(BoxCols, 3);
+            DataTable t = TestData.Rows(BoxCols, 3);
             t.Rows[0]["ConfirmQty"] = "2"; t.Rows[0]["BoxWeight"] = "1.5";
             t.Rows[1]["ConfirmQty"] = "0";
             t.Rows[2]["ConfirmQty"] = "3"; t.Rows[2]["BoxWeight"] = "";
@@ -232,7 +219,7 @@ namespace AlraTia.Tests
         [Fact]
         public void Boxing_ModifyBoxCodeError_BuildsSqlOfEachRow()
         {
-            DataTable t = Rows(ModifyCols, 2);
+            DataTable t = TestData.Rows(ModifyCols, 2);
             data.Db.Seed("spWMS_ModifyBoxCodeError", TestData.Out("@RetVal", 1));
 
             DataSet r = Run(data, "WMS_ModifyBoxCodeError", TestData.Set(t));
@@ -248,7 +235,7 @@ namespace AlraTia.Tests
         [Fact]
         public void Boxing_UpdateMaterialBarCode_UpdatesBarCodes_AndWCFLeavesWaveBarDetail()
         {
-            DataTable t = Rows("CompanyID,WaveBillNo,Sequence,MaterialID,SizeID,NewBarCode", 2);
+            DataTable t = TestData.Rows("CompanyID,WaveBillNo,Sequence,MaterialID,SizeID,NewBarCode", 2);
             t.Rows[0]["NewBarCode"] = "69'1";
 
             Run(data, "WMS_UpdateMaterialBarCode", TestData.Set(t));
@@ -321,7 +308,7 @@ namespace AlraTia.Tests
             {
                 TestData d = new TestData();
                 d.Db.Seed(op[1], TestData.Out("@RetVal", 1));
-                DataTable t = Rows(PickCols, 2);
+                DataTable t = TestData.Rows(PickCols, 2);
                 DataSet r = Run(d, op[0], TestData.Set(t));
 
                 Assert.Equal(new[] { op[1], "COMMIT" }, d.Texts());
@@ -394,12 +381,12 @@ namespace AlraTia.Tests
             {
                 d => Run(d, "spWMS_UpdateReceiptDetail", TestData.Set(RecRows())),
                 d => Run(d, "spWMS_UpdateStyleRecDetail", TestData.Set(RecRows())),
-                d => Run(d, "WMS_MaterialRecConfirm", TestData.Set(Rows(ConfirmCols, 1))),
+                d => Run(d, "WMS_MaterialRecConfirm", TestData.Set(TestData.Rows(ConfirmCols, 1))),
                 d => Run(d, "WMS_MaterialBoxUp", BoxRows()),
                 d => Run(d, "WMS_MaterialBoxUp_Cust", BoxRows()),
-                d => Run(d, "WMS_ModifyBoxCodeError", TestData.Set(Rows(ModifyCols, 1))),
-                d => Run(d, "WMS_MaterialPickTask", TestData.Set(Rows(PickCols, 1))),
-                d => Run(d, "WMS_MaterialPickTask_Cust", TestData.Set(Rows(PickCols, 1))),
+                d => Run(d, "WMS_ModifyBoxCodeError", TestData.Set(TestData.Rows(ModifyCols, 1))),
+                d => Run(d, "WMS_MaterialPickTask", TestData.Set(TestData.Rows(PickCols, 1))),
+                d => Run(d, "WMS_MaterialPickTask_Cust", TestData.Set(TestData.Rows(PickCols, 1))),
                 d => Run(d, "WMS_DeleteStyleRecDetail", new[] { "C01", "R1", "X1", "P1", "U1" }),
                 d => Run(d, "WMS_GetPrintBoxDetail", new[] { "C01", "U1", "K1", "3", "1" }),
                 d => Run(d, "WMS_MaterialPick", new[] { "C01", "K1", "P1", "U1", "W1" }),
@@ -425,11 +412,11 @@ namespace AlraTia.Tests
                 Tuple.Create("spWMS_SowingOutBoxDetail", TestData.Table("MaterialID,StorerQty", "M1", "2"), F(d => Run(d, "WMS_MaterialBoxUp", BoxRows()))),
                 Tuple.Create("spWMS_SowingOutBoxDetail_Cust", TestData.Table("MaterialID,DifQty", "M1", "2"), F(d => Run(d, "WMS_MaterialBoxUp_Cust", BoxRows()))),
                 Tuple.Create("spWMS_SowingOutBoxDetail_Cust", TestData.Table("MaterialID,StorerQty", "M1", "2"), F(d => Run(d, "WMS_MaterialBoxUp_Cust", BoxRows()))),
-                Tuple.Create("spWMS_CreateErrorStyleRecBill", TestData.Table("MaterialID,ErrQty", "M1", "2"), F(d => Run(d, "WMS_MaterialRecConfirm", TestData.Set(Rows(ConfirmCols, 1))))),
-                Tuple.Create("spWMS_MaterialPickTask", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_MaterialPickTask", TestData.Set(Rows(PickCols, 1))))),
-                Tuple.Create("spWMS_MaterialPickTask_Cust", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_MaterialPickTask_Cust", TestData.Set(Rows(PickCols, 1))))),
+                Tuple.Create("spWMS_CreateErrorStyleRecBill", TestData.Table("MaterialID,ErrQty", "M1", "2"), F(d => Run(d, "WMS_MaterialRecConfirm", TestData.Set(TestData.Rows(ConfirmCols, 1))))),
+                Tuple.Create("spWMS_MaterialPickTask", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_MaterialPickTask", TestData.Set(TestData.Rows(PickCols, 1))))),
+                Tuple.Create("spWMS_MaterialPickTask_Cust", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_MaterialPickTask_Cust", TestData.Set(TestData.Rows(PickCols, 1))))),
                 Tuple.Create("spWMS_DeleteStyleRecDetail", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_DeleteStyleRecDetail", new[] { "C01", "R1", "X1", "P1", "U1" }))),
-                Tuple.Create("spWMS_ModifyBoxCodeError", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_ModifyBoxCodeError", TestData.Set(Rows(ModifyCols, 1))))),
+                Tuple.Create("spWMS_ModifyBoxCodeError", TestData.Table("MaterialID,Qty", "M1", "2"), F(d => Run(d, "WMS_ModifyBoxCodeError", TestData.Set(TestData.Rows(ModifyCols, 1))))),
             };
             foreach (var c in cases)
             {
@@ -450,11 +437,11 @@ namespace AlraTia.Tests
             {
                 Tuple.Create("spWMS_UpdateReceiptDetail", F(d => Run(d, "spWMS_UpdateReceiptDetail", TestData.Set(RecRows())))),
                 Tuple.Create("spWMS_SowingOutBoxDetail", F(d => Run(d, "WMS_MaterialBoxUp", BoxRows()))),
-                Tuple.Create("WMS_MaterialRecConfirm", F(d => Run(d, "WMS_MaterialRecConfirm", TestData.Set(Rows(ConfirmCols, 1))))),
-                Tuple.Create("Wms_PickTaskReceiptDetail", F(d => Run(d, "WMS_MaterialRecConfirmStatus", TestData.Set(Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID", 1))))),
-                Tuple.Create("SD_Mat_Material", F(d => Run(d, "WMS_UpdateMaterialBarCode", TestData.Set(Rows("CompanyID,WaveBillNo,Sequence,MaterialID,SizeID,NewBarCode", 1))))),
+                Tuple.Create("WMS_MaterialRecConfirm", F(d => Run(d, "WMS_MaterialRecConfirm", TestData.Set(TestData.Rows(ConfirmCols, 1))))),
+                Tuple.Create("Wms_PickTaskReceiptDetail", F(d => Run(d, "WMS_MaterialRecConfirmStatus", TestData.Set(TestData.Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID", 1))))),
+                Tuple.Create("SD_Mat_Material", F(d => Run(d, "WMS_UpdateMaterialBarCode", TestData.Set(TestData.Rows("CompanyID,WaveBillNo,Sequence,MaterialID,SizeID,NewBarCode", 1))))),
                 Tuple.Create("spWMS_PickBoxDetail", F(d => Run(d, "WMS_MaterialPick", new[] { "C01", "K1", "P1", "U1", "W1" }))),
-                Tuple.Create("spWMS_DeleteMaterialPickDataByVirtual", F(d => Run(d, "WMS_DeleteMaterialPickDataByVirtual", new[] { "C01", "K1", "U1", "P1", "W1" }, TestData.Set(Rows("PickStorerID,MaterialID,SizeID,Qty", 1))))),
+                Tuple.Create("spWMS_DeleteMaterialPickDataByVirtual", F(d => Run(d, "WMS_DeleteMaterialPickDataByVirtual", new[] { "C01", "K1", "U1", "P1", "W1" }, TestData.Set(TestData.Rows("PickStorerID,MaterialID,SizeID,Qty", 1))))),
             };
             foreach (var c in inTable)
             {
@@ -470,7 +457,7 @@ namespace AlraTia.Tests
             TestData w = new TestData();
             w.Db.Seed("spWMS_CreateInvBillData", TestData.Table("NewBillNo", "IN1"));
             w.Db.SeedError("spWMS_CreateInvBillData", "死锁");
-            DataSet wr = Run(w, "WMS_MaterialRecConfirmWCF", TestData.Set(Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID,InOperator", 2), Rows("SourceBillNo,SourceBillTypeID,Sequence,MaterialID,SizeID,InQty,RemainQty", 2)));
+            DataSet wr = Run(w, "WMS_MaterialRecConfirmWCF", TestData.Set(TestData.Rows("CompanyID,BillNo,SourceBillNo,SourceBillTypeID,InOperator", 2), TestData.Rows("SourceBillNo,SourceBillTypeID,Sequence,MaterialID,SizeID,InQty,RemainQty", 2)));
             Assert.Equal(new[] { "spWMS_CreateInvBillData", "ROLLBACK" }, w.Texts().Skip(w.Texts().Count - 2));
             Assert.Equal("死锁", Cell(wr));
 

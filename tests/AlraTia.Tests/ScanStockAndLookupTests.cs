@@ -32,8 +32,13 @@ namespace AlraTia.Tests
         /// </summary>
         private static DataTable Two(string columns, string numbers = "")
         {
-            string[] cols = columns.Split(',');
-            return TestData.Table(columns, new[] { 1, 2 }.SelectMany(r => cols.Select(c => (object)(numbers.Split(',').Contains(c) ? r + ".5" : c + r))).ToArray());
+            DataTable t = TestData.Rows(columns, 2);
+            foreach (string c in numbers.Split(',').Where(c => c != ""))
+            {
+                t.Rows[0][c] = "1.5";
+                t.Rows[1][c] = "2.5";
+            }
+            return t;
         }
 
         private readonly DataSet MoveRows = TestData.Set(Two("CompanyID,StockID,PersonnelID,Operator,OperType,StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,DwUpQty,NewStorerID", "DwUpQty"));

@@ -56,6 +56,19 @@ namespace AlraTia.Tests
             return table;
         }
 
+        /// <summary>
+        /// count 行，每格的值为“列名+行号”（从 1 起）
+        /// </summary>
+        public static DataTable Rows(string columns, int count)
+        {
+            DataTable table = Table(columns);
+            for (int i = 1; i <= count; i++)
+            {
+                table.Rows.Add(table.Columns.Cast<DataColumn>().Select(c => (object)(c.ColumnName + i)).ToArray());
+            }
+            return table;
+        }
+
         public static DataSet Set(params DataTable[] tables)
         {
             DataSet ds = new DataSet();
