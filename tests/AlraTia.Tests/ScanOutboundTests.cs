@@ -519,8 +519,9 @@ namespace AlraTia.Tests
             Assert.EndsWith("'-1' ErrorCode, '箱已出库' ErrorMsg\n", data.Texts().Last());
 
             data.Db.Seed("ErrorMsg", TestData.Table("ErrorCode,ErrorMsg"));
-            data.Db.Seed("spWMS_CreateOutBillData", TestData.Table("ErrorCode,ErrorMsg", "-1", "未拣货"));
-            Exec2("WMS_MaterialOutConfirmWCF", TestData.Set(Bills(), BoxLines()));
+            data.Db.Seed("spWMS_CreateOutBillData", TestData.Out("@RetVal", -1), TestData.Table("ErrorCode,ErrorMsg", "-1", "出库数量 2 大于可出数量 1"));
+            DataSet refused = Exec2("WMS_MaterialOutConfirmWCF", TestData.Set(Bills(), BoxLines()));
+            Assert.Equal(new object[] { "-1", "出库数量 2 大于可出数量 1", "-1", "出库数量 2 大于可出数量 1" }, refused.Tables[0].Rows.Cast<DataRow>().SelectMany(r => r.ItemArray));
             Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(2));
 
             data.Db.Seed("Wms_PickTaskMaster", Bills(), BoxLines());

@@ -597,6 +597,7 @@ namespace AlraTia
                     }
                     else
                     {
+                        dtResult.Rows.Add(new String[] { dr["ErrorCode"].ToString(), dr["ErrorMsg"].ToString() });
                         ts.Rollback();
                         return;
                     }
