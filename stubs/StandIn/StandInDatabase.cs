@@ -134,7 +134,8 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// 种子文件（JSON）：{ "名称": { "tables": [ [ {列:值,...}, ... ] ], "outputs": { "@RetVal": 1 } } }
+        /// 种子文件（JSON）：{ "名称": { "tables": [ [ {列:值,...}, ... ] ], "outputs": { "@RetVal": 1 } } }；
+        /// 有列而无行的表写作 { "columns": [ "列", ... ] }
         /// </summary>
         private void LoadSeedFile(string path)
         {
@@ -147,7 +148,15 @@ namespace SqlServerStandIn
                 {
                     foreach (JToken jTable in jTables)
                     {
-                        tables.Add(jTable.ToObject<DataTable>());
+                        JObject jEmpty = jTable as JObject;
+                        if (jEmpty == null)
+                        {
+                            tables.Add(jTable.ToObject<DataTable>());
+                            continue;
+                        }
+                        DataTable empty = new DataTable();
+                        foreach (JToken column in jEmpty["columns"]) empty.Columns.Add(column.ToString());
+                        tables.Add(empty);
                     }
                 }
                 Dictionary<string, object> outputs = null;
