@@ -51,11 +51,15 @@ DataSet 文件：.json（{ ""表名"": [ {列: 值, ...} ] }）或 DataSet XML�
             }
             if (StandInDatabase.IsStandIn(connString))
             {
-                Console.WriteLine("-- 数据库收到的命令:");
-                foreach (SentCommand command in StandInDatabase.Open(connString).Sent)
+                // 进程在模块自己的线程（如拆箱出库）结束后才退出：那时再打印，命令才齐全
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
                 {
-                    Console.WriteLine(command);
-                }
+                    Console.WriteLine("-- 数据库收到的命令:");
+                    foreach (SentCommand command in StandInDatabase.Open(connString).Sent)
+                    {
+                        Console.WriteLine(command);
+                    }
+                };
             }
             return exitCode;
         }
