@@ -279,6 +279,11 @@ namespace DBACCESS
             return FirstTable(ExecDataSetQuery(connString, sql));
         }
 
+        public static DataTable ExecDataTableQuery(string connString, string sql, IDbDataParameter[] parms)
+        {
+            return FirstTable(ExecDataSetQuery(connString, sql, parms));
+        }
+
         public static DataSet TranExecDataSetQuery(IDbTransaction tran, string sql)
         {
             return TranExecDataSetQuery(tran, sql, null);
@@ -292,6 +297,11 @@ namespace DBACCESS
         public static DataTable TranExecDataTableQuery(IDbTransaction tran, string sql)
         {
             return FirstTable(TranExecDataSetQuery(tran, sql));
+        }
+
+        public static DataTable TranExecDataTableQuery(IDbTransaction tran, string sql, IDbDataParameter[] parms)
+        {
+            return FirstTable(TranExecDataSetQuery(tran, sql, parms));
         }
 
         public static T ExecuteScalar<T>(string connString, string sql)

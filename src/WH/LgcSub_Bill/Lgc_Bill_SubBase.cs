@@ -544,6 +544,25 @@ namespace AlraTia
             return  SqlParamFomatNoWrap(str);
         }
 
+        /// <summary>
+        /// 逗号分隔的列表（各项可带单引号）拆成参数，加入 parms，返回 IN (...) 中的参数名
+        /// </summary>
+        /// <param name="list"></param>
+        /// <param name="paramName"></param>
+        /// <param name="parms"></param>
+        /// <returns></returns>
+        public static string SqlInParams(string list, string paramName, List<IDbDataParameter> parms)
+        {
+            string[] items = (list ?? "").Split(',');
+            string[] names = new string[items.Length];
+            for (int i = 0; i < items.Length; i++)
+            {
+                names[i] = "@" + paramName + i;
+                parms.Add(DataAccess.CreateInParam(names[i], DbType.String, 4000, items[i].Trim().Trim('\'')));
+            }
+            return string.Join(",", names);
+        }
+
 
         public static bool isNull(DataTable dt)
         {
