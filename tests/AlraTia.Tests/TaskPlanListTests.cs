@@ -116,11 +116,11 @@ namespace AlraTia.Tests
 
             Assert.Equal(new[]
             {
-                "delete from Wms_PersonTaskGroup where CompanyID = 'C01' and StockID in ('S1','S2') and Yearv = 2024 and Monthv = 5 and PersonnelID in ('P1','P2') ",
+                "delete from Wms_PersonTaskGroup where CompanyID = @CompanyID and StockID in (@StockID0,@StockID1) and Yearv = @Yearv and Monthv = @Monthv and PersonnelID in (@PersonnelID0,@PersonnelID1) ",
                 "Insert Into Wms_PersonTaskGroup (CompanyID, StockID, PersonnelID, Yearv, Monthv, TaskGroup) Values(N'C01', N'S1', N'P1', N'2024', N'5', N'G1') ",
                 "Insert Into Wms_PersonTaskGroup (CompanyID, StockID, PersonnelID, Yearv, Monthv, TaskGroup) Values(N'C01', N'S2', N'P2', N'2024', N'5', N'G2') ",
                 "COMMIT",
-                "delete from Wms_PersonTaskGroup where CompanyID = 'C01' and StockID in ('S1','S2') and Yearv = 2024 and Monthv = 5 "
+                "delete from Wms_PersonTaskGroup where CompanyID = @CompanyID and StockID in (@StockID0,@StockID1) and Yearv = @Yearv and Monthv = @Monthv "
             }, data.Texts().Take(5));
             Assert.Equal("COMMIT", data.Texts().Last());
 
@@ -135,6 +135,15 @@ namespace AlraTia.Tests
             Dictionary<string, object> sent = data.Params("spWMS_PersonTaskGroup");
             Assert.Equal(new[] { "@CompanyID", "@UserID", "@Yearv", "@Monthv", "@stockList", "@personnelList", "@taskType" }, sent.Keys);
             Assert.Equal(query, sent.Values);
+        }
+
+        [Fact]
+        public void PersonTaskGroup_UploadDeletesTheMonthByParameters()
+        {
+            DataSet groups = TestData.Set(TestData.Table("CompanyID,StockID,PersonnelID,Yearv,Monthv,TaskGroup", "C'01", "S1", "P1", "2024", "5", "G1"));
+            Assert.Equal("0", data.Module("AlraTia_PersonTaskGroup").ExecEspecialOperate(data.Conn, "CN", "WMS_PersonTaskGroup_Upload", new[] { "C'01", "U1", "2024", "5", "'S1','S2'", "'P1'" }, groups));
+            Assert.Equal("delete from Wms_PersonTaskGroup where CompanyID = @CompanyID and StockID in (@StockID0,@StockID1) and Yearv = @Yearv and Monthv = @Monthv and PersonnelID in (@PersonnelID0) ", data.Texts()[0]);
+            Assert.Equal(new object[] { "C'01", "2024", "5", "S1", "S2", "P1" }, data.Db.Sent[0].Parameters.Values);
         }
 
         [Fact]

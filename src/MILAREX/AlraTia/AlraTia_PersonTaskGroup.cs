@@ -56,12 +56,13 @@ namespace AlraTia
         #endregion
         public string PersonTaskGroup_Upload(string connString, string CompanyID, string UserID, string Yearv, string Monthv,string stockList, string personnelList, DataSet dsParameter)
         {
-            string SqlStr = @"delete from Wms_PersonTaskGroup where CompanyID = '{0}' and StockID in ({1}) and Yearv = {2} and Monthv = {3} and PersonnelID in ({4}) ";
+            string SqlStr = @"delete from Wms_PersonTaskGroup where CompanyID = @CompanyID and StockID in ({0}) and Yearv = @Yearv and Monthv = @Monthv and PersonnelID in ({1}) ";
             if (string.IsNullOrWhiteSpace(personnelList))
             {
-                SqlStr = @"delete from Wms_PersonTaskGroup where CompanyID = '{0}' and StockID in ({1}) and Yearv = {2} and Monthv = {3} ";
+                SqlStr = @"delete from Wms_PersonTaskGroup where CompanyID = @CompanyID and StockID in ({0}) and Yearv = @Yearv and Monthv = @Monthv ";
             }
-            string sql = string.Format(SqlStr, CompanyID, stockList, Yearv, Monthv, personnelList);
+            List<IDbDataParameter> parms = new List<IDbDataParameter> { DataAccess.CreateInParam("@CompanyID", DbType.String, 50, CompanyID), DataAccess.CreateInParam("@Yearv", DbType.String, 50, Yearv), DataAccess.CreateInParam("@Monthv", DbType.String, 50, Monthv) };
+            string sql = string.Format(SqlStr, SqlInParams(stockList, "StockID", parms), string.IsNullOrWhiteSpace(personnelList) ? "" : SqlInParams(personnelList, "PersonnelID", parms));
             List<string> ls = AlraTia_Base.GetAllRowSaveSql("Wms_PersonTaskGroup", dsParameter.Tables[0]);
 
             using (IDbConnection dbConnection = DataAccess.GetConn(connString))
@@ -70,7 +71,7 @@ namespace AlraTia
                 int result = 0;
                 try
                 {
-                    result += DataAccess.TranExecuteNonQuery(dbTransaction, sql);
+                    result += DataAccess.TranExecuteNonQuery(dbTransaction, sql, parms.ToArray());
                     result += DataAccess.TranExecuteNonQuery(dbTransaction, ls);
                     dbTransaction.Commit();
                 }
