@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using DBACCESS;
@@ -273,9 +274,10 @@ namespace AlraTia
                 retValue = "Update B Set B.SyncStatus = 1\r\n"
                         + "From Wms_PickTaskMaster As A\r\n"
                         + "Inner Join Wms_PickTaskPerson As B On A.CompanyID = B.CompanyID And A.BillNo = B.BillNo \r\n"
-                        + "Where A.CompanyID = '{0}' And A.BillNo = '{1}' And B.PersonnelID = '{2}' "
-                        + "And B.TaskType In ({3}) {4}";
-                DataAccess.ExecuteScalar<string>(connString, string.Format(retValue, arParameter));
+                        + "Where A.CompanyID = @CompanyID And A.BillNo = @BillNo And B.PersonnelID = @PersonnelID "
+                        + "And B.TaskType In ({0}) {1}";
+                List<IDbDataParameter> parms = new List<IDbDataParameter> { DataAccess.CreateInParam("@CompanyID", DbType.String, 50, arParameter[0]), DataAccess.CreateInParam("@BillNo", DbType.String, 50, arParameter[1]), DataAccess.CreateInParam("@PersonnelID", DbType.String, 50, arParameter[2]) };
+                DataAccess.ExecuteScalar<string>(connString, string.Format(retValue, SqlInParams(arParameter[3], "TaskType", parms), arParameter[4]), parms.ToArray());
 
             }
 

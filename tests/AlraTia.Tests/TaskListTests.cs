@@ -32,12 +32,13 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void UpdatePerTaskStatus_SplicesTheTaskTypeListAndCondition()
+        public void UpdatePerTaskStatus_PassesValuesAndTaskTypesAsParametersThenTheCondition()
         {
-            Assert.Equal("0", Module().ExecEspecialOperate(data.Conn, "CN", "UpdatePerTaskStatus", new[] { "C01", "W1", "P1", "'11','12'", "And B.Sequence = 2" }));
+            Assert.Equal("0", Module().ExecEspecialOperate(data.Conn, "CN", "UpdatePerTaskStatus", new[] { "C01", "W'1", "P1", "'11','12'", "And B.Sequence = 2" }));
 
             Assert.Equal("Update B Set B.SyncStatus = 1\r\nFrom Wms_PickTaskMaster As A\r\nInner Join Wms_PickTaskPerson As B On A.CompanyID = B.CompanyID And A.BillNo = B.BillNo \r\n"
-                + "Where A.CompanyID = 'C01' And A.BillNo = 'W1' And B.PersonnelID = 'P1' And B.TaskType In ('11','12') And B.Sequence = 2", data.Texts().Single());
+                + "Where A.CompanyID = @CompanyID And A.BillNo = @BillNo And B.PersonnelID = @PersonnelID And B.TaskType In (@TaskType0,@TaskType1) And B.Sequence = 2", data.Texts().Single());
+            Assert.Equal(new object[] { "C01", "W'1", "P1", "11", "12" }, data.Db.Sent[0].Parameters.Values);
         }
 
         [Fact]
