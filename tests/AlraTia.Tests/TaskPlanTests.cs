@@ -27,6 +27,11 @@ namespace AlraTia.Tests
             return Flat(data.Texts().Last());
         }
 
+        private IEnumerable<object> LastParams()
+        {
+            return data.Db.Sent.Last().Parameters.Values;
+        }
+
         private DataSet Op2(string module, string optionType, params string[] args)
         {
             return data.Module(module).ExecEspecialOperate2(data.Conn, "CN", optionType, args);
@@ -68,20 +73,23 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void InboundPlans_QueriesSpliceQuotedValuesAndBillTypeLists()
+        public void InboundPlans_QueriesQuoteValuesAndPassBillTypeListsAsParameters()
         {
             data.Db.Seed("vwWMS_InBill", TestData.Table("BillNo", "P1", "P2"));
             foreach (string module in new[] { "AlraTia_ProjectFirst", "AlraTia_ProjectSecond" })
             {
                 Assert.Equal(2, Op2(module, "GetPur_BillTable", "C'01", "S1", "'Pur_Receipt','Inv_Move'", "And A.VendCustID = 'V1'").Tables[0].Rows.Count);
-                Assert.Contains("FROM vwWMS_InBill A WHERE A.CompanyID = 'C''01' AND A.StockID = 'S1' AND A.BillTypeID IN ('Pur_Receipt','Inv_Move') And A.VendCustID = 'V1' AND A.BillStatus = 4", Last());
+                Assert.Contains("FROM vwWMS_InBill A WHERE A.CompanyID = 'C''01' AND A.StockID = 'S1' AND A.BillTypeID IN (@BillTypeID0,@BillTypeID1) And A.VendCustID = 'V1' AND A.BillStatus = 4", Last());
+                Assert.Equal(new object[] { "Pur_Receipt", "Inv_Move" }, LastParams());
             }
             Op2("AlraTia_ProjectFirst", "GetPur_BillTable_Inv", "C01", "S1", "'Inv_In'", "");
-            Assert.Contains("FROM vwInv_InBill A WHERE A.CompanyID = 'C01' AND A.StockID = 'S1' AND A.BillTypeID IN ('Inv_In') AND", Last());
+            Assert.Contains("FROM vwInv_InBill A WHERE A.CompanyID = 'C01' AND A.StockID = 'S1' AND A.BillTypeID IN (@BillTypeID0) AND", Last());
+            Assert.Equal(new object[] { "Inv_In" }, LastParams());
 
             data.Db.Seed("Wms_PickTaskContainBillList", TestData.Table("SourceBillNo", "P1", "P2"));
             Assert.Equal(2, Op2("AlraTia_ProjectFirst", "GetPurUsedBill", "C'01", "'Pur_Receipt','Inv_Move'").Tables[0].Rows.Count);
-            Assert.Equal("Select Distinct SourceBillNo From Wms_PickTaskContainBillList As A Where A.CompanyID = 'C''01' And A.SourceBillTypeID In ('Pur_Receipt','Inv_Move') And Isnull(Direction, 0) = 0 And Isnull(A.SyncStatus, '0') = '0'", Last());
+            Assert.Equal("Select Distinct SourceBillNo From Wms_PickTaskContainBillList As A Where A.CompanyID = 'C''01' And A.SourceBillTypeID In (@SourceBillTypeID0,@SourceBillTypeID1) And Isnull(Direction, 0) = 0 And Isnull(A.SyncStatus, '0') = '0'", Last());
+            Assert.Equal(new object[] { "Pur_Receipt", "Inv_Move" }, LastParams());
             Op2("AlraTia_ProjectSecond", "GetPurUsedBill", "C'01");
             Assert.Equal("Select Distinct SourceBillNo From Wms_PickTaskReceiptDetail As A Where A.CompanyID = 'C''01' And A.SourceBillTypeID = 'Pur_Receipt' And A.ReceiptStatus < 4", Last());
 
@@ -116,7 +124,7 @@ namespace AlraTia.Tests
         {
             data.Db.Seed("vwWMS_OutBill", TestData.Table("BillNo", "O1", "O2"));
             Assert.Equal(2, Op2("AlraTia_ProjectSecond", "GetOut_BillTable", "C'01", "S1", "'Sal_Ship'", "").Tables[0].Rows.Count);
-            Assert.Contains("WHERE a.CompanyID = 'C''01' AND a.StockID = 'S1' AND a.BillTypeID IN ('Sal_Ship') AND a.BillStatus = 4", Last());
+            Assert.Contains("WHERE a.CompanyID = 'C''01' AND a.StockID = 'S1' AND a.BillTypeID IN (@BillTypeID0) AND a.BillStatus = 4", Last());
 
             Op2("AlraTia_ProjectSecond", "GetOutBillSize", "C01", "'O1'", "'M1'", "'R1'", "Order By BillNo");
             Assert.Equal(new object[] { "C01", 0, "'O1'", "'M1'", "'R1'", "Order By BillNo" }, data.Params("spWms_Inv_GetTaskOutDetail").Values);
@@ -161,7 +169,8 @@ namespace AlraTia.Tests
 
             data.Db.Seed("vwWMS_OutBill", TestData.Table("BillNo", "O1", "O2"));
             Assert.Equal(2, Op2("AlraTia_ProjectThird", "GetOut_BillTable", "C01", "S'1", "'Sal_Ship','Inv_Move'", "And a.BillNo > 'O0'").Tables[0].Rows.Count);
-            Assert.Contains("WHERE a.CompanyID = 'C01' AND a.StockID = 'S''1' AND a.BillTypeID IN ('Sal_Ship','Inv_Move') And a.BillNo > 'O0' AND a.BillStatus = 4 AND Isnull(a.WmsStatus, '0') <= '1' AND b.CompanyID is null", Last());
+            Assert.Contains("WHERE a.CompanyID = 'C01' AND a.StockID = 'S''1' AND a.BillTypeID IN (@BillTypeID0,@BillTypeID1) And a.BillNo > 'O0' AND a.BillStatus = 4 AND Isnull(a.WmsStatus, '0') <= '1' AND b.CompanyID is null", Last());
+            Assert.Equal(new object[] { "Sal_Ship", "Inv_Move" }, LastParams());
             Op2("AlraTia_ProjectThird", "GetOutBillSize", "C01", "'O1'", "'M1'", "'R1'", "", "'Q1'", "'T1'");
             Assert.Equal(new object[] { "C01", 1, "'O1'", "'M1'", "'R1'", "", "'Q1'", "'T1'" }, data.Params("spWms_Inv_GetTaskOutDetail").Values);
 

@@ -124,11 +124,12 @@ AND      b.CompanyID is null
 ORDER BY a.BillNo
 ";
 
-            string sqlConverted = string.Format(sql, SPF(arParameter[0]), SPF(arParameter[1]), arParameter[2], arParameter[3]);
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
+            string sqlConverted = string.Format(sql, SPF(arParameter[0]), SPF(arParameter[1]), SqlInParams(arParameter[2], "BillTypeID", parms), arParameter[3]);
 
             #endregion
             //返回结果
-            return DataAccess.ExecDataSetQuery(connString, sqlConverted);
+            return DataAccess.ExecDataSetQuery(connString, sqlConverted, parms.ToArray());
         }
 
         /// <summary>

@@ -65,9 +65,10 @@ AND      A.BillStatus = 4
 AND      Isnull(A.WmsStatus, '0') <= '1'
 ORDER BY BillTypeID, BillNo, VendCustID, OutStockID
 ";
-            string sqlStr = string.Format(sql, SPF(arParameter[0]), SPF(arParameter[1]), arParameter[2], arParameter[3]);
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
+            string sqlStr = string.Format(sql, SPF(arParameter[0]), SPF(arParameter[1]), SqlInParams(arParameter[2], "BillTypeID", parms), arParameter[3]);
 
-            return DataAccess.ExecDataSetQuery(connString, sqlStr);
+            return DataAccess.ExecDataSetQuery(connString, sqlStr, parms.ToArray());
         }
 
         /// <summary>
@@ -89,9 +90,10 @@ AND      A.BillStatus = 4
 AND      Isnull(A.WmsStatus, '0') <= '1'
 ORDER BY BillTypeID, BillNo, VendCustID, OutStockID
 ";
-            string sqlStr = string.Format(sql, SPF(arParameter[0]), SPF(arParameter[1]), arParameter[2], arParameter[3]);
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
+            string sqlStr = string.Format(sql, SPF(arParameter[0]), SPF(arParameter[1]), SqlInParams(arParameter[2], "BillTypeID", parms), arParameter[3]);
 
-            return DataAccess.ExecDataSetQuery(connString, sqlStr);
+            return DataAccess.ExecDataSetQuery(connString, sqlStr, parms.ToArray());
         }
 
         #endregion
@@ -107,7 +109,8 @@ ORDER BY BillTypeID, BillNo, VendCustID, OutStockID
             {
                 sqlStr = @" Select Distinct SourceBillNo From Wms_PickTaskContainBillList As A Where A.CompanyID = '{0}' And A.SourceBillTypeID In ({1}) And Isnull(Direction, 0) = 0 And Isnull(A.SyncStatus, '0') = '0'  ";
 
-                DataTable dt = DataAccess.ExecDataTableQuery(connString, string.Format(sqlStr, SqlText(arParameter[0]), arParameter[1]));
+                List<IDbDataParameter> parms = new List<IDbDataParameter>();
+                DataTable dt = DataAccess.ExecDataTableQuery(connString, string.Format(sqlStr, SqlText(arParameter[0]), SqlInParams(arParameter[1], "SourceBillTypeID", parms)), parms.ToArray());
                 if (dt.DataSet != null)
                 {
                     dt.DataSet.Tables.Remove(dt);
