@@ -129,8 +129,9 @@ namespace AlraTia.Tests
             Op2("AlraTia_ProjectSecond", "GetOutBillSize", "C01", "'O1'", "'M1'", "'R1'", "Order By BillNo");
             Assert.Equal(new object[] { "C01", 0, "'O1'", "'M1'", "'R1'", "Order By BillNo" }, data.Params("spWms_Inv_GetTaskOutDetail").Values);
 
-            Op2("AlraTia_ProjectSecond", "GetStorerMatInvInfo", "C01", "S1", "M1", "1");
-            Assert.Equal("Declare @CompanyID Varchar(20), @StockID Varchar(20), @MaterialCon nvarchar(Max), @MatConIsMat char(1) Select @CompanyID = 'C01', @StockID = 'S1', @MaterialCon = 'M1', @MatConIsMat = '1' Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat", Last());
+            Op2("AlraTia_ProjectSecond", "GetStorerMatInvInfo", "C01", "S1", "M'1", "1");
+            Assert.Equal("Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat", Last());
+            Assert.Equal(new object[] { "C01", "S1", "M'1", "1" }, LastParams());
         }
 
         [Fact]
@@ -161,8 +162,9 @@ namespace AlraTia.Tests
             {
                 BillNoAndPost(module, "-");
                 Sync(module);
-                Op2(module, "GetStorerMatInvInfo", "C01", "S1", "M1", "1", "0,1");
-                Assert.EndsWith("Select @CompanyID = 'C01', @StockID = 'S1', @MaterialCon = 'M1', @MatConIsMat = '1', @ExtentCodes = '0,1' Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat, @ExtentCodes", Last());
+                Op2(module, "GetStorerMatInvInfo", "C01", "S1", "M'1", "1", "0,1");
+                Assert.Equal("Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat, @ExtentCodes", Last());
+                Assert.Equal(new object[] { "C01", "S1", "M'1", "1", "0,1" }, LastParams());
                 Op2(module, "GetPersonTaskInfo", "C'01", "S1", "2024-05-01", "2024-05-31", "2");
                 Assert.Contains("Select @CompanyID = 'C''01', @StockIDS = 'S1', @StartDate = '2024-05-01', @EndDate = '2024-05-31', @TaskType = '2' Exec spWms_Inv_GetStockPersonTaskInfo", Last());
             }

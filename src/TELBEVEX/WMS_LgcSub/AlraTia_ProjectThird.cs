@@ -172,10 +172,11 @@ ORDER BY a.BillNo
 
             if (optionType.Trim() == "GetStorerMatInvInfo")
             {
-                sql = @" Declare @CompanyID Varchar(20), @StockID Varchar(20), @MaterialCon nvarchar(Max), @MatConIsMat char(1), @ExtentCodes Varchar(10) 
-Select @CompanyID = '{0}', @StockID = '{1}',  @MaterialCon = '{2}', @MatConIsMat = '{3}', @ExtentCodes = '{4}'
-Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat, @ExtentCodes ";
-                ds = DataAccess.ExecDataSetQuery(connString, string.Format(sql, arParameter));
+                sql = @" Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat, @ExtentCodes ";
+                IDbDataParameter[] parms = { DataAccess.CreateInParam("@CompanyID", DbType.String, 20, arParameter[0]), DataAccess.CreateInParam("@StockID", DbType.String, 20, arParameter[1]),
+                                             DataAccess.CreateInParam("@MaterialCon", DbType.String, 0, arParameter[2]), DataAccess.CreateInParam("@MatConIsMat", DbType.String, 1, arParameter[3]),
+                                             DataAccess.CreateInParam("@ExtentCodes", DbType.String, 10, arParameter[4]) };
+                ds = DataAccess.ExecDataSetQuery(connString, sql, parms);
 
             }
             return ds;

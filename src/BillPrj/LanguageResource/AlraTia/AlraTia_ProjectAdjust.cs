@@ -207,10 +207,11 @@ Order By BillTypeID, BillNo ";
             if (optionType.Trim() == "GetStorerMatInvInfo")
             {
                 strAllGzlist = @" 
-Declare @CompanyID Varchar(20), @StockID Varchar(20), @MaterialCon nvarchar(Max), @MatConIsMat char(1) , @ExtentCodes Varchar(10) 
-Select @CompanyID = '{0}', @StockID = '{1}',  @MaterialCon = '{2}', @MatConIsMat = '{3}', @ExtentCodes = '{4}'
 Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat, @ExtentCodes ";
-                ds = DataAccess.ExecDataSetQuery(connString, string.Format(strAllGzlist, arParameter));
+                IDbDataParameter[] parms = { DataAccess.CreateInParam("@CompanyID", DbType.String, 20, arParameter[0]), DataAccess.CreateInParam("@StockID", DbType.String, 20, arParameter[1]),
+                                             DataAccess.CreateInParam("@MaterialCon", DbType.String, 0, arParameter[2]), DataAccess.CreateInParam("@MatConIsMat", DbType.String, 1, arParameter[3]),
+                                             DataAccess.CreateInParam("@ExtentCodes", DbType.String, 10, arParameter[4]) };
+                ds = DataAccess.ExecDataSetQuery(connString, strAllGzlist, parms);
             }
             return ds;
         }

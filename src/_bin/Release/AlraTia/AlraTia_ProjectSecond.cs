@@ -192,11 +192,11 @@ namespace AlraTia
 
             if (optionType.Trim() == "GetStorerMatInvInfo")
             {
-                sqlStr = @" Declare @CompanyID Varchar(20), @StockID Varchar(20), @MaterialCon nvarchar(Max), @MatConIsMat char(1) 
-Select @CompanyID = '{0}', @StockID = '{1}',  @MaterialCon = '{2}', @MatConIsMat = '{3}'
-Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat ";
+                sqlStr = @" Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat ";
+                IDbDataParameter[] parms = { DataAccess.CreateInParam("@CompanyID", DbType.String, 20, arParameter[0]), DataAccess.CreateInParam("@StockID", DbType.String, 20, arParameter[1]),
+                                             DataAccess.CreateInParam("@MaterialCon", DbType.String, 0, arParameter[2]), DataAccess.CreateInParam("@MatConIsMat", DbType.String, 1, arParameter[3]) };
 
-                ds = DataAccess.ExecDataSetQuery(connString, string.Format(sqlStr, arParameter));
+                ds = DataAccess.ExecDataSetQuery(connString, sqlStr, parms);
             }
 
             return ds;
