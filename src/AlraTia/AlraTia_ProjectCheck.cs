@@ -265,8 +265,9 @@ AND    A.BillNo NOT IN (SELECT DISTINCT SourceBillNo
             //查询出来源单号
             string sql = "Select a.BillNo,a.StockID,b.CheckMaterialPropertyEN From SD_Inv_CheckMaster a ";
             sql += "Inner Join SD_Inv_CheckProjectMaster b On a.CompanyID=b.CompanyID And a.SourceBillNo=b.BillNo ";
-            sql += "Where a.CompanyID='" + SqlText(arParameter[0]) + "' And a.BillNo In (" + arParameter[1] + ")";
-            DataTable subTable = DataAccess.ExecDataTableQuery(connString, sql);
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
+            sql += "Where a.CompanyID='" + SqlText(arParameter[0]) + "' And a.BillNo In (" + SqlInParams(arParameter[1], "BillNo", parms) + ")";
+            DataTable subTable = DataAccess.ExecDataTableQuery(connString, sql, parms.ToArray());
 
             StringBuilder strSql = new StringBuilder();
 

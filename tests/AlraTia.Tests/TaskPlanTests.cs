@@ -231,7 +231,8 @@ namespace AlraTia.Tests
 
             Op2("AlraTia_ProjectCheck", "GetCheckBillDetail", "C01", "'K1','K2'", "S1", "And MaterialID Like 'M%'");
             List<string> texts = data.Texts();
-            Assert.Equal("Select a.BillNo,a.StockID,b.CheckMaterialPropertyEN From SD_Inv_CheckMaster a Inner Join SD_Inv_CheckProjectMaster b On a.CompanyID=b.CompanyID And a.SourceBillNo=b.BillNo Where a.CompanyID='C01' And a.BillNo In ('K1','K2')", Flat(texts[texts.Count - 2]));
+            Assert.Equal("Select a.BillNo,a.StockID,b.CheckMaterialPropertyEN From SD_Inv_CheckMaster a Inner Join SD_Inv_CheckProjectMaster b On a.CompanyID=b.CompanyID And a.SourceBillNo=b.BillNo Where a.CompanyID='C01' And a.BillNo In (@BillNo0,@BillNo1)", Flat(texts[texts.Count - 2]));
+            Assert.Equal(new object[] { "K1", "K2" }, data.Db.Sent[texts.Count - 2].Parameters.Values);
             string[] parts = Regex.Split(Last(), " Union All ");
             Assert.Equal(2, parts.Length);
             Assert.Contains("SELECT 0 AS IsSelect, 'K2' AS BillNo, SubAreaID", parts[1]);
