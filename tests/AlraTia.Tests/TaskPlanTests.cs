@@ -279,7 +279,7 @@ namespace AlraTia.Tests
             Assert.Equal(new[] { post[0], "ROLLBACK", "spWms_Inv_SyncBillWmsStatus", "ROLLBACK" }, data.Texts());
 
             data.Db.SeedError("spWms_Inv_GetRecTaskDetail", "死锁");
-            Assert.Null(Op2("AlraTia_ProjectSecond", "GetPurBillSize", "C01", "G-1", "Select 1"));
+            Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Op2("AlraTia_ProjectSecond", "GetPurBillSize", "C01", "G-1", "Select 1")).Message);
             Assert.Equal("ROLLBACK", data.Texts().Last());
 
             data.Db.SeedError("spWms_Project_Calc_PutShelf", "死锁");

@@ -142,6 +142,7 @@ ORDER BY BillTypeID, BillNo, VendCustID, OutStockID
                 catch (Exception ex)
                 {
                     tr.Rollback();
+                    throw ex;
                 }
                 finally
                 {

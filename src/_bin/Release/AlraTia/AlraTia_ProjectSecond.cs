@@ -105,6 +105,7 @@ namespace AlraTia
                 catch (Exception ex)
                 {
                     tr.Rollback();
+                    throw ex;
                 }
                 finally
                 {
