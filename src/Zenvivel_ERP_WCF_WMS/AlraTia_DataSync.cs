@@ -92,7 +92,7 @@ namespace AlraTia
         /// <returns></returns>
         public static DataSet DeleteAndInsertTable(string connString, string sysLang, string[] arParameter, DataSet dsParameter)
         {
-            string tableName = arParameter[0];
+            string tableName = "[" + arParameter[0].Replace("]", "]]") + "]";
             string DelWhere = arParameter[1];
             string DelScrip = " Delete From " + tableName + " " + DelWhere;
 

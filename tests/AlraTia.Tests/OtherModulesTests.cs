@@ -144,7 +144,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void DataSync_DeleteAndInsertTable_DeletesByTheWhereThenInsertsEachRow()
+        public void DataSync_DeleteAndInsertTable_DeletesByTheWhereThenInsertsEachRow_IntoTheNamedTableAsAQuotedIdentifier()
         {
             DataTable rows = TestData.Table("CompanyID,Name", "C01", "A", "C01", "O'Neil");
             data.Db.Seed("Wms_Bas_Test", TestData.Table("n", "1"));
@@ -154,9 +154,9 @@ namespace AlraTia.Tests
             Assert.Equal(new object[] { "1", "3" }, result.Tables[0].Rows[0].ItemArray);
             Assert.Equal(new[]
             {
-                " Delete From Wms_Bas_Test Where CompanyID = 'C01'",
-                "Insert Into Wms_Bas_Test (CompanyID, Name) Values(N'C01', N'A') ",
-                "Insert Into Wms_Bas_Test (CompanyID, Name) Values(N'C01', N'O’Neil') ",
+                " Delete From [Wms_Bas_Test] Where CompanyID = 'C01'",
+                "Insert Into [Wms_Bas_Test] (CompanyID, Name) Values(N'C01', N'A') ",
+                "Insert Into [Wms_Bas_Test] (CompanyID, Name) Values(N'C01', N'O’Neil') ",
                 "COMMIT"
             }, data.Texts());
         }
