@@ -65,7 +65,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void StorerMove_StorerUpAndDown_SetTheParentStorerAndLogTheMove()
+        public void StorerMove_StorerUpAndDown_SetTheParentStorerAndLogTheMove_TheStorerListAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_StorerMove");
             data.Db.Seed("Wms_Bas_Storer", TestData.Table("n", "1", "2"));
@@ -79,8 +79,19 @@ namespace AlraTia.Tests
             Assert.Matches(@"= 'C01'\s+SET @StockID += 'S1'\s+SET @Operator += 'U01'\s+SET @PersonnelID += 'P01'", down);
             Assert.Contains("SELECT @CompanyID, @StockID, 1, '', StorerID", up);
             Assert.Contains("SELECT @CompanyID, @StockID, 0, '', StorerID", down);
-            Assert.Equal(2, up.Split("StorerID IN ('R1','R2')").Length - 1);
-            Assert.Equal(2, down.Split("StorerID IN ('R1','R2')").Length - 1);
+            Assert.Equal(2, up.Split("StorerID IN (@StorerID0,@StorerID1)").Length - 1);
+            Assert.Equal(2, down.Split("StorerID IN (@StorerID0,@StorerID1)").Length - 1);
+            Assert.Equal(new object[] { "R1", "R2" }, Sent(0).Values);
+            Assert.Equal(new object[] { "R1", "R2" }, Sent(1).Values);
+        }
+
+        [Fact]
+        public void StorerMove_StorerDown_LogsAndClearsTheStorersOfTheGivenStockOnly()
+        {
+            data.Module("AlraTia_StorerMove").ExecEspecialOperate(data.Conn, "CN", "StorerDown", new[] { "C01", "U01", "P01", "S1", "R1" });
+
+            Assert.Matches(@"FROM\s+Wms_Bas_Storer\s+WHERE\s+CompanyID = @CompanyID\s+AND\s+StockID = @StockID\s+AND\s+StorerID IN", data.Texts()[0]);
+            Assert.Matches(@"SET\s+ParentStorerID = ''\s+WHERE\s+CompanyID = @CompanyID\s+AND\s+StockID = @StockID\s+AND\s+StorerID IN", data.Texts()[0]);
         }
 
         private static DataTable Bills()

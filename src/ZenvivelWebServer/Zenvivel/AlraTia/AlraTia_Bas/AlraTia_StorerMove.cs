@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using DBACCESS;
@@ -84,11 +85,13 @@ INSERT INTO Wms_Inv_MoveStorerUpDownLog(CompanyID, StockID, MoveType, WaveBillNo
   SELECT @CompanyID, @StockID, 1, '', StorerID, ParentStorerID, @PersonnelID, @Operator, '', getdate()
   FROM   Wms_Bas_Storer
   WHERE  CompanyID = @CompanyID
+  AND    StockID = @StockID
   AND    StorerID IN ({5})";
 
+      List<IDbDataParameter> parms = new List<IDbDataParameter>();
       Int32 r = DataAccess.ExecuteNonQuery(connString,
                                            string.Format(sql, AlraTia_Base.SF(CompanyID), AlraTia_Base.SF(StockID), AlraTia_Base.SF(ParentStorerID),
-                                                         AlraTia_Base.SF(Operator), AlraTia_Base.SF(PersonnelID), StorerIDs));
+                                                         AlraTia_Base.SF(Operator), AlraTia_Base.SF(PersonnelID), SqlInParams(StorerIDs, "StorerID", parms)), parms.ToArray());
 
       return r + "";
     }
@@ -111,15 +114,18 @@ INSERT INTO Wms_Inv_MoveStorerUpDownLog(CompanyID, StockID, MoveType, WaveBillNo
   SELECT @CompanyID, @StockID, 0, '', StorerID, ParentStorerID, @PersonnelID, @Operator, '', getdate()
   FROM   Wms_Bas_Storer
   WHERE  CompanyID = @CompanyID
+  AND    StockID = @StockID
   AND    StorerID IN ({4})
 
 UPDATE Wms_Bas_Storer
 SET    ParentStorerID = ''
 WHERE  CompanyID = @CompanyID
+AND    StockID = @StockID
 AND    StorerID IN ({4})
 ";
 
-      Int32 r = DataAccess.ExecuteNonQuery(connString, string.Format(sql, AlraTia_Base.SF(CompanyID), AlraTia_Base.SF(StockID), AlraTia_Base.SF(Operator), AlraTia_Base.SF(PersonnelID), StorerIDs));
+      List<IDbDataParameter> parms = new List<IDbDataParameter>();
+      Int32 r = DataAccess.ExecuteNonQuery(connString, string.Format(sql, AlraTia_Base.SF(CompanyID), AlraTia_Base.SF(StockID), AlraTia_Base.SF(Operator), AlraTia_Base.SF(PersonnelID), SqlInParams(StorerIDs, "StorerID", parms)), parms.ToArray());
 
       return r + "";
     }
