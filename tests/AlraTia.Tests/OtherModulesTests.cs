@@ -34,7 +34,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void PrintExpressSingle_GetWeightInfo_PutsStockAndWaveListsIntoTheQuery()
+        public void PrintExpressSingle_GetWeightInfo_PassesStockAndWaveListsAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_PrintExpressSingle");
 
@@ -42,11 +42,12 @@ namespace AlraTia.Tests
             m.ExecEspecialOperate2(data.Conn, "CN", "GetWeightInfo", new[] { "C01", "'S1'", " ", "K1", "0", "2026-01-01", "2026-01-31" });
 
             string[] texts = data.Texts().ToArray();
-            Assert.Equal(2, texts[0].Split("a.StockID in ('S1','S2')").Length - 1);
-            Assert.Equal(2, texts[0].Split(" AND a.WaveBillNo in ('W1','W2') ").Length - 1);
-            Assert.Contains("c.ConsigneeID in ('S1','S2')", texts[0]);
+            Assert.Equal(2, texts[0].Split("a.StockID in (@StockID0,@StockID1)").Length - 1);
+            Assert.Equal(2, texts[0].Split(" AND a.WaveBillNo in (@WaveBillNo0,@WaveBillNo1) ").Length - 1);
+            Assert.Contains("c.ConsigneeID in (@StockID0,@StockID1)", texts[0]);
+            Assert.Equal(new object[] { "W1", "W2", "S1", "S2", "C01" }, Sent(0).Values.Take(5));
             Assert.DoesNotContain("WaveBillNo in", texts[1]);
-            Assert.Equal(new object[] { "C01", "K1", "0", "2026-01-01", "2026-01-31" }, Sent(1).Values);
+            Assert.Equal(new object[] { "S1", "C01", "K1", "0", "2026-01-01", "2026-01-31" }, Sent(1).Values);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using DBACCESS;
 using LgcPUB;
@@ -166,18 +167,20 @@ Select c.ConsigneeCode, c.ConsigneeName, c.ConsigneeShortName, c.Address Consign
 from vwWMS_ConsigneeInfo c
 where c.CompanyID = @CompanyID AND c.ConsigneeID = @ConsigneeID and ConsigneeType = @ConsigneeType
 ";
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
             if (!string.IsNullOrWhiteSpace(WaveBillNoList))
-                WaveBillNoList = string.Format(" AND a.WaveBillNo in ({0}) ", WaveBillNoList);
+                WaveBillNoList = string.Format(" AND a.WaveBillNo in ({0}) ", SqlInParams(WaveBillNoList, "WaveBillNo", parms));
             else
                 WaveBillNoList = "";
-            string sql = string.Format(resulstStr, CompanyID, StockList, WaveBillNoList, ConsigneeID, ConsigneeType, DateBegin, DateEnd);
+            string sql = string.Format(resulstStr, CompanyID, SqlInParams(StockList, "StockID", parms), WaveBillNoList, ConsigneeID, ConsigneeType, DateBegin, DateEnd);
             IDbDataParameter[] arPara = new IDbDataParameter[] {
                 GetDBParamString("@CompanyID", 50, CompanyID ?? ""),
                 GetDBParamString("@ConsigneeID", 50, ConsigneeID ?? ""),
                 GetDBParamString("@ConsigneeType", 50, ConsigneeType ?? ""),
                 GetDBParamString("@DateBegin", 50, DateBegin ?? ""),
                 GetDBParamString("@DateEnd", 50, DateEnd ?? "") };
-            return DataAccess.ExecDataSetQuery(connString, sql, arPara);
+            parms.AddRange(arPara);
+            return DataAccess.ExecDataSetQuery(connString, sql, parms.ToArray());
         }
         public static IDbDataParameter GetDBParamString(string paramName, int size, string value)
         {
