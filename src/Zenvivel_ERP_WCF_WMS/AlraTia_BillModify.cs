@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
@@ -139,7 +140,9 @@ namespace AlraTia
         {
             StringBuilder sbSQL = new StringBuilder();
             StringBuilder sbSQL1 = new StringBuilder();
-            sbSQL1.Append("Select  0 As IsSelect, A.CompanyID, BillNo, BillTypeID, ManualBillNo, StockID, OutStockID As ExchangeStockID, VendCustID, BillDate, CheckDate, Qty, 0 As UpdateStatus from vwWMS_InBill A Where BillTypeID in (" + arParameter[1] + ") ");
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
+            string billTypeIDs = SqlInParams(arParameter[1], "BillTypeID", parms);
+            sbSQL1.Append("Select  0 As IsSelect, A.CompanyID, BillNo, BillTypeID, ManualBillNo, StockID, OutStockID As ExchangeStockID, VendCustID, BillDate, CheckDate, Qty, 0 As UpdateStatus from vwWMS_InBill A Where BillTypeID in (" + billTypeIDs + ") ");
             sbSQL1.Append(" And A.CompanyID = '{0}' And BillDate >= DATEADD(dd, -90,getdate()) And A.StockID = '{1}' {2} And A.BillStatus = 4 And Isnull(A.WmsStatus,'0') <= '8' And Isnull(A.WmsStatus,'0') > '0' ");
             if (arParameter[9].Trim() != string.Empty)
             {
@@ -151,7 +154,7 @@ namespace AlraTia
             }
             string strSql1 = string.Format(sbSQL1.ToString(), EscapeSql(arParameter[0]), EscapeSql(arParameter[7]), arParameter[10]);
             StringBuilder sbSQL2 = new StringBuilder();
-            sbSQL2.Append("Select  0 As IsSelect, A.CompanyID, BillNo, BillTypeID, ManualBillNo, StockID, InStockID As ExchangeStockID, VendCustID, BillDate, CheckDate, Qty, 0 As UpdateStatus from vwWMS_OutBill A Where BillTypeID in (" + arParameter[1] + ") ");
+            sbSQL2.Append("Select  0 As IsSelect, A.CompanyID, BillNo, BillTypeID, ManualBillNo, StockID, InStockID As ExchangeStockID, VendCustID, BillDate, CheckDate, Qty, 0 As UpdateStatus from vwWMS_OutBill A Where BillTypeID in (" + billTypeIDs + ") ");
             sbSQL2.Append(" And A.CompanyID = '{0}' And BillDate >= DATEADD(dd, -90,getdate()) And A.StockID = '{1}' {2} And A.BillStatus = 4 And Isnull(A.WmsStatus,'0') <= '8' And Isnull(A.WmsStatus,'0') > '0' ");
             if (arParameter[9].Trim() != string.Empty)
             {
@@ -167,7 +170,7 @@ namespace AlraTia
             sbSQL.Append(" Union All ");
             sbSQL.Append(strSql2);
             sbSQL.Append(" ) As A Order By BillTypeID, BillNo, VendCustID, ExchangeStockID ");
-            return DataAccess.ExecDataSetQuery(connString, sbSQL.ToString());
+            return DataAccess.ExecDataSetQuery(connString, sbSQL.ToString(), parms.ToArray());
         }
 
         /// <summary>

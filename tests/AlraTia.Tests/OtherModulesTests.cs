@@ -136,7 +136,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void BillModify_GetERP_BillTable_AndGetLocalUsedBill_BuildTheirQueries()
+        public void BillModify_GetERP_BillTable_AndGetLocalUsedBill_BuildTheirQueries_TheBillTypesAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_BillModify");
             data.Db.Seed("Wms_PickTaskContainBillList", TestData.Table("BillNo", "B1", "B2"));
@@ -145,10 +145,11 @@ namespace AlraTia.Tests
             DataSet used = m.ExecEspecialOperate2(data.Conn, "CN", "GetLocalUsedBill", new[] { "C01", "Select 'B1' BillNo Into #BillList" });
 
             string erp = data.Texts()[0];
-            Assert.Contains("from vwWMS_InBill A Where BillTypeID in ('Sal_Ship')  And A.CompanyID = 'C''01'", erp);
+            Assert.Contains("from vwWMS_InBill A Where BillTypeID in (@BillTypeID0)  And A.CompanyID = 'C''01'", erp);
+            Assert.Contains("from vwWMS_OutBill A Where BillTypeID in (@BillTypeID0)  And", erp);
+            Assert.Equal(new object[] { "Sal_Ship" }, Sent(0).Values);
             Assert.Contains("And A.StockID = 'S1' And A.BillNo Like 'B%' And A.BillStatus = 4", erp);
             Assert.Contains(" And A.VendCustID = 'V1'  And A.OutStockID = 'S2'  Union All Select", erp);
-            Assert.Contains("from vwWMS_OutBill A", erp);
             Assert.EndsWith(" And A.InStockID = 'S2'  ) As A Order By BillTypeID, BillNo, VendCustID, ExchangeStockID ", erp);
             Assert.StartsWith("Select 'B1' BillNo Into #BillList Select A.* From #BillList As A", data.Texts()[1]);
             Assert.Contains("B.CompanyID = 'C01'", data.Texts()[1]);
