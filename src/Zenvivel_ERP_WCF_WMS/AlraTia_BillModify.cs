@@ -460,7 +460,11 @@ End
             if (isBackAudit == "1")
             {
                 //反审核 存储过程
-                WMS_BackAuditERPBillNo(connString, CompanyID, BillNo, BillTypeID, Operator);
+                string ret = WMS_BackAuditERPBillNo(connString, CompanyID, BillNo, BillTypeID, Operator);
+                if (ret != "1")
+                {
+                    return ret;
+                }
             }
 
 
@@ -500,6 +504,7 @@ End
                 else
                 {
                     tran.Rollback();
+                    return outPutString[0];
                 }
             }
             catch (Exception err)

@@ -136,6 +136,15 @@ namespace AlraTia.Tests
         }
 
         [Fact]
+        public void BillModify_UpdateERPBillWMSStatus_BackAuditRefused_IsNotReportedAsDone()
+        {
+            data.Db.Seed("spWMS_BackAuditERPBillNo", TestData.Out("@RetVal", 0));
+
+            Assert.Equal("0", data.Module("AlraTia_BillModify").ExecEspecialOperate(data.Conn, "CN", "UpdateERPBillWMSStatus", new[] { "C01", "B9", "Sal_Reject", "U02", "李四", "1" }));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
+        }
+
+        [Fact]
         public void BillModify_GetERP_BillTable_AndGetLocalUsedBill_BuildTheirQueries_TheBillTypesAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_BillModify");
