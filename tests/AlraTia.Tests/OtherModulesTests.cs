@@ -190,7 +190,7 @@ namespace AlraTia.Tests
             DataTable materials = TestData.Table("CompanyID,ExhibitionID,MaterialID", "C01", "EX1", "M1");
             data.Db.Seed("SD_Web_Exhibition_StylesColor", TestData.Table("n", "1"));
 
-            Assert.Equal("1", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadCancelInfo", TestData.Set(styles, materials)));
+            Assert.Equal("2", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadCancelInfo", TestData.Set(styles, materials)));
 
             Assert.Equal(4, data.Texts().Count);
             Assert.Equal("COMMIT", data.Texts()[3]);
@@ -214,7 +214,7 @@ namespace AlraTia.Tests
             }
             data.Db.Seed("SD_Web_OrderDetail", TestData.Table("n", "1"));
 
-            Assert.Equal("3", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadOrderingBill", TestData.Set(master, detail, size)));
+            Assert.Equal("4", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadOrderingBill", TestData.Set(master, detail, size)));
 
             List<string> texts = data.Texts();
             Assert.Equal(10, texts.Count);

@@ -125,7 +125,7 @@ UPDATE SD_Web_Exhibition_Material
 SET    IsCancel = 1
 WHERE  CompanyID = @CompanyID AND ExhibitionID = @ExhibitionID AND MaterialID = @MaterialID
 ";
-            int iRet = -1;
+            int iRet = 0;
             using (IDbConnection conn = DataAccess.GetConn(connString))
             {
                 IDbTransaction idbTran = DataAccess.OpenTrans(conn);
@@ -199,7 +199,7 @@ INSERT INTO SD_Web_OrderDetail(CompanyID, BillNo, Sequence, MaterialID, Price, R
 Values (@CompanyID, @BillNo, @Sequence, @MaterialID, @Price, @RetailPrice, @Qty, @BalaPrice, @Discount, @Discount2, @PayAmount, @Remark, @ShipDate, @ExhibitionID, @RetailAmount, @StyleID, @ColorID, @IsCancel) 
 ";
             string strSqlInsert3 = @"INSERT INTO SD_Web_OrderSize(CompanyID, BillNo, Sequence, SizeID, Qty) Values (@CompanyID, @BillNo, @Sequence, @SizeID, @Qty) ";
-            int iRet = -1;
+            int iRet = 0;
             using (IDbConnection conn = DataAccess.GetConn(connString))
             {
                 IDbTransaction idbTran = DataAccess.OpenTrans(conn);
