@@ -34,7 +34,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void PrintExpressSingle_GetWeightInfo_PutsStockAndWaveListsIntoTheQuery()
+        public void PrintExpressSingle_GetWeightInfo_PassesStockAndWaveListsAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_PrintExpressSingle");
 
@@ -42,11 +42,12 @@ namespace AlraTia.Tests
             m.ExecEspecialOperate2(data.Conn, "CN", "GetWeightInfo", new[] { "C01", "'S1'", " ", "K1", "0", "2026-01-01", "2026-01-31" });
 
             string[] texts = data.Texts().ToArray();
-            Assert.Equal(2, texts[0].Split("a.StockID in ('S1','S2')").Length - 1);
-            Assert.Equal(2, texts[0].Split(" AND a.WaveBillNo in ('W1','W2') ").Length - 1);
-            Assert.Contains("c.ConsigneeID in ('S1','S2')", texts[0]);
+            Assert.Equal(2, texts[0].Split("a.StockID in (@StockID0,@StockID1)").Length - 1);
+            Assert.Equal(2, texts[0].Split(" AND a.WaveBillNo in (@WaveBillNo0,@WaveBillNo1) ").Length - 1);
+            Assert.Contains("c.ConsigneeID in (@StockID0,@StockID1)", texts[0]);
+            Assert.Equal(new object[] { "W1", "W2", "S1", "S2", "C01" }, Sent(0).Values.Take(5));
             Assert.DoesNotContain("WaveBillNo in", texts[1]);
-            Assert.Equal(new object[] { "C01", "K1", "0", "2026-01-01", "2026-01-31" }, Sent(1).Values);
+            Assert.Equal(new object[] { "S1", "C01", "K1", "0", "2026-01-01", "2026-01-31" }, Sent(1).Values);
         }
 
         [Fact]
@@ -65,7 +66,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void StorerMove_StorerUpAndDown_SetTheParentStorerAndLogTheMove()
+        public void StorerMove_StorerUpAndDown_SetTheParentStorerAndLogTheMove_TheStorerListAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_StorerMove");
             data.Db.Seed("Wms_Bas_Storer", TestData.Table("n", "1", "2"));
@@ -79,8 +80,19 @@ namespace AlraTia.Tests
             Assert.Matches(@"= 'C01'\s+SET @StockID += 'S1'\s+SET @Operator += 'U01'\s+SET @PersonnelID += 'P01'", down);
             Assert.Contains("SELECT @CompanyID, @StockID, 1, '', StorerID", up);
             Assert.Contains("SELECT @CompanyID, @StockID, 0, '', StorerID", down);
-            Assert.Equal(2, up.Split("StorerID IN ('R1','R2')").Length - 1);
-            Assert.Equal(2, down.Split("StorerID IN ('R1','R2')").Length - 1);
+            Assert.Equal(2, up.Split("StorerID IN (@StorerID0,@StorerID1)").Length - 1);
+            Assert.Equal(2, down.Split("StorerID IN (@StorerID0,@StorerID1)").Length - 1);
+            Assert.Equal(new object[] { "R1", "R2" }, Sent(0).Values);
+            Assert.Equal(new object[] { "R1", "R2" }, Sent(1).Values);
+        }
+
+        [Fact]
+        public void StorerMove_StorerDown_LogsAndClearsTheStorersOfTheGivenStockOnly()
+        {
+            data.Module("AlraTia_StorerMove").ExecEspecialOperate(data.Conn, "CN", "StorerDown", new[] { "C01", "U01", "P01", "S1", "R1" });
+
+            Assert.Matches(@"FROM\s+Wms_Bas_Storer\s+WHERE\s+CompanyID = @CompanyID\s+AND\s+StockID = @StockID\s+AND\s+StorerID IN", data.Texts()[0]);
+            Assert.Matches(@"SET\s+ParentStorerID = ''\s+WHERE\s+CompanyID = @CompanyID\s+AND\s+StockID = @StockID\s+AND\s+StorerID IN", data.Texts()[0]);
         }
 
         private static DataTable Bills()
@@ -124,7 +136,16 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void BillModify_GetERP_BillTable_AndGetLocalUsedBill_BuildTheirQueries()
+        public void BillModify_UpdateERPBillWMSStatus_BackAuditRefused_IsNotReportedAsDone()
+        {
+            data.Db.Seed("spWMS_BackAuditERPBillNo", TestData.Out("@RetVal", 0));
+
+            Assert.Equal("0", data.Module("AlraTia_BillModify").ExecEspecialOperate(data.Conn, "CN", "UpdateERPBillWMSStatus", new[] { "C01", "B9", "Sal_Reject", "U02", "李四", "1" }));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
+        }
+
+        [Fact]
+        public void BillModify_GetERP_BillTable_AndGetLocalUsedBill_BuildTheirQueries_TheBillTypesAsParameters()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_BillModify");
             data.Db.Seed("Wms_PickTaskContainBillList", TestData.Table("BillNo", "B1", "B2"));
@@ -133,10 +154,11 @@ namespace AlraTia.Tests
             DataSet used = m.ExecEspecialOperate2(data.Conn, "CN", "GetLocalUsedBill", new[] { "C01", "Select 'B1' BillNo Into #BillList" });
 
             string erp = data.Texts()[0];
-            Assert.Contains("from vwWMS_InBill A Where BillTypeID in ('Sal_Ship')  And A.CompanyID = 'C''01'", erp);
+            Assert.Contains("from vwWMS_InBill A Where BillTypeID in (@BillTypeID0)  And A.CompanyID = 'C''01'", erp);
+            Assert.Contains("from vwWMS_OutBill A Where BillTypeID in (@BillTypeID0)  And", erp);
+            Assert.Equal(new object[] { "Sal_Ship" }, Sent(0).Values);
             Assert.Contains("And A.StockID = 'S1' And A.BillNo Like 'B%' And A.BillStatus = 4", erp);
             Assert.Contains(" And A.VendCustID = 'V1'  And A.OutStockID = 'S2'  Union All Select", erp);
-            Assert.Contains("from vwWMS_OutBill A", erp);
             Assert.EndsWith(" And A.InStockID = 'S2'  ) As A Order By BillTypeID, BillNo, VendCustID, ExchangeStockID ", erp);
             Assert.StartsWith("Select 'B1' BillNo Into #BillList Select A.* From #BillList As A", data.Texts()[1]);
             Assert.Contains("B.CompanyID = 'C01'", data.Texts()[1]);
@@ -144,7 +166,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void DataSync_DeleteAndInsertTable_DeletesByTheWhereThenInsertsEachRow()
+        public void DataSync_DeleteAndInsertTable_DeletesByTheWhereThenInsertsEachRow_IntoTheNamedTableAsAQuotedIdentifier()
         {
             DataTable rows = TestData.Table("CompanyID,Name", "C01", "A", "C01", "O'Neil");
             data.Db.Seed("Wms_Bas_Test", TestData.Table("n", "1"));
@@ -154,9 +176,9 @@ namespace AlraTia.Tests
             Assert.Equal(new object[] { "1", "3" }, result.Tables[0].Rows[0].ItemArray);
             Assert.Equal(new[]
             {
-                " Delete From Wms_Bas_Test Where CompanyID = 'C01'",
-                "Insert Into Wms_Bas_Test (CompanyID, Name) Values(N'C01', N'A') ",
-                "Insert Into Wms_Bas_Test (CompanyID, Name) Values(N'C01', N'O’Neil') ",
+                " Delete From [Wms_Bas_Test] Where CompanyID = 'C01'",
+                "Insert Into [Wms_Bas_Test] (CompanyID, Name) Values(N'C01', N'A') ",
+                "Insert Into [Wms_Bas_Test] (CompanyID, Name) Values(N'C01', N'O’Neil') ",
                 "COMMIT"
             }, data.Texts());
         }
@@ -168,7 +190,7 @@ namespace AlraTia.Tests
             DataTable materials = TestData.Table("CompanyID,ExhibitionID,MaterialID", "C01", "EX1", "M1");
             data.Db.Seed("SD_Web_Exhibition_StylesColor", TestData.Table("n", "1"));
 
-            Assert.Equal("1", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadCancelInfo", TestData.Set(styles, materials)));
+            Assert.Equal("2", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadCancelInfo", TestData.Set(styles, materials)));
 
             Assert.Equal(4, data.Texts().Count);
             Assert.Equal("COMMIT", data.Texts()[3]);
@@ -192,7 +214,7 @@ namespace AlraTia.Tests
             }
             data.Db.Seed("SD_Web_OrderDetail", TestData.Table("n", "1"));
 
-            Assert.Equal("3", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadOrderingBill", TestData.Set(master, detail, size)));
+            Assert.Equal("4", data.Module("ZenvivelOMS_DataSync").ExecEspecialOperate(data.Conn, "CN", "UploadOrderingBill", TestData.Set(master, detail, size)));
 
             List<string> texts = data.Texts();
             Assert.Equal(10, texts.Count);
