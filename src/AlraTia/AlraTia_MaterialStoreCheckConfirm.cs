@@ -978,7 +978,8 @@ DELETE dbo.Wms_MaterialCheckLog WHERE CompanyID = '{0}' AND WaveBillNo = '{1}' A
 
 ";
 
-                DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[1]),arParameter[2]));
+                List<IDbDataParameter> parms = new List<IDbDataParameter>();
+                DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[1]), SqlInParams(arParameter[2], "StorerID", parms)), parms.ToArray());
             }
             catch (Exception ex)
             {

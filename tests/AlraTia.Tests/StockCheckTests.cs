@@ -283,8 +283,9 @@ namespace AlraTia.Tests
             Assert.Equal("1", Op(Confirm(), "ClearCheckDetail", "C01", "W'1", "'A01','A02'"));
             Assert.Equal("1", Op(Confirm(), "WMS_UpdateStorerIsFrozen", "C01", "W'1", "S01"));
 
-            Assert.Contains("FROM dbo.Wms_MaterialCheckLog A WHERE A.CompanyID = 'C01' AND A.WaveBillNo = 'W''1' AND A.StorerID IN('A01','A02')", data.Texts()[0]);
-            Assert.Contains("DELETE dbo.Wms_MaterialCheckLog WHERE CompanyID = 'C01' AND WaveBillNo = 'W''1' AND StorerID IN('A01','A02')", data.Texts()[0]);
+            Assert.Contains("FROM dbo.Wms_MaterialCheckLog A WHERE A.CompanyID = 'C01' AND A.WaveBillNo = 'W''1' AND A.StorerID IN(@StorerID0,@StorerID1)", data.Texts()[0]);
+            Assert.Contains("DELETE dbo.Wms_MaterialCheckLog WHERE CompanyID = 'C01' AND WaveBillNo = 'W''1' AND StorerID IN(@StorerID0,@StorerID1)", data.Texts()[0]);
+            Assert.Equal(new object[] { "A01", "A02" }, data.Db.Sent[0].Parameters.Values);
             Assert.Contains("WHERE A.CompanyID = 'C01' AND A.StockID = 'S01' AND B.BillNo = 'W''1'", data.Texts()[1]);
         }
 
