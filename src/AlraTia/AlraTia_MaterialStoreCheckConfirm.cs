@@ -523,15 +523,16 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
         {
             string retVal = "1";
             StringBuilder sbSql = new StringBuilder();
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
             //初盘 到审核状态，才能匹配出物料
             if (arParameter[2] == "Inv_Check")
             {
                 sbSql.Append(" Select Top 1 1  ");
                 sbSql.Append(" From SD_Inv_CheckMaster ");
-                sbSql.Append(" Where CompanyID = '" + SqlSafe(arParameter[0]) + "' and BillNo IN ('" + arParameter[1] + "')  and BillStatus = 4 And FirstAuditBillStatus <> 4 ");
+                sbSql.Append(" Where CompanyID = '" + SqlSafe(arParameter[0]) + "' and BillNo IN (" + SqlInParams(arParameter[1], "BillNo", parms) + ")  and BillStatus = 4 And FirstAuditBillStatus <> 4 ");
             }
 
-            DataTable dt = DataAccess.ExecDataTableQuery(connString, sbSql.ToString());
+            DataTable dt = DataAccess.ExecDataTableQuery(connString, sbSql.ToString(), parms.ToArray());
             if (IsNull(dt))
             {
                 retVal = "0";

@@ -250,7 +250,8 @@ namespace AlraTia.Tests
             List<string> texts = data.Texts();
             Assert.Equal(head + "= 'B''1'  and BillStatus = 4 And FirstAuditBillStatus In (0,3)", texts[0]);
             Assert.Equal(head + "= 'B''1'  and BillStatus = 4 And FirstAuditBillStatus = 4 And CallbackAuditBillStatus In (0,3)", texts[1]);
-            Assert.Equal(head + "IN ('B1','B2')  and BillStatus = 4 And FirstAuditBillStatus <> 4 ", texts[2]);
+            Assert.Equal(head + "IN (@BillNo0,@BillNo1)  and BillStatus = 4 And FirstAuditBillStatus <> 4 ", texts[2]);
+            Assert.Equal(new object[] { "B1", "B2" }, data.Db.Sent[2].Parameters.Values);
             Assert.Equal(" Select IsNeedSecendCheck   From SD_Inv_CheckMaster  Where CompanyID = 'C01' and BillNo = 'B''1'", texts[4]);
             Assert.Equal(" Select Top 1 1   From SD_Inv_TransMaster  Where CompanyID = 'C01' And BillTypeID In ('Inv_Pyrk','Inv_Pkck') and SourceBillNo = 'B''1' And SourcebtID = 'Inv_Check' And BillStatus<4", texts[6]);
         }
