@@ -532,7 +532,7 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
                 sbSql.Append(" Where CompanyID = '" + SqlSafe(arParameter[0]) + "' and BillNo IN (" + SqlInParams(arParameter[1], "BillNo", parms) + ")  and BillStatus = 4 And FirstAuditBillStatus <> 4 ");
             }
 
-            DataTable dt = DataAccess.ExecDataTableQuery(connString, sbSql.ToString(), parms.ToArray());
+            DataTable dt = sbSql.Length > 0 ? DataAccess.ExecDataTableQuery(connString, sbSql.ToString(), parms.ToArray()) : null;
             if (IsNull(dt))
             {
                 retVal = "0";

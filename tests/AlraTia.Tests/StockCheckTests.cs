@@ -257,6 +257,14 @@ namespace AlraTia.Tests
         }
 
         [Fact]
+        public void Confirm_Confirm2_StockIsAudit_ForTheScanWithoutAuditType_Answers0WithoutAnEmptyCommand()
+        {
+            Assert.Equal("0", Op(Confirm(), "CheckPickTaskCheckStockIsAudit", "C01", "B1", "Inv_ScanCheck"));
+            Assert.Equal("0", Op(Confirm2(), "CheckPickTaskCheckStockIsAudit", "C01", "'B1'", "Inv_ScanCheck"));
+            Assert.Empty(data.Texts());
+        }
+
+        [Fact]
         public void Confirm_LoopPickTaskCheckProject_And_CheckSDBillNoStatusIs4_FollowTheRetVal()
         {
             data.Db.Seed("spWMS_CheckProjectIsExistsStyle", TestData.Out("@RetVal", 1));

@@ -547,7 +547,7 @@ DELETE FROM WmsSD_PickTaskStockCheckDetail WHERE CompanyID = '{0}' AND BillNo IN
                 _sSearch.Append(" Where CompanyID = '" + arParameter[0].Replace("'", "''") + "' and BillNo IN (" + QuoteBillNoList(arParameter[1]) + ")  and BillStatus = 4 And FirstAuditBillStatus <> 4 ");
             }
 
-            DataTable _objDT = DataAccess.ExecDataTableQuery(connString, _sSearch.ToString());
+            DataTable _objDT = _sSearch.Length > 0 ? DataAccess.ExecDataTableQuery(connString, _sSearch.ToString()) : null;
             if (isNull(_objDT))
             {
                 _sResult = "0";
