@@ -850,7 +850,10 @@ END
 
             //单据生效
             DataSet new_ds = new DataSet();
-            CheckBillReqStatus(connString, sysLang, arParameter, dt, out new_ds);
+            if (!CheckBillReqStatus(connString, sysLang, arParameter, dt, out new_ds))
+            {
+                return new_ds;
+            }
             return ds;
         }
         #endregion

@@ -378,6 +378,16 @@ namespace AlraTia.Tests
         }
 
         [Fact]
+        public void Confirm_LoopPickTaskCheckTransReq_AuditOfTheNewRequestRefused_ReturnsTheAuditMessage()
+        {
+            data.Db.Seed("spWMS_LoopPickTaskCheckTransReq", TestData.Out("@RetVal", 1), TestData.Table("BillNo,BillTypeID", "MR1", "Inv_MovReq"));
+            data.Db.Seed("spWMS_AuditBillAuto", TestData.Out("@RetVal", -1), TestData.Table("ErrorMsg", "调拨申请单已作废"));
+
+            Assert.Equal(new object[] { "调拨申请单已作废" }, Column(TransReq(data, "1", ""), "ErrorMsg"));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
+        }
+
+        [Fact]
         public void Confirm_LoopPickTaskCheckTransReq_RequestRefused_RollsBackWithTheProcedureRows()
         {
             data.Db.Seed("spWMS_LoopPickTaskCheckTransReq", TestData.Out("@RetVal", -1), TestData.Table("ErrorMsg", "库存不足"));
