@@ -219,6 +219,10 @@ namespace AlraTia
                 tran.Rollback();
                 retVal = ex.Message;
             }
+            finally
+            {
+                DataAccess.Close(trans_conn);
+            }
      
             return retVal;
         }
@@ -370,6 +374,10 @@ namespace AlraTia
                 tran.Rollback();
                 result = ex.Message;
             }
+            finally
+            {
+                DataAccess.Close(trans_conn);
+            }
             return result;
         }
         #endregion
@@ -482,6 +490,10 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
             {
                 tran.Rollback();
                 retVal = ex.Message;
+            }
+            finally
+            {
+                DataAccess.Close(trans_conn);
             }
 
             return retVal;
@@ -911,6 +923,10 @@ END
                 tran.Rollback();
                 dsresult = AlraTiaPublic.ReturnDataSetOneMsg(ex.Message);
                 return false;
+            }
+            finally
+            {
+                DataAccess.Close(trans_conn);
             }
             return true;
         }
