@@ -219,6 +219,10 @@ namespace AlraTia
                 tran.Rollback();
                 retVal = ex.Message;
             }
+            finally
+            {
+                DataAccess.Close(trans_conn);
+            }
      
             return retVal;
         }
@@ -370,6 +374,10 @@ namespace AlraTia
                 tran.Rollback();
                 result = ex.Message;
             }
+            finally
+            {
+                DataAccess.Close(trans_conn);
+            }
             return result;
         }
         #endregion
@@ -483,6 +491,10 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
                 tran.Rollback();
                 retVal = ex.Message;
             }
+            finally
+            {
+                DataAccess.Close(trans_conn);
+            }
 
             return retVal;
         }
@@ -523,15 +535,16 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
         {
             string retVal = "1";
             StringBuilder sbSql = new StringBuilder();
+            List<IDbDataParameter> parms = new List<IDbDataParameter>();
             //初盘 到审核状态，才能匹配出物料
             if (arParameter[2] == "Inv_Check")
             {
                 sbSql.Append(" Select Top 1 1  ");
                 sbSql.Append(" From SD_Inv_CheckMaster ");
-                sbSql.Append(" Where CompanyID = '" + SqlSafe(arParameter[0]) + "' and BillNo IN ('" + arParameter[1] + "')  and BillStatus = 4 And FirstAuditBillStatus <> 4 ");
+                sbSql.Append(" Where CompanyID = '" + SqlSafe(arParameter[0]) + "' and BillNo IN (" + SqlInParams(arParameter[1], "BillNo", parms) + ")  and BillStatus = 4 And FirstAuditBillStatus <> 4 ");
             }
 
-            DataTable dt = DataAccess.ExecDataTableQuery(connString, sbSql.ToString());
+            DataTable dt = sbSql.Length > 0 ? DataAccess.ExecDataTableQuery(connString, sbSql.ToString(), parms.ToArray()) : null;
             if (IsNull(dt))
             {
                 retVal = "0";
@@ -849,7 +862,10 @@ END
 
             //单据生效
             DataSet new_ds = new DataSet();
-            CheckBillReqStatus(connString, sysLang, arParameter, dt, out new_ds);
+            if (!CheckBillReqStatus(connString, sysLang, arParameter, dt, out new_ds))
+            {
+                return new_ds;
+            }
             return ds;
         }
         #endregion
@@ -907,6 +923,10 @@ END
                 tran.Rollback();
                 dsresult = AlraTiaPublic.ReturnDataSetOneMsg(ex.Message);
                 return false;
+            }
+            finally
+            {
+                DataAccess.Close(trans_conn);
             }
             return true;
         }
@@ -978,7 +998,8 @@ DELETE dbo.Wms_MaterialCheckLog WHERE CompanyID = '{0}' AND WaveBillNo = '{1}' A
 
 ";
 
-                DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[1]),arParameter[2]));
+                List<IDbDataParameter> parms = new List<IDbDataParameter>();
+                DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[1]), SqlInParams(arParameter[2], "StorerID", parms)), parms.ToArray());
             }
             catch (Exception ex)
             {

@@ -250,9 +250,18 @@ namespace AlraTia.Tests
             List<string> texts = data.Texts();
             Assert.Equal(head + "= 'B''1'  and BillStatus = 4 And FirstAuditBillStatus In (0,3)", texts[0]);
             Assert.Equal(head + "= 'B''1'  and BillStatus = 4 And FirstAuditBillStatus = 4 And CallbackAuditBillStatus In (0,3)", texts[1]);
-            Assert.Equal(head + "IN ('B1','B2')  and BillStatus = 4 And FirstAuditBillStatus <> 4 ", texts[2]);
+            Assert.Equal(head + "IN (@BillNo0,@BillNo1)  and BillStatus = 4 And FirstAuditBillStatus <> 4 ", texts[2]);
+            Assert.Equal(new object[] { "B1", "B2" }, data.Db.Sent[2].Parameters.Values);
             Assert.Equal(" Select IsNeedSecendCheck   From SD_Inv_CheckMaster  Where CompanyID = 'C01' and BillNo = 'B''1'", texts[4]);
             Assert.Equal(" Select Top 1 1   From SD_Inv_TransMaster  Where CompanyID = 'C01' And BillTypeID In ('Inv_Pyrk','Inv_Pkck') and SourceBillNo = 'B''1' And SourcebtID = 'Inv_Check' And BillStatus<4", texts[6]);
+        }
+
+        [Fact]
+        public void Confirm_Confirm2_StockIsAudit_ForTheScanWithoutAuditType_Answers0WithoutAnEmptyCommand()
+        {
+            Assert.Equal("0", Op(Confirm(), "CheckPickTaskCheckStockIsAudit", "C01", "B1", "Inv_ScanCheck"));
+            Assert.Equal("0", Op(Confirm2(), "CheckPickTaskCheckStockIsAudit", "C01", "'B1'", "Inv_ScanCheck"));
+            Assert.Empty(data.Texts());
         }
 
         [Fact]
@@ -283,8 +292,9 @@ namespace AlraTia.Tests
             Assert.Equal("1", Op(Confirm(), "ClearCheckDetail", "C01", "W'1", "'A01','A02'"));
             Assert.Equal("1", Op(Confirm(), "WMS_UpdateStorerIsFrozen", "C01", "W'1", "S01"));
 
-            Assert.Contains("FROM dbo.Wms_MaterialCheckLog A WHERE A.CompanyID = 'C01' AND A.WaveBillNo = 'W''1' AND A.StorerID IN('A01','A02')", data.Texts()[0]);
-            Assert.Contains("DELETE dbo.Wms_MaterialCheckLog WHERE CompanyID = 'C01' AND WaveBillNo = 'W''1' AND StorerID IN('A01','A02')", data.Texts()[0]);
+            Assert.Contains("FROM dbo.Wms_MaterialCheckLog A WHERE A.CompanyID = 'C01' AND A.WaveBillNo = 'W''1' AND A.StorerID IN(@StorerID0,@StorerID1)", data.Texts()[0]);
+            Assert.Contains("DELETE dbo.Wms_MaterialCheckLog WHERE CompanyID = 'C01' AND WaveBillNo = 'W''1' AND StorerID IN(@StorerID0,@StorerID1)", data.Texts()[0]);
+            Assert.Equal(new object[] { "A01", "A02" }, data.Db.Sent[0].Parameters.Values);
             Assert.Contains("WHERE A.CompanyID = 'C01' AND A.StockID = 'S01' AND B.BillNo = 'W''1'", data.Texts()[1]);
         }
 
@@ -365,6 +375,16 @@ namespace AlraTia.Tests
             Assert.Equal(new object[] { "C01", "S02", "D02", "U1", "W1", -1 }, data.Params("spWMS_LoopPickTaskCheckTransReq").Values);
             Assert.Equal(new[] { "MR1", "MR2" }, AllParams("spWMS_AuditBillAuto").Select(p => p["@BillNo"]));
             Assert.Equal(new object[] { -1, "C01", "MR2", "Inv_MovReq", "U1", 4, "CN" }, data.Params("spWMS_AuditBillAuto").Values);
+        }
+
+        [Fact]
+        public void Confirm_LoopPickTaskCheckTransReq_AuditOfTheNewRequestRefused_ReturnsTheAuditMessage()
+        {
+            data.Db.Seed("spWMS_LoopPickTaskCheckTransReq", TestData.Out("@RetVal", 1), TestData.Table("BillNo,BillTypeID", "MR1", "Inv_MovReq"));
+            data.Db.Seed("spWMS_AuditBillAuto", TestData.Out("@RetVal", -1), TestData.Table("ErrorMsg", "调拨申请单已作废"));
+
+            Assert.Equal(new object[] { "调拨申请单已作废" }, Column(TransReq(data, "1", ""), "ErrorMsg"));
+            Assert.Equal("ROLLBACK", data.Texts().Last());
         }
 
         [Fact]
