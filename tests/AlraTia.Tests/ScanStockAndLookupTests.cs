@@ -537,8 +537,19 @@ namespace AlraTia.Tests
             DataSet result = Op2("UpLoadPosData", TestData.Set(sale, pay));
 
             Assert.Equal("1", result.Tables[0].Rows[0][0]);
-            Assert.Equal(new object[] { "", "Insert Into #PosSale (ShopID,Amount,SaleDate) Values ('S''1','12',null) Insert Into #PosSale (ShopID,Amount,SaleDate) Values ('S2',0,null) Insert Into #PosPay (PayID) Values ('PY1') ",
+            Assert.Equal(new object[] { "", "Insert Into [#PosSale] ([ShopID],[Amount],[SaleDate]) Values ('S''1','12',null) Insert Into [#PosSale] ([ShopID],[Amount],[SaleDate]) Values ('S2',0,null) Insert Into [#PosPay] ([PayID]) Values ('PY1') ",
                 "", "", "", 2, "CN" }, P("spSD_POSoffLineDataOperation"));
+        }
+
+        [Fact]
+        public void UpLoadPosData_NamesOfTableAndColumnsStayNames()
+        {
+            DataTable t = TestData.Table("Shop ID,Qty", "S1", "2");
+            t.TableName = "Pos Sale";
+
+            Op2("UpLoadPosData", TestData.Set(t));
+
+            Assert.Equal("Insert Into [#Pos Sale] ([Shop ID],[Qty]) Values ('S1','2') ", P("spSD_POSoffLineDataOperation")[1]);
         }
 
         [Fact]

@@ -129,11 +129,11 @@ namespace AlraTia
                 //获取表体数据构造Sql
                 foreach (DataTable dt in dsParameter.Tables)
                 {
-                    strTable = dt.TableName;
+                    strTable = dt.TableName.Replace("]", "]]");
                     colSource = string.Empty;
                     for (int j = 0; j < dt.Columns.Count; j++)
                     {
-                        colSource += "," + dt.Columns[j].ColumnName;
+                        colSource += ",[" + dt.Columns[j].ColumnName.Replace("]", "]]") + "]";
                     }
                     colSource = colSource.Substring(1);
 
@@ -163,19 +163,19 @@ namespace AlraTia
 
                         if (sbSql.ToString().Length < 4000)
                         {
-                            sbSql.Append("Insert Into #" + strTable + " (" + colSource + ") " + "Values (" + valSource + ") ");
+                            sbSql.Append("Insert Into [#" + strTable + "] (" + colSource + ") " + "Values (" + valSource + ") ");
                         }
                         else if (sbSql2.ToString().Length < 4000)
                         {
-                            sbSql2.Append("Insert Into #" + strTable + " (" + colSource + ") " + "Values (" + valSource + ") ");
+                            sbSql2.Append("Insert Into [#" + strTable + "] (" + colSource + ") " + "Values (" + valSource + ") ");
                         }
                         else if (sbSql3.ToString().Length < 4000)
                         {
-                            sbSql3.Append("Insert Into #" + strTable + " (" + colSource + ") " + "Values (" + valSource + ") ");
+                            sbSql3.Append("Insert Into [#" + strTable + "] (" + colSource + ") " + "Values (" + valSource + ") ");
                         }
                         else
                         {
-                            sbSql4.Append("Insert Into #" + strTable + " (" + colSource + ") " + "Values (" + valSource + ") ");
+                            sbSql4.Append("Insert Into [#" + strTable + "] (" + colSource + ") " + "Values (" + valSource + ") ");
                         }
                     }
                 }
