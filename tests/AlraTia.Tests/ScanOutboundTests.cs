@@ -395,8 +395,17 @@ namespace AlraTia.Tests
 
             Assert.Equal("SO1", t.Rows[0][0]);
             string sql = data.Texts().Single();
-            Assert.Contains("WHERE    a.CompanyID = 'C01'\n", sql);
-            Assert.Contains("AND      a.StockID = 'S1'  AND a.BillTypeID = 'T1'\nAND a.BillDate >= '2026-01-01'  AND a.BillDate <= '2026-01-31'\n", sql);
+            Assert.Contains("WHERE    a.CompanyID = @CompanyID\n", sql);
+            Assert.Contains("AND      a.StockID = @StockID  AND a.BillTypeID = 'T1'\nAND a.BillDate >= @SBillDate  AND a.BillDate <= @EBillDate\n", sql);
+            Assert.Equal(new object[] { "C01", "S1", "2026-01-01", "2026-01-31" }, data.Params(sql).Values);
+        }
+
+        [Fact]
+        public void OutGetTaskDetail_AStockCodeWithAQuoteIsAValue()
+        {
+            AlraTia_ScanPublic.OUT_GetTaskDetail(data.Conn, "CN", new[] { "C01", "O'NEIL", "", "2026-01-01", "2026-01-31" });
+
+            Assert.Equal("O'NEIL", data.Params(data.Texts().Single())["@StockID"]);
         }
 
         // ---- 2.9 波次 ----

@@ -274,11 +274,11 @@ Select * from #Wms_MaterialBoxDetail
             string sql = @"
 SELECT   a.BillNo, a.ManualBillNo, CONVERT(INT, a.Qty) AS Qty, a.BillTypeID, a.CheckDate, a.ExchangeObject
 FROM     vwWMS_OutBill a
-WHERE    a.CompanyID = '{0}'
+WHERE    a.CompanyID = @CompanyID
 AND      a.BillStatus = '4'
 AND      Isnull(a.WmsStatus, '0') <= '1'
-AND      a.StockID = '{1}' {2}
-AND a.BillDate >= '{3}'  AND a.BillDate <= '{4}'
+AND      a.StockID = @StockID {2}
+AND a.BillDate >= @SBillDate  AND a.BillDate <= @EBillDate
 AND      NOT EXISTS
            (SELECT TOP 1 1
             FROM   Wms_PickTaskContainBillList b
@@ -288,7 +288,11 @@ ORDER BY a.BillNo
 ";
 
             sql = string.Format(sql, arParameter);
-            return DataAccess.ExecDataTableQuery(connString, sql);
+            return DataAccess.ExecDataTableQuery(connString, sql, new IDbDataParameter[] {
+                GetDBParamString("@CompanyID", 50, arParameter[0]),
+                GetDBParamString("@StockID", 50, arParameter[1]),
+                GetDBParamString("@SBillDate", 50, arParameter[3]),
+                GetDBParamString("@EBillDate", 50, arParameter[4]) });
         }
         #endregion
 
