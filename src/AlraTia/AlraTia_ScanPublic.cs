@@ -110,6 +110,7 @@ namespace AlraTia
             //上传
             IList<string> insertStringList = new List<string>();
             StringBuilder sbInsert = new StringBuilder();
+            List<IDbDataParameter> qtyParams = new List<IDbDataParameter>();
             sbInsert.Clear();
             sbInsert.Append(" Create Table #MasterStorerMove(StorerID varchar(60),MaterialID varchar(60),MaterialCode nvarchar(60),MaterialShortName nvarchar(60),SizeID varchar(60),Qty numeric(24,6),NewStorerID varchar(100)) ");
             insertStringList.Add(sbInsert.ToString());
@@ -118,7 +119,8 @@ namespace AlraTia
             {
                 sbInsert.Append(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID) ");
                 sbInsert.Append(" Select '" + Dr["StorerID"].ToString().Replace("'", "''") + "','" + Dr["MaterialID"].ToString().Replace("'", "''") + "' ");
-                sbInsert.Append(" ,'" + Dr["MaterialCode"].ToString().Replace("'", "''") + "','" + Dr["MaterialShortName"].ToString().Replace("'", "''") + "','" + Dr["SizeID"].ToString().Replace("'", "''") + "'," + Dr["DwUpQty"].ToString() + ",'" + Dr["NewStorerID"].ToString().Replace("'", "''") + "'");
+                sbInsert.Append(" ,'" + Dr["MaterialCode"].ToString().Replace("'", "''") + "','" + Dr["MaterialShortName"].ToString().Replace("'", "''") + "','" + Dr["SizeID"].ToString().Replace("'", "''") + "',@DwUpQty" + qtyParams.Count + ",'" + Dr["NewStorerID"].ToString().Replace("'", "''") + "'");
+                qtyParams.Add(DataAccess.CreateInParam<string>("@DwUpQty" + qtyParams.Count, DbType.String, 0, Dr["DwUpQty"].ToString()));
             }
             insertStringList.Add(sbInsert.ToString());
 
@@ -131,7 +133,8 @@ namespace AlraTia
 
             try
             {
-                DataAccess.TranExecuteNonQuery(trans, insertStringList);
+                DataAccess.TranExecuteNonQuery(trans, insertStringList[0]);
+                DataAccess.TranExecuteNonQuery(trans, insertStringList[1], qtyParams.ToArray());
 
                 ds = DataAccess.TranRunProc("spWMS_UpdateStorerMove", dbParams, trans, strColumn, out strResult);
 

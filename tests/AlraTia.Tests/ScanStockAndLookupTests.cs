@@ -58,8 +58,9 @@ namespace AlraTia.Tests
 
             List<string> texts = data.Texts();
             Assert.StartsWith(" Create Table #MasterStorerMove(", texts[0]);
-            Assert.StartsWith(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID)  Select 'StorerID1','MaterialID1'  ,'MaterialCode1','MaterialShortName1','SizeID1',1.5,'NewStorerID1' Insert into", texts[1]);
-            Assert.EndsWith("Select 'StorerID2','MaterialID2'  ,'MaterialCode2','MaterialShortName2','SizeID2',2.5,'NewStorerID2'", texts[1]);
+            Assert.StartsWith(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID)  Select 'StorerID1','MaterialID1'  ,'MaterialCode1','MaterialShortName1','SizeID1',@DwUpQty0,'NewStorerID1' Insert into", texts[1]);
+            Assert.EndsWith("Select 'StorerID2','MaterialID2'  ,'MaterialCode2','MaterialShortName2','SizeID2',@DwUpQty1,'NewStorerID2'", texts[1]);
+            Assert.Equal(new object[] { "1.5", "2.5" }, P(texts[1]));
             Assert.Equal(new[] { "spWMS_UpdateStorerMove", "COMMIT" }, texts.Skip(2));
             Assert.Equal(new object[] { -1, "CN", "CompanyID1", "StockID1", "PersonnelID1", "Operator1", "OperType1" }, P("spWMS_UpdateStorerMove"));
         }
