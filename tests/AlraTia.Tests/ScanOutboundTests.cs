@@ -358,12 +358,13 @@ namespace AlraTia.Tests
             DataTable t = TestData.Rows("NewSourceBillNo,NewSourceBillType,OutBillNo,OutBillType,SplitTime,SourceBillNo,SourceBillTypeID,BoxCode", 2);
             t.Rows[1]["BoxCode"] = "X'2";
 
-            Assert.Null(data.Module("AlraTia_ScanPublic").ExecEspecialOperate2(data.Conn, "CN", "OutBoxConfrim_Confirm_Third", new[] { "C01" }, TestData.Set(t)));
+            Assert.Null(data.Module("AlraTia_ScanPublic").ExecEspecialOperate2(data.Conn, "CN", "OutBoxConfrim_Confirm_Third", new[] { "C'01" }, TestData.Set(t)));
 
             List<string> texts = data.Texts();
             Assert.Equal("\nUPDATE a\nSET    NewSourceBillNo = 'NewSourceBillNo1', NewSourceBillType = 'NewSourceBillType1', OutBillNo = 'OutBillNo1', OutBillType = 'OutBillType1', SplitTime = 'SplitTime1'\n" +
-                "FROM   Wms_MaterialOutTranBoxDetail a\nWHERE  a.CompanyID = 'C01'\nAND    a.SourceBillNo = 'SourceBillNo1'\nAND    a.SourceBillTypeID = 'SourceBillTypeID1'\nAND    a.BoxCode = 'BoxCode1'\n", texts[0]);
+                "FROM   Wms_MaterialOutTranBoxDetail a\nWHERE  a.CompanyID = @CompanyID\nAND    a.SourceBillNo = 'SourceBillNo1'\nAND    a.SourceBillTypeID = 'SourceBillTypeID1'\nAND    a.BoxCode = 'BoxCode1'\n", texts[0]);
             Assert.Contains("a.SourceBillNo = 'SourceBillNo2'\nAND    a.SourceBillTypeID = 'SourceBillTypeID2'\nAND    a.BoxCode = 'X''2'", texts[1]);
+            Assert.Equal(new object[] { "C'01" }, data.Params(texts[1]).Values);
             Assert.Equal(new[] { "COMMIT" }, texts.Skip(2));
         }
 

@@ -632,7 +632,7 @@ INSERT INTO Wms_BoxSplitLogResult(LogFlag, ErrorCode, ErrorMsg)
 UPDATE a
 SET    NewSourceBillNo = '{0}', NewSourceBillType = '{1}', OutBillNo = '{2}', OutBillType = '{3}', SplitTime = '{4}'
 FROM   Wms_MaterialOutTranBoxDetail a
-WHERE  a.CompanyID = '{5}'
+WHERE  a.CompanyID = @CompanyID
 AND    a.SourceBillNo = '{6}'
 AND    a.SourceBillTypeID = '{7}'
 AND    a.BoxCode = '{8}'
@@ -657,7 +657,10 @@ AND    a.BoxCode = '{8}'
             IDbTransaction trans = DataAccess.OpenTrans(conn);
             try
             {
-                DataAccess.TranExecuteNonQuery(trans, sqlArray);
+                foreach (string sqlItem in sqlArray)
+                {
+                    DataAccess.TranExecuteNonQuery(trans, sqlItem, new IDbDataParameter[] { GetDBParamString("@CompanyID", 50, CompanyID) });
+                }
                 trans.Commit();
                 return null;
             }
