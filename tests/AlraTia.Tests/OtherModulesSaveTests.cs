@@ -195,7 +195,8 @@ namespace AlraTia.Tests
             Assert.Equal("COMMIT", texts[8]);
 
             Assert.Contains("a.BillNo = 'OB0001'", texts[9]);
-            Assert.Contains("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'Z2', 3)", texts);
+            Assert.Contains("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'Z2', @Qty)", texts);
+            Assert.Equal("3", data.Params("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'Z2', @Qty)")["@Qty"]);
             Assert.Equal(new object[] { "C01", "U01", "P01", "SB2", "Sal_Ship", "X2", -1 }, data.Params("spWMS_CreateOutBillData2").Values);
             string[] updates = texts.Where(t => t.Contains("SET    NewSourceBillNo")).ToArray();
             Assert.Equal(2, updates.Length);

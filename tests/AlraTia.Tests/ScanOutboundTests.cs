@@ -338,15 +338,16 @@ namespace AlraTia.Tests
             {
                 "COMMIT",
                 "IF OBJECT_ID('tempdb..#MatSizeQty') IS NOT NULL   DROP TABLE #MatSizeQty ; CREATE TABLE #MatSizeQty(MaterialID VARCHAR(60), SizeID VARCHAR(60), Qty NUMERIC(24, 6)) ",
-                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M''1', 'S1', 2)",
-                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'S2', 3)",
+                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M''1', 'S1', @Qty)",
+                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'S2', @Qty)",
                 "spWMS_CreateOutBillData2",
                 "COMMIT",
                 "SELECT SysParaValue FROM    Sys_ParameterDetail WHERE  CompanyID = 'C01' AND    SysParaCode = 'WM0007'",
                 "spWMS_AuditBillAuto",
                 "COMMIT"
             }, texts.Skip(6).Take(9));
-            Assert.Equal("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M3', 'S3', 4)", texts[16]);
+            Assert.Equal("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M3', 'S3', @Qty)", texts[16]);
+            Assert.Equal(new object[] { "2", "3", "4" }, new[] { 8, 9, 16 }.Select(i => data.Db.Sent[i].Parameters["@Qty"]));
             Assert.Equal(new object[] { "C01", "U1", "P1", "SO2", "T2", "X2", -1 }, P("spWMS_CreateOutBillData2"));
             Assert.Equal(new object[] { -1, "C01", "OB2", "OT", "U1", 4, "CN" }, P("spWMS_AuditBillAuto"));
             Assert.StartsWith("\nINSERT INTO Wms_BoxSplitLogResult(LogFlag, ErrorCode, ErrorMsg)\n  SELECT '" + texts[1].Substring(texts[1].IndexOf("Values('") + 8, 17) + "' LogFlag, '1' ErrorCode, '' ErrorMsg", texts[22]);

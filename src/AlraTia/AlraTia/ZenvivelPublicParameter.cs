@@ -429,7 +429,7 @@ FROM   #BoxInfo a
             //生成写入前先删除临时表
             string sqlPsTemp = @"IF OBJECT_ID('tempdb..#MatSizeQty') IS NOT NULL   DROP TABLE #MatSizeQty ; CREATE TABLE #MatSizeQty(MaterialID VARCHAR(60), SizeID VARCHAR(60), Qty NUMERIC(24, 6)) ";
 
-            string sqlPsInsert = @"INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('{0}', '{1}', {2})";
+            string sqlPsInsert = @"INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('{0}', '{1}', @Qty)";
 
             string sqlFilterSource = @" StockID = '{0}' And SourceBillNo = '{1}' And SourceBillTypeID = '{2}' And BoxCode = '{3}' ";
             System.Data.DataTable dtBoxInfo = dsParameter.Tables[0];
@@ -510,6 +510,7 @@ FROM   #BoxInfo a
 
                 //组织待校验数据
                 IList<string> sqlArray = new List<string>();
+                IList<IDbDataParameter> qtyParams = new List<IDbDataParameter>();
 
                 foreach (DataRow drItem in drsBoxDetail)
                 {
@@ -517,7 +518,8 @@ FROM   #BoxInfo a
                     string SizeID = drItem["SizeID"].ToString();
                     string Qty = drItem["Qty"].ToString();
 
-                    sqlArray.Add(string.Format(sqlPsInsert, AlraTia_Base.SF(MaterialID), AlraTia_Base.SF(SizeID), Qty));
+                    sqlArray.Add(string.Format(sqlPsInsert, AlraTia_Base.SF(MaterialID), AlraTia_Base.SF(SizeID)));
+                    qtyParams.Add(GetDBParamString("@Qty", 99, Qty));
                 }
 
                 //判断是否已调用存储过程
@@ -540,7 +542,10 @@ FROM   #BoxInfo a
                     object[] retVals = null;
 
                     DataAccess.TranExecuteNonQuery(trans, sqlPsTemp);
-                    DataAccess.TranExecuteNonQuery(trans, sqlArray);
+                    for (int i = 0; i < sqlArray.Count; i++)
+                    {
+                        DataAccess.TranExecuteNonQuery(trans, sqlArray[i], new IDbDataParameter[] { qtyParams[i] });
+                    }
                     DataSet tempDS = DataAccess.TranRunProc("spWMS_CreateOutBillData2", parameters, trans, outParam, ref retVals);
                     if (tempDS.Tables.Count > 0 && tempDS.Tables[0].Rows.Count > 0)
                     {
