@@ -330,8 +330,8 @@ namespace AlraTia.Tests
             Assert.Equal("-1", result.Tables[0].Rows[0]["DifQty"]);
             List<string> texts = data.Texts();
             Assert.StartsWith("CREATE TABLE #StorerInvCheck(", texts[0]);
-            Assert.Equal("INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S1', 'M''1', 'Z1', 2)"
-                + "INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S2', 'M2', 'Z2', 3)", texts[1].Replace("\r", ""));
+            Assert.Equal("INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S1', 'M''1', 'Z1', '2')"
+                + "INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S2', 'M2', 'Z2', '3')", texts[1].Replace("\r", ""));
             Assert.Equal(new object[] { "C01", "U1", "CN" }, P("spWMS_CheckStorerInv"));
         }
 

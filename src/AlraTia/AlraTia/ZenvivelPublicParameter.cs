@@ -33,7 +33,7 @@ namespace AlraTia
 
             //insert item
             string sql = @"INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)
-                         VALUES ('{0}', '{1}', '{2}', {3})";
+                         VALUES ('{0}', '{1}', '{2}', '{3}')";
             StringBuilder sqlItems = new StringBuilder();
 
             foreach (DataRow dr in ds.Tables[0].Rows)
@@ -43,7 +43,7 @@ namespace AlraTia
                 string size = dr["SizeID"].ToString();
                 string qty = dr["Qty"].ToString();
 
-                sqlItems.Append(string.Format(sql, AlraTia_Base.SF(store), AlraTia_Base.SF(material), AlraTia_Base.SF(size), qty));
+                sqlItems.Append(string.Format(sql, AlraTia_Base.SF(store), AlraTia_Base.SF(material), AlraTia_Base.SF(size), AlraTia_Base.SF(qty)));
             }
 
             using (IDbConnection conn = DataAccess.GetConn(connString))
