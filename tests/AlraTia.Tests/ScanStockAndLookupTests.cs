@@ -236,9 +236,11 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void SaveBatchShopToExpressInfo_PassesTheBillSqlAndOperator_CommitsAndReturnsNull()
+        public void SaveBatchShopToExpressInfo_PassesTheBillSqlAndOperator_CommitsAndReturnsTheProcsAnswer()
         {
-            Assert.Null(Op2("WMS_SaveBatchShopToExpressInfo", "C01", "U1", "Insert Into #Bill Select 'B1'"));
+            data.Db.Seed("spWMS_SaveBatchShopToExpressInfo", TestData.Out("@RetVal", 1), TestData.Table("ErrorCode", "1"));
+
+            Assert.Equal("1", Op2("WMS_SaveBatchShopToExpressInfo", "C01", "U1", "Insert Into #Bill Select 'B1'").Tables[0].Rows[0][0]);
 
             Assert.Equal(new[] { "spWMS_SaveBatchShopToExpressInfo", "COMMIT" }, data.Texts());
             Assert.Equal(new object[] { "C01", "Insert Into #Bill Select 'B1'", "U1", "CN", -1 }, P("spWMS_SaveBatchShopToExpressInfo"));

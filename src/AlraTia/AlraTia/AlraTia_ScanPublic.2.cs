@@ -279,6 +279,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsResult = dtResult.DataSet;
                 dsResult.Clear();
                 dtResult.Columns.Clear();
                 dtResult.Columns.Add();
@@ -299,7 +300,7 @@ namespace AlraTia
             {
                 DataAccess.Close(_IConn);
             }
-            return null;
+            return dsResult;
         }
         #endregion
 
