@@ -65,6 +65,7 @@ namespace AlraTia
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -171,6 +172,7 @@ namespace AlraTia
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -630,6 +632,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -769,6 +772,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -863,6 +867,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -980,6 +985,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();

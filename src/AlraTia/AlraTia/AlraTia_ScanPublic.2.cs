@@ -80,6 +80,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsResult = dtResult.DataSet;
                 dsResult.Clear();
                 dtResult.Columns.Clear();
                 dtResult.Columns.Add();
@@ -346,6 +347,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsResult = dtResult.DataSet;
                 dsResult.Clear();
                 dtResult.Columns.Clear();
                 dtResult.Columns.Add();
