@@ -239,6 +239,9 @@ namespace AlraTia
             catch (Exception err)
             {
                 trans.Rollback();
+                ds = new DataSet();
+                ds.Tables.Add().Columns.Add();
+                ds.Tables[0].Rows.Add(err.Message);
                 return ds;
             }
             finally

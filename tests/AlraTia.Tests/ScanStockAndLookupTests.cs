@@ -641,7 +641,7 @@ namespace AlraTia.Tests
             Assert.Equal("死锁", Op2("WMS_SizeAdjustPLStatus", "C01", "B1").Tables[0].Rows[0][0]);
             Assert.Equal("ROLLBACK", Last);
             data.Db.SeedError("spWMS_UpdateStorerUpDownDetail", "死锁");
-            Assert.Empty(Op2("WMS_UpdateStorerMove2", new[] { "C01", "ST1", "S1", "S2", "1", "P1", "U1" }, TestData.Set(Two("MaterialID,SizeID,Qty"))).Tables);
+            Assert.Equal("死锁", Op2("WMS_UpdateStorerMove2", new[] { "C01", "ST1", "S1", "S2", "1", "P1", "U1" }, TestData.Set(Two("MaterialID,SizeID,Qty"))).Tables[0].Rows[0][0]);
             Assert.Equal("ROLLBACK", Last);
             data.Db.SeedError("spWMS_UpdateRecCheckDetail", "死锁");
             Assert.Equal("死锁", M.ExecEspecialOperate(data.Conn, "CN", "Wms_ReCheckBoxMaster", new[] { "C01", "U1" }, TestData.Set(Two("BoxCode,BillNo"))));
