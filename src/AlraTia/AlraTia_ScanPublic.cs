@@ -65,6 +65,7 @@ namespace AlraTia
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -110,6 +111,7 @@ namespace AlraTia
             //上传
             IList<string> insertStringList = new List<string>();
             StringBuilder sbInsert = new StringBuilder();
+            List<IDbDataParameter> qtyParams = new List<IDbDataParameter>();
             sbInsert.Clear();
             sbInsert.Append(" Create Table #MasterStorerMove(StorerID varchar(60),MaterialID varchar(60),MaterialCode nvarchar(60),MaterialShortName nvarchar(60),SizeID varchar(60),Qty numeric(24,6),NewStorerID varchar(100)) ");
             insertStringList.Add(sbInsert.ToString());
@@ -118,7 +120,8 @@ namespace AlraTia
             {
                 sbInsert.Append(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID) ");
                 sbInsert.Append(" Select '" + Dr["StorerID"].ToString().Replace("'", "''") + "','" + Dr["MaterialID"].ToString().Replace("'", "''") + "' ");
-                sbInsert.Append(" ,'" + Dr["MaterialCode"].ToString().Replace("'", "''") + "','" + Dr["MaterialShortName"].ToString().Replace("'", "''") + "','" + Dr["SizeID"].ToString().Replace("'", "''") + "'," + Dr["DwUpQty"].ToString() + ",'" + Dr["NewStorerID"].ToString().Replace("'", "''") + "'");
+                sbInsert.Append(" ,'" + Dr["MaterialCode"].ToString().Replace("'", "''") + "','" + Dr["MaterialShortName"].ToString().Replace("'", "''") + "','" + Dr["SizeID"].ToString().Replace("'", "''") + "',@DwUpQty" + qtyParams.Count + ",'" + Dr["NewStorerID"].ToString().Replace("'", "''") + "'");
+                qtyParams.Add(DataAccess.CreateInParam<string>("@DwUpQty" + qtyParams.Count, DbType.String, 0, Dr["DwUpQty"].ToString()));
             }
             insertStringList.Add(sbInsert.ToString());
 
@@ -131,7 +134,8 @@ namespace AlraTia
 
             try
             {
-                DataAccess.TranExecuteNonQuery(trans, insertStringList);
+                DataAccess.TranExecuteNonQuery(trans, insertStringList[0]);
+                DataAccess.TranExecuteNonQuery(trans, insertStringList[1], qtyParams.ToArray());
 
                 ds = DataAccess.TranRunProc("spWMS_UpdateStorerMove", dbParams, trans, strColumn, out strResult);
 
@@ -168,6 +172,7 @@ namespace AlraTia
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -234,6 +239,9 @@ namespace AlraTia
             catch (Exception err)
             {
                 trans.Rollback();
+                ds = new DataSet();
+                ds.Tables.Add().Columns.Add();
+                ds.Tables[0].Rows.Add(err.Message);
                 return ds;
             }
             finally
@@ -627,6 +635,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -766,6 +775,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -860,6 +870,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();
@@ -977,6 +988,7 @@ VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())"
             }
             catch (Exception err)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();

@@ -338,15 +338,16 @@ namespace AlraTia.Tests
             {
                 "COMMIT",
                 "IF OBJECT_ID('tempdb..#MatSizeQty') IS NOT NULL   DROP TABLE #MatSizeQty ; CREATE TABLE #MatSizeQty(MaterialID VARCHAR(60), SizeID VARCHAR(60), Qty NUMERIC(24, 6)) ",
-                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M''1', 'S1', 2)",
-                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'S2', 3)",
+                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M''1', 'S1', @Qty)",
+                "INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M2', 'S2', @Qty)",
                 "spWMS_CreateOutBillData2",
                 "COMMIT",
                 "SELECT SysParaValue FROM    Sys_ParameterDetail WHERE  CompanyID = 'C01' AND    SysParaCode = 'WM0007'",
                 "spWMS_AuditBillAuto",
                 "COMMIT"
             }, texts.Skip(6).Take(9));
-            Assert.Equal("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M3', 'S3', 4)", texts[16]);
+            Assert.Equal("INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('M3', 'S3', @Qty)", texts[16]);
+            Assert.Equal(new object[] { "2", "3", "4" }, new[] { 8, 9, 16 }.Select(i => data.Db.Sent[i].Parameters["@Qty"]));
             Assert.Equal(new object[] { "C01", "U1", "P1", "SO2", "T2", "X2", -1 }, P("spWMS_CreateOutBillData2"));
             Assert.Equal(new object[] { -1, "C01", "OB2", "OT", "U1", 4, "CN" }, P("spWMS_AuditBillAuto"));
             Assert.StartsWith("\nINSERT INTO Wms_BoxSplitLogResult(LogFlag, ErrorCode, ErrorMsg)\n  SELECT '" + texts[1].Substring(texts[1].IndexOf("Values('") + 8, 17) + "' LogFlag, '1' ErrorCode, '' ErrorMsg", texts[22]);
@@ -358,12 +359,13 @@ namespace AlraTia.Tests
             DataTable t = TestData.Rows("NewSourceBillNo,NewSourceBillType,OutBillNo,OutBillType,SplitTime,SourceBillNo,SourceBillTypeID,BoxCode", 2);
             t.Rows[1]["BoxCode"] = "X'2";
 
-            Assert.Null(data.Module("AlraTia_ScanPublic").ExecEspecialOperate2(data.Conn, "CN", "OutBoxConfrim_Confirm_Third", new[] { "C01" }, TestData.Set(t)));
+            Assert.Null(data.Module("AlraTia_ScanPublic").ExecEspecialOperate2(data.Conn, "CN", "OutBoxConfrim_Confirm_Third", new[] { "C'01" }, TestData.Set(t)));
 
             List<string> texts = data.Texts();
             Assert.Equal("\nUPDATE a\nSET    NewSourceBillNo = 'NewSourceBillNo1', NewSourceBillType = 'NewSourceBillType1', OutBillNo = 'OutBillNo1', OutBillType = 'OutBillType1', SplitTime = 'SplitTime1'\n" +
-                "FROM   Wms_MaterialOutTranBoxDetail a\nWHERE  a.CompanyID = 'C01'\nAND    a.SourceBillNo = 'SourceBillNo1'\nAND    a.SourceBillTypeID = 'SourceBillTypeID1'\nAND    a.BoxCode = 'BoxCode1'\n", texts[0]);
+                "FROM   Wms_MaterialOutTranBoxDetail a\nWHERE  a.CompanyID = @CompanyID\nAND    a.SourceBillNo = 'SourceBillNo1'\nAND    a.SourceBillTypeID = 'SourceBillTypeID1'\nAND    a.BoxCode = 'BoxCode1'\n", texts[0]);
             Assert.Contains("a.SourceBillNo = 'SourceBillNo2'\nAND    a.SourceBillTypeID = 'SourceBillTypeID2'\nAND    a.BoxCode = 'X''2'", texts[1]);
+            Assert.Equal(new object[] { "C'01" }, data.Params(texts[1]).Values);
             Assert.Equal(new[] { "COMMIT" }, texts.Skip(2));
         }
 
@@ -395,8 +397,17 @@ namespace AlraTia.Tests
 
             Assert.Equal("SO1", t.Rows[0][0]);
             string sql = data.Texts().Single();
-            Assert.Contains("WHERE    a.CompanyID = 'C01'\n", sql);
-            Assert.Contains("AND      a.StockID = 'S1'  AND a.BillTypeID = 'T1'\nAND a.BillDate >= '2026-01-01'  AND a.BillDate <= '2026-01-31'\n", sql);
+            Assert.Contains("WHERE    a.CompanyID = @CompanyID\n", sql);
+            Assert.Contains("AND      a.StockID = @StockID  AND a.BillTypeID = 'T1'\nAND a.BillDate >= @SBillDate  AND a.BillDate <= @EBillDate\n", sql);
+            Assert.Equal(new object[] { "C01", "S1", "2026-01-01", "2026-01-31" }, data.Params(sql).Values);
+        }
+
+        [Fact]
+        public void OutGetTaskDetail_AStockCodeWithAQuoteIsAValue()
+        {
+            AlraTia_ScanPublic.OUT_GetTaskDetail(data.Conn, "CN", new[] { "C01", "O'NEIL", "", "2026-01-01", "2026-01-31" });
+
+            Assert.Equal("O'NEIL", data.Params(data.Texts().Single())["@StockID"]);
         }
 
         // ---- 2.9 波次 ----

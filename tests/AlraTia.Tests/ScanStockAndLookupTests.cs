@@ -58,8 +58,9 @@ namespace AlraTia.Tests
 
             List<string> texts = data.Texts();
             Assert.StartsWith(" Create Table #MasterStorerMove(", texts[0]);
-            Assert.StartsWith(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID)  Select 'StorerID1','MaterialID1'  ,'MaterialCode1','MaterialShortName1','SizeID1',1.5,'NewStorerID1' Insert into", texts[1]);
-            Assert.EndsWith("Select 'StorerID2','MaterialID2'  ,'MaterialCode2','MaterialShortName2','SizeID2',2.5,'NewStorerID2'", texts[1]);
+            Assert.StartsWith(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID)  Select 'StorerID1','MaterialID1'  ,'MaterialCode1','MaterialShortName1','SizeID1',@DwUpQty0,'NewStorerID1' Insert into", texts[1]);
+            Assert.EndsWith("Select 'StorerID2','MaterialID2'  ,'MaterialCode2','MaterialShortName2','SizeID2',@DwUpQty1,'NewStorerID2'", texts[1]);
+            Assert.Equal(new object[] { "1.5", "2.5" }, P(texts[1]));
             Assert.Equal(new[] { "spWMS_UpdateStorerMove", "COMMIT" }, texts.Skip(2));
             Assert.Equal(new object[] { -1, "CN", "CompanyID1", "StockID1", "PersonnelID1", "Operator1", "OperType1" }, P("spWMS_UpdateStorerMove"));
         }
@@ -235,9 +236,11 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void SaveBatchShopToExpressInfo_PassesTheBillSqlAndOperator_CommitsAndReturnsNull()
+        public void SaveBatchShopToExpressInfo_PassesTheBillSqlAndOperator_CommitsAndReturnsTheProcsAnswer()
         {
-            Assert.Null(Op2("WMS_SaveBatchShopToExpressInfo", "C01", "U1", "Insert Into #Bill Select 'B1'"));
+            data.Db.Seed("spWMS_SaveBatchShopToExpressInfo", TestData.Out("@RetVal", 1), TestData.Table("ErrorCode", "1"));
+
+            Assert.Equal("1", Op2("WMS_SaveBatchShopToExpressInfo", "C01", "U1", "Insert Into #Bill Select 'B1'").Tables[0].Rows[0][0]);
 
             Assert.Equal(new[] { "spWMS_SaveBatchShopToExpressInfo", "COMMIT" }, data.Texts());
             Assert.Equal(new object[] { "C01", "Insert Into #Bill Select 'B1'", "U1", "CN", -1 }, P("spWMS_SaveBatchShopToExpressInfo"));
@@ -329,8 +332,8 @@ namespace AlraTia.Tests
             Assert.Equal("-1", result.Tables[0].Rows[0]["DifQty"]);
             List<string> texts = data.Texts();
             Assert.StartsWith("CREATE TABLE #StorerInvCheck(", texts[0]);
-            Assert.Equal("INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S1', 'M''1', 'Z1', 2)"
-                + "INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S2', 'M2', 'Z2', 3)", texts[1].Replace("\r", ""));
+            Assert.Equal("INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S1', 'M''1', 'Z1', '2')"
+                + "INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)\n                         VALUES ('S2', 'M2', 'Z2', '3')", texts[1].Replace("\r", ""));
             Assert.Equal(new object[] { "C01", "U1", "CN" }, P("spWMS_CheckStorerInv"));
         }
 
@@ -537,8 +540,19 @@ namespace AlraTia.Tests
             DataSet result = Op2("UpLoadPosData", TestData.Set(sale, pay));
 
             Assert.Equal("1", result.Tables[0].Rows[0][0]);
-            Assert.Equal(new object[] { "", "Insert Into #PosSale (ShopID,Amount,SaleDate) Values ('S''1','12',null) Insert Into #PosSale (ShopID,Amount,SaleDate) Values ('S2',0,null) Insert Into #PosPay (PayID) Values ('PY1') ",
+            Assert.Equal(new object[] { "", "Insert Into [#PosSale] ([ShopID],[Amount],[SaleDate]) Values ('S''1','12',null) Insert Into [#PosSale] ([ShopID],[Amount],[SaleDate]) Values ('S2',0,null) Insert Into [#PosPay] ([PayID]) Values ('PY1') ",
                 "", "", "", 2, "CN" }, P("spSD_POSoffLineDataOperation"));
+        }
+
+        [Fact]
+        public void UpLoadPosData_NamesOfTableAndColumnsStayNames()
+        {
+            DataTable t = TestData.Table("Shop ID,Qty", "S1", "2");
+            t.TableName = "Pos Sale";
+
+            Op2("UpLoadPosData", TestData.Set(t));
+
+            Assert.Equal("Insert Into [#Pos Sale] ([Shop ID],[Qty]) Values ('S1','2') ", P("spSD_POSoffLineDataOperation")[1]);
         }
 
         [Fact]
@@ -627,7 +641,7 @@ namespace AlraTia.Tests
             Assert.Equal("死锁", Op2("WMS_SizeAdjustPLStatus", "C01", "B1").Tables[0].Rows[0][0]);
             Assert.Equal("ROLLBACK", Last);
             data.Db.SeedError("spWMS_UpdateStorerUpDownDetail", "死锁");
-            Assert.Empty(Op2("WMS_UpdateStorerMove2", new[] { "C01", "ST1", "S1", "S2", "1", "P1", "U1" }, TestData.Set(Two("MaterialID,SizeID,Qty"))).Tables);
+            Assert.Equal("死锁", Op2("WMS_UpdateStorerMove2", new[] { "C01", "ST1", "S1", "S2", "1", "P1", "U1" }, TestData.Set(Two("MaterialID,SizeID,Qty"))).Tables[0].Rows[0][0]);
             Assert.Equal("ROLLBACK", Last);
             data.Db.SeedError("spWMS_UpdateRecCheckDetail", "死锁");
             Assert.Equal("死锁", M.ExecEspecialOperate(data.Conn, "CN", "Wms_ReCheckBoxMaster", new[] { "C01", "U1" }, TestData.Set(Two("BoxCode,BillNo"))));

@@ -33,7 +33,7 @@ namespace AlraTia
 
             //insert item
             string sql = @"INSERT INTO #StorerInvCheck(StorerID, MaterialID, SizeID, Qty)
-                         VALUES ('{0}', '{1}', '{2}', {3})";
+                         VALUES ('{0}', '{1}', '{2}', '{3}')";
             StringBuilder sqlItems = new StringBuilder();
 
             foreach (DataRow dr in ds.Tables[0].Rows)
@@ -43,7 +43,7 @@ namespace AlraTia
                 string size = dr["SizeID"].ToString();
                 string qty = dr["Qty"].ToString();
 
-                sqlItems.Append(string.Format(sql, AlraTia_Base.SF(store), AlraTia_Base.SF(material), AlraTia_Base.SF(size), qty));
+                sqlItems.Append(string.Format(sql, AlraTia_Base.SF(store), AlraTia_Base.SF(material), AlraTia_Base.SF(size), AlraTia_Base.SF(qty)));
             }
 
             using (IDbConnection conn = DataAccess.GetConn(connString))
@@ -274,11 +274,11 @@ Select * from #Wms_MaterialBoxDetail
             string sql = @"
 SELECT   a.BillNo, a.ManualBillNo, CONVERT(INT, a.Qty) AS Qty, a.BillTypeID, a.CheckDate, a.ExchangeObject
 FROM     vwWMS_OutBill a
-WHERE    a.CompanyID = '{0}'
+WHERE    a.CompanyID = @CompanyID
 AND      a.BillStatus = '4'
 AND      Isnull(a.WmsStatus, '0') <= '1'
-AND      a.StockID = '{1}' {2}
-AND a.BillDate >= '{3}'  AND a.BillDate <= '{4}'
+AND      a.StockID = @StockID {2}
+AND a.BillDate >= @SBillDate  AND a.BillDate <= @EBillDate
 AND      NOT EXISTS
            (SELECT TOP 1 1
             FROM   Wms_PickTaskContainBillList b
@@ -288,7 +288,11 @@ ORDER BY a.BillNo
 ";
 
             sql = string.Format(sql, arParameter);
-            return DataAccess.ExecDataTableQuery(connString, sql);
+            return DataAccess.ExecDataTableQuery(connString, sql, new IDbDataParameter[] {
+                GetDBParamString("@CompanyID", 50, arParameter[0]),
+                GetDBParamString("@StockID", 50, arParameter[1]),
+                GetDBParamString("@SBillDate", 50, arParameter[3]),
+                GetDBParamString("@EBillDate", 50, arParameter[4]) });
         }
         #endregion
 
@@ -425,7 +429,7 @@ FROM   #BoxInfo a
             //生成写入前先删除临时表
             string sqlPsTemp = @"IF OBJECT_ID('tempdb..#MatSizeQty') IS NOT NULL   DROP TABLE #MatSizeQty ; CREATE TABLE #MatSizeQty(MaterialID VARCHAR(60), SizeID VARCHAR(60), Qty NUMERIC(24, 6)) ";
 
-            string sqlPsInsert = @"INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('{0}', '{1}', {2})";
+            string sqlPsInsert = @"INSERT INTO #MatSizeQty(MaterialID, SizeID, Qty) VALUES ('{0}', '{1}', @Qty)";
 
             string sqlFilterSource = @" StockID = '{0}' And SourceBillNo = '{1}' And SourceBillTypeID = '{2}' And BoxCode = '{3}' ";
             System.Data.DataTable dtBoxInfo = dsParameter.Tables[0];
@@ -506,6 +510,7 @@ FROM   #BoxInfo a
 
                 //组织待校验数据
                 IList<string> sqlArray = new List<string>();
+                IList<IDbDataParameter> qtyParams = new List<IDbDataParameter>();
 
                 foreach (DataRow drItem in drsBoxDetail)
                 {
@@ -513,7 +518,8 @@ FROM   #BoxInfo a
                     string SizeID = drItem["SizeID"].ToString();
                     string Qty = drItem["Qty"].ToString();
 
-                    sqlArray.Add(string.Format(sqlPsInsert, AlraTia_Base.SF(MaterialID), AlraTia_Base.SF(SizeID), Qty));
+                    sqlArray.Add(string.Format(sqlPsInsert, AlraTia_Base.SF(MaterialID), AlraTia_Base.SF(SizeID)));
+                    qtyParams.Add(GetDBParamString("@Qty", 99, Qty));
                 }
 
                 //判断是否已调用存储过程
@@ -536,7 +542,10 @@ FROM   #BoxInfo a
                     object[] retVals = null;
 
                     DataAccess.TranExecuteNonQuery(trans, sqlPsTemp);
-                    DataAccess.TranExecuteNonQuery(trans, sqlArray);
+                    for (int i = 0; i < sqlArray.Count; i++)
+                    {
+                        DataAccess.TranExecuteNonQuery(trans, sqlArray[i], new IDbDataParameter[] { qtyParams[i] });
+                    }
                     DataSet tempDS = DataAccess.TranRunProc("spWMS_CreateOutBillData2", parameters, trans, outParam, ref retVals);
                     if (tempDS.Tables.Count > 0 && tempDS.Tables[0].Rows.Count > 0)
                     {
@@ -628,7 +637,7 @@ INSERT INTO Wms_BoxSplitLogResult(LogFlag, ErrorCode, ErrorMsg)
 UPDATE a
 SET    NewSourceBillNo = '{0}', NewSourceBillType = '{1}', OutBillNo = '{2}', OutBillType = '{3}', SplitTime = '{4}'
 FROM   Wms_MaterialOutTranBoxDetail a
-WHERE  a.CompanyID = '{5}'
+WHERE  a.CompanyID = @CompanyID
 AND    a.SourceBillNo = '{6}'
 AND    a.SourceBillTypeID = '{7}'
 AND    a.BoxCode = '{8}'
@@ -653,7 +662,10 @@ AND    a.BoxCode = '{8}'
             IDbTransaction trans = DataAccess.OpenTrans(conn);
             try
             {
-                DataAccess.TranExecuteNonQuery(trans, sqlArray);
+                foreach (string sqlItem in sqlArray)
+                {
+                    DataAccess.TranExecuteNonQuery(trans, sqlItem, new IDbDataParameter[] { GetDBParamString("@CompanyID", 50, CompanyID) });
+                }
                 trans.Commit();
                 return null;
             }
