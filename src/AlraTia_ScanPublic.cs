@@ -96,36 +96,29 @@ namespace AlraTia
             string mcompanyID = arParameter[3];
             string sourceBillNo = arParameter[4];
             string sourceBillTypeID = arParameter[5];
-            IDbConnection myConn = DataAccess.GetConn(connString);
+            using IDbConnection myConn = DataAccess.GetConn(connString);
             IDbTransaction myTran = DataAccess.OpenTrans(myConn);
 
-            try
-            {
-                string findSowStorerIDScript = @" SELECT StorerID FROM Wms_Bas_Storer WHERE CompanyID = '{0}' AND StockID = '{1}' AND ExtentCode = '3' AND StorerKind = '3' and AllowUsed = 1 ";
-                string sowStorerID = DataAccess.ExecuteScalar<string>(connString, string.Format(findSowStorerIDScript, SF(companycode), SF(stockCode)));
-                DataSet dsDetailParm = new DataSet();
-                DataTable dtableDetailParm = new DataTable();
-                dsDetailParm.Tables.Add(dtableDetailParm);
-                DataColumnCollection clumnsDetailParm = dtableDetailParm.Columns;
-                clumnsDetailParm.Add("BillNo", typeof(string));
-                clumnsDetailParm.Add("BillTypeID", typeof(string));
-                clumnsDetailParm.Add("SowingStorerID", typeof(string));
-                DataRow dr = dsDetailParm.Tables[0].NewRow();
-                dr["BillNo"] = sourceBillNo;
-                dr["BillTypeID"] = sourceBillTypeID;
-                dr["SowingStorerID"] = sowStorerID;
-                dsDetailParm.Tables[0].Rows.Add(dr);
-                DataSet detailDs = AlraTia_ProjectThird.ProjectCalcPickDetail(connString, sysLang,
-                                    arParameter, dsDetailParm);
-                DataTable taskDetailTable = detailDs.Tables[0];
+            string findSowStorerIDScript = @" SELECT StorerID FROM Wms_Bas_Storer WHERE CompanyID = '{0}' AND StockID = '{1}' AND ExtentCode = '3' AND StorerKind = '3' and AllowUsed = 1 ";
+            string sowStorerID = DataAccess.ExecuteScalar<string>(connString, string.Format(findSowStorerIDScript, SF(companycode), SF(stockCode)));
+            DataSet dsDetailParm = new DataSet();
+            DataTable dtableDetailParm = new DataTable();
+            dsDetailParm.Tables.Add(dtableDetailParm);
+            DataColumnCollection clumnsDetailParm = dtableDetailParm.Columns;
+            clumnsDetailParm.Add("BillNo", typeof(string));
+            clumnsDetailParm.Add("BillTypeID", typeof(string));
+            clumnsDetailParm.Add("SowingStorerID", typeof(string));
+            DataRow dr = dsDetailParm.Tables[0].NewRow();
+            dr["BillNo"] = sourceBillNo;
+            dr["BillTypeID"] = sourceBillTypeID;
+            dr["SowingStorerID"] = sowStorerID;
+            dsDetailParm.Tables[0].Rows.Add(dr);
+            DataSet detailDs = AlraTia_ProjectThird.ProjectCalcPickDetail(connString, sysLang,
+                                arParameter, dsDetailParm);
+            DataTable taskDetailTable = detailDs.Tables[0];
 
-                myTran.Commit();
-                return taskDetailTable;
-            }
-            finally
-            {
-                DataAccess.Close(myConn);
-            }
+            myTran.Commit();
+            return taskDetailTable;
         }
 
         public static System.Data.DataSet GetOutBillSize(string connString, string sysLang, string optionType, string[] arParameter)
