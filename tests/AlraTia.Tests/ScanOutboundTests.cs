@@ -489,7 +489,8 @@ namespace AlraTia.Tests
             Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(2));
             data.Db.Seed("Wms_PickTaskMaster", Bills(), BoxLines());
             ((AlraTia_ScanPublic)data.Module("AlraTia_ScanPublic")).ExecWMS_AutoOutConfirm(data.Conn, new[] { "C01", "S1" });
-            Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(2));
+            Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(3).Take(2));
+            Assert.Contains("VALUES ('C01', 'S1', 'Auto', '-1', '保存失败！', getdate())", data.Texts().Last()); // 自动出库确认：失败写入日志
 
             data.Db.Seed("spWMS_CreateOutBillData", TestData.Out("@RetVal", 1), TestData.Table("ErrorCode,OutBillNo,OutBillType", "1", "OB2", "OT"));
             Assert.Equal(new object[] { "-1", "OB2：自动生效失败" }, Exec2("WMS_MaterialOutConfirmWCF", TestData.Set(Bills(), BoxLines())).Tables[0].Rows[1].ItemArray);
@@ -526,7 +527,8 @@ namespace AlraTia.Tests
 
             data.Db.Seed("Wms_PickTaskMaster", Bills(), BoxLines());
             ((AlraTia_ScanPublic)data.Module("AlraTia_ScanPublic")).ExecWMS_AutoOutConfirm(data.Conn, new[] { "C01", "S1" });
-            Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(2));
+            Assert.Equal(new[] { "spWMS_CreateOutBillData", "ROLLBACK" }, Tail(3).Take(2));
+            Assert.Contains("VALUES ('C01', 'S1', 'Auto', '-1', '出库数量 2 大于可出数量 1', getdate())", data.Texts().Last()); // 自动出库确认：拒绝写入日志
         }
 
         [Fact]

@@ -193,6 +193,7 @@ namespace AlraTia
                         {
                             isRollback = true;
                             tran.Rollback();
+                            AlraTiaPublic.SaveErrorLog(connString, CompanyID, StockID, "Auto", colObj[0], dsReturn.Tables[0].Rows[0]["ErrorMsg"].ToString());
                             return;
                         }
                         else if (colObj[0].ToString() == "-1")
@@ -212,12 +213,14 @@ namespace AlraTia
 
                             isRollback = true;
                             tran.Rollback();
+                            AlraTiaPublic.SaveErrorLog(connString, CompanyID, StockID, "Auto", colObj[0], dtCheck.Rows[0][0].ToString());
                             return;
                         }
                         else
                         {
                             isRollback = true;
                             tran.Rollback();
+                            AlraTiaPublic.SaveErrorLog(connString, CompanyID, StockID, "Auto", colObj[0], LgcGetRes.GetInfo("ckSaveError"));
                             return;
                         }
                     }
