@@ -62,12 +62,12 @@ IF NOT EXISTS (SELECT TOP 1 1 FROM #StorerID)
 
 SET @SqlInv      = ' Insert Into #Wms_Inv_MaterialStorer (CompanyID, StockID, StorerID, MaterialID, SizeID, StorerQty) SELECT a.CompanyID, a.StockID, a.StorerID, a.MaterialID, a.SizeID, a.StorerQty FROM Wms_Inv_MaterialStorer a With(NOLOCK) '
 
-IF EXISTS (SELECT TOP 1 1 FROM #StorerID)
+IF @StorerCode > ''
   BEGIN
     SET @SqlInv = @SqlInv + ' INNER JOIN #StorerID b ON a.CompanyID = b.CompanyID AND a.StorerID = b.StorerID '
   END
 
-IF EXISTS (SELECT TOP 1 1 FROM #MatSize)
+IF @BarCode > ''
   BEGIN
     SET @SqlInv = @SqlInv + ' INNER JOIN #MatSize c ON a.MaterialID = c.MaterialID AND a.SizeID = c.SizeID '
   END
