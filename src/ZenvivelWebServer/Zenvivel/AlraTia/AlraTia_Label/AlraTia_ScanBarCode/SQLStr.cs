@@ -155,6 +155,7 @@ SET @BillTypeID = 'Inv_MovIn'
           END
 
         DELETE FROM @AuditBill
+        SET @RetVal = -1
 
         --1,进销存单据审核生效(工作流)
         INSERT INTO @AuditBill(RetVal)
@@ -175,6 +176,11 @@ SET @BillTypeID = 'Inv_MovIn'
 
             --4,更新单据业务状态
             EXEC spSD_RewriteBusinessStatus @CompanyID, @NewBillNo_MovOut, @BillTypeID, 'CN'
+          END
+        ELSE
+          BEGIN
+            SELECT -1
+            RETURN
           END
 
 SELECT 1
