@@ -92,6 +92,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();
@@ -905,6 +906,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();
@@ -977,6 +979,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();

@@ -233,6 +233,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -301,6 +302,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -368,6 +370,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -520,6 +523,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -637,6 +641,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -724,6 +729,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -797,6 +803,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -868,6 +875,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
