@@ -679,7 +679,7 @@ namespace AlraTia
                 {
                     ts.Rollback();
                     dt.Rows.Add(ex.Message);
-                    return;
+                    throw;
                 }
             }
             finally
