@@ -608,12 +608,12 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void DatabaseException_InTheLookUps_GivesNullOrAnErrorRow()
+        public void DatabaseException_InTheLookUps_GivesNullOrAnErrorRow_OrThrows()
         {
             string[] p = { "C01", "W1", "d1", "d2", "d3", "d4", "S1", "0", "4", "V1", "S2", "SO1" };
             foreach (string proc in new[] { "spWMS_GetPickTaskCrStockData", "spWMS_GetMaterialSowingData", "spWMS_GetPickTaskOutBox", "spWMS_GetPickTaskOutBox2", "spWMS_BillCancel" }) data.Db.SeedError(proc, "死锁");
 
-            Assert.Null(Exec2("WMS_GetPickTaskCrStockData", p));
+            Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Exec2("WMS_GetPickTaskCrStockData", p)).Message);
             Assert.Null(Exec2("WMS_GetMaterialSowingData", p));
             Assert.Null(Exec2("OutBoxConfrim_GetPickTaskOutBox", p));
             Assert.Null(Exec2("OutBoxConfrim_GetPickTaskOutBox2", p));

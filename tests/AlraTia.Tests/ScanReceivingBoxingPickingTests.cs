@@ -429,9 +429,9 @@ namespace AlraTia.Tests
             }
         }
 
-        // 数据库异常：事务内的作业回滚并返回一行的异常信息（或抛出），查询返回 null
+        // 数据库异常：事务内的作业回滚并返回一行的异常信息（或抛出），查询抛出
         [Fact]
-        public void DatabaseException_RollsBackWithMessage_OrThrows_OrLookUpGivesNull()
+        public void DatabaseException_RollsBackWithMessage_OrThrows()
         {
             var inTable = new[]
             {
@@ -475,9 +475,9 @@ namespace AlraTia.Tests
             Assert.Equal("ROLLBACK", data.Texts().Last());
 
             data.Db.SeedError("spWMS_GetPickTaskRecData", "死锁");
-            Assert.Null(Run(data, "WMS_GetPickTaskRecData", Enumerable.Range(0, 11).Select(i => "a" + i).ToArray()));
+            Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Run(data, "WMS_GetPickTaskRecData", Enumerable.Range(0, 11).Select(i => "a" + i).ToArray())).Message);
             data.Db.SeedError("Wms_PickTaskPickDetail", "死锁");
-            Assert.Null(Run(data, "SearchPickDetail", new[] { "C01", "W1", "" }));
+            Assert.Equal("死锁", Assert.ThrowsAny<Exception>(() => Run(data, "SearchPickDetail", new[] { "C01", "W1", "" })).Message);
         }
 
         // DataSet 参数没有表：分派返回空结果

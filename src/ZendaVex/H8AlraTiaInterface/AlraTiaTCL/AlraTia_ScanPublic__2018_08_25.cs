@@ -393,6 +393,7 @@ namespace AlraTia
             }
             catch (Exception)
             {
+                throw;
             }
             return dsMain;
         }

@@ -602,7 +602,7 @@ ORDER BY A.ExpStorerCode,A.MaterialCode "
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
             return dsGet;
@@ -631,7 +631,7 @@ ORDER BY A.ExpStorerCode,A.MaterialCode "
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
             return dsGet;

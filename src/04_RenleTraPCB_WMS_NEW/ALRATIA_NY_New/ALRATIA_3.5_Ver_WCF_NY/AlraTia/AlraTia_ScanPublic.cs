@@ -180,6 +180,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
@@ -406,6 +407,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
@@ -449,6 +451,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return "0";
         }
@@ -680,6 +683,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
@@ -915,6 +919,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
