@@ -540,7 +540,7 @@ END
                 paramExec[0] = DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 10, arParameter[0]);
                 paramExec[1] = DataAccess.CreateInParam<string>("@StockID", DbType.String, 20, arParameter[1]);
                 paramExec[2] = DataAccess.CreateInParam<string>("@BoxCode", DbType.String, 40, arParameter[2]);
-                dsGet = DataAccess.RunProc(conn, paramExec, "spWMS_GetBoxDetialIsTransfer", false);
+                dsGet = DataAccess.RunProc(conn, paramExec, "spWMS_GetBoxDetialIsTransfer", true);
             }
             catch (Exception EX)
             {
