@@ -92,6 +92,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();
@@ -392,6 +393,7 @@ namespace AlraTia
             }
             catch (Exception)
             {
+                throw;
             }
             return dsMain;
         }
@@ -678,7 +680,7 @@ namespace AlraTia
                 {
                     ts.Rollback();
                     dt.Rows.Add(ex.Message);
-                    return;
+                    throw;
                 }
             }
             finally
@@ -905,6 +907,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();
@@ -977,6 +980,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsMain = dTable.DataSet;
                 dsMain.Clear();
                 dTable.Columns.Clear();
                 dTable.Columns.Add();

@@ -193,6 +193,7 @@ namespace AlraTia
                         {
                             isRollback = true;
                             tran.Rollback();
+                            AlraTiaPublic.SaveErrorLog(connString, CompanyID, StockID, "Auto", colObj[0], dsReturn.Tables[0].Rows[0]["ErrorMsg"].ToString());
                             return;
                         }
                         else if (colObj[0].ToString() == "-1")
@@ -212,12 +213,14 @@ namespace AlraTia
 
                             isRollback = true;
                             tran.Rollback();
+                            AlraTiaPublic.SaveErrorLog(connString, CompanyID, StockID, "Auto", colObj[0], dtCheck.Rows[0][0].ToString());
                             return;
                         }
                         else
                         {
                             isRollback = true;
                             tran.Rollback();
+                            AlraTiaPublic.SaveErrorLog(connString, CompanyID, StockID, "Auto", colObj[0], LgcGetRes.GetInfo("ckSaveError"));
                             return;
                         }
                     }
@@ -537,7 +540,7 @@ END
                 paramExec[0] = DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 10, arParameter[0]);
                 paramExec[1] = DataAccess.CreateInParam<string>("@StockID", DbType.String, 20, arParameter[1]);
                 paramExec[2] = DataAccess.CreateInParam<string>("@BoxCode", DbType.String, 40, arParameter[2]);
-                dsGet = DataAccess.RunProc(conn, paramExec, "spWMS_GetBoxDetialIsTransfer", false);
+                dsGet = DataAccess.RunProc(conn, paramExec, "spWMS_GetBoxDetialIsTransfer", true);
             }
             catch (Exception EX)
             {
@@ -599,7 +602,7 @@ ORDER BY A.ExpStorerCode,A.MaterialCode "
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
             return dsGet;
@@ -628,7 +631,7 @@ ORDER BY A.ExpStorerCode,A.MaterialCode "
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
             return dsGet;

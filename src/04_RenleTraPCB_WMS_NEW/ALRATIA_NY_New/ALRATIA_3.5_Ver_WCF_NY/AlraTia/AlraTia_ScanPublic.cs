@@ -180,6 +180,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
@@ -233,6 +234,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -301,6 +303,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -368,6 +371,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -403,6 +407,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
@@ -446,6 +451,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return "0";
         }
@@ -520,6 +526,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -637,6 +644,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -675,6 +683,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
@@ -724,6 +733,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -797,6 +807,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -868,6 +879,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                myDataSet = myDataTable.DataSet;
                 myDataSet.Clear();
                 myDataTable.Columns.Clear();
                 myDataTable.Columns.Add();
@@ -907,6 +919,7 @@ namespace AlraTia
             }
             catch (System.Exception ex)
             {
+                throw;
             }
             return ds;
         }
