@@ -245,6 +245,7 @@ namespace AlraTia
             }
             catch (Exception)
             {
+                throw;
             }
             return dsResult;
         }
