@@ -447,7 +447,7 @@ namespace AlraTia.Tests
 
         #region 3.3 AlraTia_MaterialStoreCheckConfirm2
         [Fact]
-        public void Confirm2_QueryOptionTypes_ReturnTheProcedureRows_OrNullOnError()
+        public void Confirm2_QueryOptionTypes_ReturnTheProcedureRows_OrThrowOnError()
         {
             data.Db.Seed("spWMS_GetPickTaskCheckData2", TestData.Table("BillNo", "W1", "W2"));
             data.Db.Seed("spWMS_GetCheckBillNoDetail", TestData.Table("StockID", "S01", "S02"));
@@ -460,7 +460,7 @@ namespace AlraTia.Tests
             Assert.Equal(new object[] { "C01", "W", "2026-01-01", "2026-01-31", "S01", "0", "CN" }, data.Params("spWMS_GetPickTaskCheckData2").Values);
             Assert.Equal(new object[] { "S01", "S02" }, Column(detail, "StockID"));
             Assert.Equal(new object[] { "C01", "'B1','B2'" }, data.Params("spWMS_GetCheckBillNoDetail").Values);
-            Assert.Null(Op2(Confirm2(), "GetCheckBillDetail", "C01", "B1"));
+            Assert.Equal("死锁", Assert.ThrowsAny<System.Exception>(() => Op2(Confirm2(), "GetCheckBillDetail", "C01", "B1")).Message);
         }
 
         [Fact]

@@ -157,6 +157,7 @@ namespace AlraTia
             }
             catch (Exception)
             {
+                throw;
             }
             return dsDetail;
         }
@@ -176,7 +177,7 @@ namespace AlraTia
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
             finally
             {
