@@ -115,8 +115,11 @@ namespace AlraTia.Tests
             Lgc_Bill_SubBase module = (Lgc_Bill_SubBase)data.Module("AlraTia_Oper_RecBoxAdj");
             List<string> where = new List<string> { "BillNo = 'B001'" };
 
-            Assert.Equal("0", module.SetBillStatus(data.Conn, "CN", TestData.Set(master), new DataTable(), master.Rows[0], AuditRow(""), false, "1", "4", where));
+            Assert.Equal("保存失败！", module.SetBillStatus(data.Conn, "CN", TestData.Set(master), new DataTable(), master.Rows[0], AuditRow(""), false, "1", "4", where));
             Assert.Contains("CheckDate =  GetDate()", data.Texts()[0]);
+            Assert.Equal("ROLLBACK", data.Texts().Last());
+            DataSet refused = module.SetBillStatus2(data.Conn, "CN", TestData.Set(master), new DataTable(), master.Rows[0], AuditRow(""), false, "1", "4", where);
+            Assert.Equal("保存失败！", refused.Tables[0].Rows[0][0]);
             Assert.Equal("ROLLBACK", data.Texts().Last());
 
             data.Db.SeedError("Wms_TestMaster", "死锁");

@@ -142,6 +142,7 @@ namespace AlraTia
                 else
                 {
                     tran.Rollback();
+                    if (ret == "0") ret = LgcGetRes.GetInfo("ckSaveError");
                 }
             }
             catch (Exception ex)
@@ -234,6 +235,11 @@ namespace AlraTia
                 else
                 {
                     tran.Rollback();
+                    if (errData.Rows.Count == 0)
+                    {
+                        errData.Columns.Add();
+                        errData.Rows.Add(new object[] { LgcGetRes.GetInfo("ckSaveError") });
+                    }
                 }
             }
             catch (Exception ex)
