@@ -67,6 +67,7 @@ namespace AlraTia
             }
             catch (Exception e)
             {
+                ds = dt.DataSet;
                 ds.Clear();
                 dt.Columns.Clear();
                 dt.Columns.Add();

@@ -94,6 +94,7 @@ namespace AlraTia
             }
             catch (Exception err)
             {
+                dsRe = dtRe.DataSet;
                 dsRe.Clear();
                 dtRe.Columns.Clear();
                 dtRe.Columns.Add();

@@ -91,6 +91,7 @@ namespace AlraTia
             }
             catch (Exception ex) //捕获错误
             {
+                ds_Err = dt_Err.DataSet;
                 ds_Err.Clear();
                 dt_Err.Columns.Clear();
                 dt_Err.Columns.Add();

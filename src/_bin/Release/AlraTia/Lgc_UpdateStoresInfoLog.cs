@@ -80,6 +80,7 @@ namespace AlraTia
             }
             catch (Exception ex)
             {
+                dsReturn = checkTableCErrInfo.DataSet;
                 dsReturn.Clear();
                 checkTableCErrInfo.Columns.Clear();
                 checkTableCErrInfo.Columns.Add();
