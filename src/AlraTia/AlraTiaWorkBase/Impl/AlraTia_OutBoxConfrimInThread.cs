@@ -114,10 +114,12 @@ FROM   BoxInfo a
                 DataRow dr = dsReturnInfo.Tables[0].Rows[0];
                 if (dr["ErrorCode"].ToString() == "1")
                 {
+                    return null;
                 }
                 else
                 {
                     string m = dr["ErrorMsg"].ToString();
+                    dt_Err.Rows.Add(new string[] { m });
                 }
 
                 dt_Err.Rows.Add(new string[] { "已经出库确认,但产生出库单据失败,请再次产生出库单据!" });
@@ -125,6 +127,7 @@ FROM   BoxInfo a
             }
             catch (Exception ex)
             {
+                dt_Err.Rows.Add(new string[] { ex.Message });
                 dt_Err.Rows.Add(new string[] { "已经出库确认,但产生出库单据失败,请再次产生出库单据!" });
                 return ds_Err;
             }
@@ -201,7 +204,7 @@ Select @BillNo";
         {
             string procSQL = @"declare @p5 int;";
             procSQL += " exec SP_GETNEXTID" + " @COMCODE='" + SqlEscape(companyID) + "',";
-            procSQL += "@OBJID='" + SqlEscape(objID) + "', @ISUPDATE=1, @ID=@p5 output;";
+            procSQL += "@OBJID='" + SqlEscape(objID) + "', @ISUPDATE=" + isUpdate + ", @ID=@p5 output;";
             procSQL += " select @p5;";
 
             //执行SQL语句
