@@ -192,7 +192,7 @@ Exec spWms_Inv_GetStockPersonTaskInfo @CompanyID, @StockIDS, @StartDate, @EndDat
             }
             if (ErrorMsg.Length >= 999)
             {
-                ErrorMsg = ErrorMsg.Substring(0, 198);
+                ErrorMsg = ErrorMsg.Substring(0, 998);
             }
             string companyValue = CompanyID == null ? null : CompanyID.Replace("'", "''");
             string stockValue = StockID == null ? null : StockID.Replace("'", "''");
@@ -263,7 +263,7 @@ Exec spWms_Inv_GetStockPersonTaskInfo @CompanyID, @StockIDS, @StartDate, @EndDat
                 {
                     Stream errorResponse = ex.Response.GetResponseStream();
                     string errorMsg = InStream2String(errorResponse);
-                    result.httpCode = ex.Status.ToString();
+                    result.httpCode = Convert.ToInt32(((HttpWebResponse)ex.Response).StatusCode).ToString();
                     result.message = "错误信息:" + errorMsg;
                 }
                 else
