@@ -26,7 +26,8 @@ namespace AlraTia.WaybillCode
 
             string sqlInLog = @"
 DECLARE @LogID INT
-SELECT @LogID = max(LogID) + 1 FROM EWS_Log_GetWaybill
+BEGIN TRAN
+SELECT @LogID = max(LogID) + 1 FROM EWS_Log_GetWaybill WITH (UPDLOCK, HOLDLOCK)
 IF @LogID IS NULL SET @LogID = 1
 
 INSERT INTO EWS_Log_GetWaybill(LogID, ObjectId, ModuleCode, Flag, OutBillID, OrderBillNo, CpCode, Province, City, District, Town,
@@ -42,6 +43,7 @@ INSERT INTO EWS_Log_GetWaybill(LogID, ObjectId, ModuleCode, Flag, OutBillID, Ord
          INNER JOIN EWS_Out_OrderMaster d ON c.OutBillID = d.OutBillID
          LEFT JOIN EWS_Out_OrderReceiverInfo e ON d.OutBillID = e.OutBillID
   WHERE  a.CompanyID = '{0}' AND a.StockID = '{1}' AND a.WaveBillNo = '{2}' AND d.WaybillCode = ''
+COMMIT TRAN
 
 SELECT LogID From EWS_Log_GetWaybill Where LogID = @LogID
 ";
@@ -98,7 +100,8 @@ WHERE  a.LogID = {0}";
 
             string sqlInLog = @"
 DECLARE @LogID INT
-SELECT @LogID = max(LogID) + 1 FROM EWS_Log_GetWaybill
+BEGIN TRAN
+SELECT @LogID = max(LogID) + 1 FROM EWS_Log_GetWaybill WITH (UPDLOCK, HOLDLOCK)
 IF @LogID IS NULL SET @LogID = 1
 
 INSERT INTO EWS_Log_GetWaybill(LogID, ObjectId, ModuleCode, Flag, OutBillID, OrderBillNo, CpCode, Province, City, District, Town,
@@ -112,6 +115,7 @@ INSERT INTO EWS_Log_GetWaybill(LogID, ObjectId, ModuleCode, Flag, OutBillID, Ord
          INNER JOIN EWS_Out_OrderMaster b ON a.OutBillID = b.OutBillID
          LEFT JOIN EWS_Out_OrderReceiverInfo c ON a.OutBillID = c.OutBillID
   WHERE  a.CompanyID = '{0}' AND a.PickBillNo = '{1}' AND b.WaybillCode = ''
+COMMIT TRAN
 
 SELECT LogID From EWS_Log_GetWaybill Where LogID = @LogID
 ";
