@@ -143,7 +143,7 @@ namespace AlraTia.Tests
         }
 
         [Fact]
-        public void MaterialOutTran_WMS_BoxTran_QueriesTheBox_OrGivesNullOnError()
+        public void MaterialOutTran_WMS_BoxTran_QueriesTheBox_OrThrowsOnError()
         {
             Lgc_Bill_Base m = data.Module("AlraTia_MaterialOutTran");
             data.Db.Seed("spWMS_GetBoxDetial4BoxOutTran", TestData.Table("BoxCode", "X1", "X2"));
@@ -151,7 +151,7 @@ namespace AlraTia.Tests
 
             Assert.Equal(2, m.ExecEspecialOperate2(data.Conn, "CN", "WMS_BoxTran", new[] { "C01", "S1", "X1", "2" }).Tables[0].Rows.Count);
             Assert.Equal(new object[] { "C01", "S1", "X1", 2 }, data.Params("spWMS_GetBoxDetial4BoxOutTran").Values);
-            Assert.Null(m.ExecEspecialOperate2(data.Conn, "CN", "WMS_BoxTran", new[] { "C01", "S1", "X1", "2" }));
+            Assert.Equal("超时", Assert.ThrowsAny<System.Exception>(() => m.ExecEspecialOperate2(data.Conn, "CN", "WMS_BoxTran", new[] { "C01", "S1", "X1", "2" })).Message);
             Assert.Empty(m.ExecEspecialOperate2(data.Conn, "CN", "NoSuchOption", new string[0], new DataSet()).Tables);
         }
 

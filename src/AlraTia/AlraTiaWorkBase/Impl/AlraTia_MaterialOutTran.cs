@@ -226,6 +226,7 @@ namespace AlraTia
             }
             catch (Exception ex) //捕获错误:
             {
+                throw;
             }
 
             return ds;
