@@ -61,7 +61,7 @@ namespace AlraTia
             {
                 SqlStr = @"delete from Wms_PersonTaskGroup where CompanyID = @CompanyID and StockID in ({0}) and Yearv = @Yearv and Monthv = @Monthv ";
             }
-            List<IDbDataParameter> parms = new List<IDbDataParameter> { DataAccess.CreateInParam("@CompanyID", DbType.String, 50, CompanyID), DataAccess.CreateInParam("@Yearv", DbType.String, 50, Yearv), DataAccess.CreateInParam("@Monthv", DbType.String, 50, Monthv) };
+            List<IDbDataParameter> parms = new List<IDbDataParameter> { GetDBParamString("@CompanyID", 50, CompanyID), GetDBParamString("@Yearv", 50, Yearv), GetDBParamString("@Monthv", 50, Monthv) };
             string sql = string.Format(SqlStr, SqlInParams(stockList, "StockID", parms), string.IsNullOrWhiteSpace(personnelList) ? "" : SqlInParams(personnelList, "PersonnelID", parms));
             List<string> ls = AlraTia_Base.GetAllRowSaveSql("Wms_PersonTaskGroup", dsParameter.Tables[0]);
 
