@@ -29,10 +29,9 @@ namespace AlraTia
         /// </summary>
         public static LgcPUB.Lgc_Bill_Base Factory(string moduleName)
         {
-            string LgcChildClassKey = moduleName;
-            if (moduleNameDic.ContainsKey(LgcChildClassKey))
+            if (moduleNameDic.ContainsKey(moduleName))
             {
-                string LgcChildClassName = moduleNameDic[LgcChildClassKey];
+                string LgcChildClassName = moduleNameDic[moduleName];
                 System.Runtime.Remoting.ObjectHandle objChildClass = Activator.CreateInstance(null, LgcChildClassName);
                 return (Lgc_Bill_SubBase)objChildClass.Unwrap();
             }

@@ -280,7 +280,7 @@ namespace AlraTia
             parmForCheck[0] = DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 0, companyID);
             parmForCheck[1] = DataAccess.CreateInParam<string>("@BillNo", DbType.String, 0, billNo);
             parmForCheck[2] = DataAccess.CreateInParam<string>("@BillTypeID", DbType.String, 0, billType);
-            parmForCheck[3] = DataAccess.CreateInParam<int>("@AuditType", DbType.Int32, 0, Convert.ToInt32(2));
+            parmForCheck[3] = DataAccess.CreateInParam<int>("@AuditType", DbType.Int32, 0, 2);
             parmForCheck[4] = DataAccess.CreateInParam<string>("@FormLang", DbType.String, 0, sysLang);
             parmForCheck[5] = DataAccess.CreateOutParam<int>("@RetVal", DbType.Int32, 1);
 
