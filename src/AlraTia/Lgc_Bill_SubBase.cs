@@ -446,13 +446,13 @@ namespace AlraTia
             parms[3] = DataAccess.CreateInParam<string>("@FormLang", DbType.String, 10, sysLang);
             parms[4] = DataAccess.CreateOutParam<int>("@RetVal", System.Data.DbType.Int32, -1);
 
-            string[] outParmNames = null;
+            string[] outParmValues = null;
 
-            DataSet ds = DataAccess.RunProc(DataAccess.GetConn(connString), "spSD_BackAuditCheckBill", parms, new string[] { "@RetVal" }, out outParmNames, true);
+            DataSet ds = DataAccess.RunProc(DataAccess.GetConn(connString), "spSD_BackAuditCheckBill", parms, new string[] { "@RetVal" }, out outParmValues, true);
 
-            if (outParmNames.Length > 0 && outParmNames[0].Trim() != string.Empty)
+            if (outParmValues.Length > 0 && outParmValues[0].Trim() != string.Empty)
             {
-                Int32.TryParse(outParmNames[0], out retVal);
+                Int32.TryParse(outParmValues[0], out retVal);
             }
             else
             {
