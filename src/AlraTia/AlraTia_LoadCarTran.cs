@@ -67,18 +67,18 @@ namespace AlraTia
                 {
                     if (OutValue[0].ToString() == "-1")
                     {
-                        DataTable dtAAA = new DataTable();
-                        dtAAA.TableName = "dtCheck";
+                        DataTable dtCheck = new DataTable();
+                        dtCheck.TableName = "dtCheck";
                         ds_Err.Tables.Clear(); //不然会出现“在一个数据集内已可以有一个 DataTable 为‘dt_Err’。那是因为有TABLE和这个dt_Err名重复
                         if (ds_Err.Tables.Count == 0)
                         {
-                            ds_Err.Tables.Add(dtAAA);
+                            ds_Err.Tables.Add(dtCheck);
                         }
 
                         ds_Err.Clear();
-                        dtAAA.Columns.Clear();
-                        dtAAA.Columns.Add();
-                        dtAAA.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveError") });
+                        dtCheck.Columns.Clear();
+                        dtCheck.Columns.Add();
+                        dtCheck.Rows.Add(new string[] { LgcGetRes.GetInfo("ckSaveError") });
                         ErrCek = true;
                         trans.Rollback();
                         return ds_Err;
