@@ -15,7 +15,7 @@ namespace AlraTia
         public override DataSet SaveBill2(string connString, string sysLang, DataSet fieldDataSet, DataSet changeDataSet)
         {
             string CompanyID = changeDataSet.Tables[0].Rows[0]["CompanyID"].ToString();
-            string OperPerson = changeDataSet.Tables[0].Rows[0]["LogID"].ToString();
+            string LogID = changeDataSet.Tables[0].Rows[0]["LogID"].ToString();
             string BillTypeID = changeDataSet.Tables[0].Rows[0]["BillTypeID"].ToString();
             bool result = false;
             DataTable dt = new DataTable();
@@ -28,7 +28,7 @@ namespace AlraTia
             //汇总子类处理后形成的sql语句集
             IList<string> ls = LgcBase.objMakeSql.CreateSaveSql(fieldDataSet, changeDataSet);
             //【校验单据】
-            IDbDataParameter[] arPara = AlraTiaPublic.CreateSPWMSUpdateStoreParam(CompanyID, OperPerson, BillTypeID, "", 0, "", sysLang);
+            IDbDataParameter[] arPara = AlraTiaPublic.CreateSPWMSUpdateStoreParam(CompanyID, LogID, BillTypeID, "", 0, "", sysLang);
 
             IDbConnection conntran = DataAccess.GetConn(connString);
             IDbTransaction tran = DataAccess.OpenTrans(conntran);
