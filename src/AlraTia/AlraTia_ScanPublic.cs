@@ -1,1081 +1,799 @@
 using System;
-using System.Text;
-using System.Linq;
 using System.Data;
 using System.Data.SqlClient;
-using System.Collections.Generic;
+using System.Web;
 using DBACCESS;
-using System.Resources;
+using System.Text;
+using AlraTia;
+
 namespace AlraTia
 {
-    /// <summary>
-    /// 盘点作业-公共
-    /// </summary>
     public partial class AlraTia_ScanPublic : AlraTia_Base
     {
-        #region 根据箱码获取信息 WMS_GetPrintBoxDetail
-        private DataSet ExecWMS_GetPrintBoxDetail(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            bool hasError = false;
-            var dt = new DataTable();
-            var ds = new DataSet();
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
-            {
-                ds = DataAccess.TranRunProc("spWMS_GetPrintBoxDetail", dbParams, trans, strColumn, out strResult);
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    DataTable dtetp = new DataTable();
-                    dtetp.TableName = "dtCheck";
-
-                    ds.Tables.Clear();
-                    if (ds.Tables.Count == 0)
-                    {
-                        ds.Tables.Add(dtetp);
-                    }
-                    ds.Clear();
-                    dtetp.Columns.Clear();
-                    dtetp.Columns.Add();
-                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
-
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds = dt.DataSet;
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
-                {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-
-            return ds;
-        }
-        #endregion
-
-        #region 更新产品特征 WMS_UpdateStorerMove
-        private DataSet ExecWMS_UpdateStorerMove(string connString, string optionType, string sysLang, DataSet dsParameter)
-        {
-            bool hasError = false;
-
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = dbParams = CreateUpdateReceiptDetailParam(optionType, dsParameter, sysLang);
-
-            //上传
-            IList<string> insertStringList = new List<string>();
-            StringBuilder sbInsert = new StringBuilder();
-            List<IDbDataParameter> qtyParams = new List<IDbDataParameter>();
-            sbInsert.Clear();
-            sbInsert.Append(" Create Table #MasterStorerMove(StorerID varchar(60),MaterialID varchar(60),MaterialCode nvarchar(60),MaterialShortName nvarchar(60),SizeID varchar(60),Qty numeric(24,6),NewStorerID varchar(100)) ");
-            insertStringList.Add(sbInsert.ToString());
-            sbInsert.Clear();
-            foreach (DataRow Dr in dsParameter.Tables[0].Rows)
-            {
-                sbInsert.Append(" Insert into #MasterStorerMove(StorerID,MaterialID,MaterialCode,MaterialShortName,SizeID,Qty,NewStorerID) ");
-                sbInsert.Append(" Select '" + Dr["StorerID"].ToString().Replace("'", "''") + "','" + Dr["MaterialID"].ToString().Replace("'", "''") + "' ");
-                sbInsert.Append(" ,'" + Dr["MaterialCode"].ToString().Replace("'", "''") + "','" + Dr["MaterialShortName"].ToString().Replace("'", "''") + "','" + Dr["SizeID"].ToString().Replace("'", "''") + "',@DwUpQty" + qtyParams.Count + ",'" + Dr["NewStorerID"].ToString().Replace("'", "''") + "'");
-                qtyParams.Add(DataAccess.CreateInParam<string>("@DwUpQty" + qtyParams.Count, DbType.String, 0, Dr["DwUpQty"].ToString()));
-            }
-            insertStringList.Add(sbInsert.ToString());
-
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
-            {
-                DataAccess.TranExecuteNonQuery(trans, insertStringList[0]);
-                DataAccess.TranExecuteNonQuery(trans, insertStringList[1], qtyParams.ToArray());
-
-                ds = DataAccess.TranRunProc("spWMS_UpdateStorerMove", dbParams, trans, strColumn, out strResult);
-
-                if (ds.Tables.Count > 0
-                    && ds.Tables[0].Rows.Count > 0
-                    )
-                {
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    DataTable dtetp = new DataTable();
-                    dtetp.TableName = "dtCheck";
-
-                    ds.Tables.Clear();
-                    if (ds.Tables.Count == 0)
-                    {
-                        ds.Tables.Add(dtetp);
-                    }
-                    ds.Clear();
-                    dtetp.Columns.Clear();
-                    dtetp.Columns.Add();
-                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
-
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds = dt.DataSet;
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
-                {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-
-            return ds;
-        }
-        
-
-        private DataSet ExecWMS_UpdateStorerMove2(string connString, string optionType, string sysLang, string[] arParameter, DataSet dsParameter)
-        {
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
-
-            dt = dsParameter.Tables[0];
-            IDbDataParameter[] dbParams = new IDbDataParameter[8];
-            dbParams[0] = DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 10, arParameter[0].ToString());
-            dbParams[1] = DataAccess.CreateInParam<string>("@StockID", DbType.String, 20, arParameter[1].ToString());
-            dbParams[2] = DataAccess.CreateInParam<string>("@StorerID", DbType.String, 20, arParameter[2].ToString());
-            dbParams[3] = DataAccess.CreateInParam<string>("@NewStorerID", DbType.String, 20, arParameter[3].ToString());
-            dbParams[4] = DataAccess.CreateInParam<string>("@MoveType", DbType.String, 20, arParameter[4].ToString());
-            dbParams[5] = DataAccess.CreateInParam<string>("@PersonnelID", DbType.String, 20, arParameter[5].ToString());
-            dbParams[6] = DataAccess.CreateInParam<string>("@Operator", DbType.String, 20, arParameter[6].ToString());
-            dbParams[7] = DataAccess.CreateInOutParam<int>("@RetVal", DbType.Int16, 2, -1);
-
-            string strInsert = " CREATE TABLE #StorerInvMove( MaterialID VARCHAR(60) not null, SizeID VARCHAR(60)  not null, Qty int  not null)";
-
-            List<string> strSaveList = AlraTia_Base.GetAllRowSaveSql("#StorerInvMove", dt);
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
-            {
-                DataAccess.TranExecuteNonQuery(trans, strInsert);
-                DataAccess.TranExecuteNonQuery(trans, (IList<string>)strSaveList);
-
-                ds = DataAccess.TranRunProc("spWMS_UpdateStorerUpDownDetail", dbParams, trans, strColumn, out strResult);
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                trans.Rollback();
-                ds = new DataSet();
-                ds.Tables.Add().Columns.Add();
-                ds.Tables[0].Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-            return ds;
-
-        }
-        
-        #endregion
-
-        #region 打印参数设置保存
+        #region 推送发货明细
         /// <summary>
-        ///打印参数设置保存
+        /// 推送发货明细
         /// </summary>
-        /// <param name="connString"></param>
-        /// <param name="arParameter"></param>
-        /// <returns></returns>
-        private string ExecEWMS_PrintParamSet(string connString, string[] arParameter)
+        /// <param name="connString">数据库</param>
+        /// <param name="CompanyID">公司</param>
+        /// <param name="WaveBillNo">波次单</param>
+        /// <param name="DataType">推送单据类型 0:拣货信息,1:出货单信息</param>
+        /// <returns>错误信息</returns>
+        public static string Send_OutStorer(string connString, string CompanyID, string WaveBillNo, string DataType)
         {
-            string strRetVal = "-1";
-
-            DataTable aDt = new DataTable();
-
-            string searchnumber = arParameter[1].ToString();
-            string printsetting = arParameter[2].ToString();
-
-            string searchsql = @"SELECT TOP 1 1 FROM WMS_Set_Config WHERE CompanyID = '{0}' AND Type = 1 AND Operator = '{1}'";
-            DataTable searchdt = DataAccess.ExecDataTableQuery(connString, string.Format(searchsql, arParameter[0].ToString().Replace("'", "''"),
-                                    arParameter[3].ToString().Replace("'", "''")));
-
-            if (isNull(searchdt))
+            string strRetValue = Send_CreateOutStorer(connString, CompanyID, WaveBillNo);
+            if ("0" == DataType)
             {
-                searchsql = @"INSERT dbo.WMS_Set_Config( CompanyID , Type,TypeName, Condition ,Operator , Remark, ModifyDTM )
-VALUES  ( '{0}' ,1, '{2}' , '{3}' ,'{1}','电商仓储打印设置', GETDATE())";
-            }//新增信息
+                string sqIDataType = @"
+SELECT *
+FROM   WMS_Send_OutStorer
+WHERE  CompanyID = '{0}' AND WaveBillNo = '{1}' AND DataType = '{2}' AND SendStatus <> 1
+";
+                DataTable dtData = DBACCESS.DataAccess.ExecDataTableQuery(connString, string.Format(sqIDataType, SF(CompanyID), SF(WaveBillNo), SF(DataType)));
+                if (isNull(dtData))
+                {
+                    return strRetValue;
+                }
+                //获取配置信息
+                DataTable dtConfig = DBACCESS.DataAccess.ExecDataTableQuery(connString, @"Select * From SDI_Config where SysTpye = 'SendPickInfo'");
+                if (isNull(dtConfig))
+                {
+                    strRetValue = "推送的配置信息不存在,请配置推送接口";
+                    AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Error", strRetValue);
+                    return strRetValue;
+                }
+                string UrlPick = dtConfig.Select(" CKey = 'URL' ")[0]["CValue"].ToString();
+
+                string sqlPick = @"
+SELECT a.ExpStorerID, a.ExpStorerCode, b.BarCode, SUM(a.Qty) Qty
+FROM   Wms_PickTaskPickDetail a INNER JOIN SD_Mat_MaterialSize b ON a.MaterialID = b.MaterialID AND a.SizeID = b.SizeID
+WHERE  CompanyID = '{0}' AND BillNo = '{1}'
+GROUP BY a.ExpStorerID, a.ExpStorerCode, b.BarCode
+";
+                DataTable dtPickData = DBACCESS.DataAccess.ExecDataTableQuery(connString, string.Format(sqlPick, SF(CompanyID), SF(WaveBillNo)));
+                if (isNull(dtPickData))
+                {
+                    strRetValue = "获取拣货信息:null";
+                    AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Error", strRetValue);
+                    return strRetValue;
+                }
+                string sqlUpDataSend = @"
+UPDATE a
+SET    a.SendStatus = '{4}', a.SendResult = '{5}', a.SendUrl = '{6}', a.SendData = '{7}', a.SendTime = getdate()
+FROM   WMS_Send_OutStorer a
+WHERE  a.CompanyID = '{0}' AND a.WaveBillNo = '{1}' AND a.DataType = '{2}' AND a.StorerCode = '{3}'
+";
+                strRetValue = "1";
+                string data = "";
+                foreach (DataRow dr in dtData.Rows)
+                {
+                    string StorerCode = dr["StorerCode"].ToString();
+                    AlraTia.Bean.BKPickMaster bKPicMaster = new AlraTia.Bean.BKPickMaster(WaveBillNo, StorerCode);
+                    DataRow[] drDetail = dtPickData.Select(string.Format(" ExpStorerCode = '{0}'", StorerCode));
+                    foreach (DataRow drSDetail in drDetail)
+                    {
+                        string BarCode = drSDetail["BarCode"].ToString();
+                        int Qty = AlraTiaPublic.ToInt(drSDetail["Qty"].ToString());
+                        AlraTia.Bean.BKPickDetail bKPickDetail = new AlraTia.Bean.BKPickDetail(BarCode, Qty);
+                        bKPicMaster.details.Add(bKPickDetail);
+                    }
+                    data = Newtonsoft.Json.JsonConvert.SerializeObject(bKPicMaster);
+                    AlraTiaPublic.PostResult pr = AlraTiaPublic.PostJson(UrlPick, data);
+                    if ("200" == pr.httpCode)
+                    {
+                        DBACCESS.DataAccess.ExecuteNonQuery(connString, string.Format(sqlUpDataSend, SF(CompanyID), SF(WaveBillNo), SF(DataType), SF(StorerCode), SF("1"), SF(""), SF(UrlPick), SF(data)));
+                        AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Success", StorerCode);
+                    }
+                    else
+                    {
+                        DBACCESS.DataAccess.ExecuteNonQuery(connString, string.Format(sqlUpDataSend, SF(CompanyID), SF(WaveBillNo), SF(DataType), SF(StorerCode), SF("-1"), SF(pr.message), SF(UrlPick), SF(data)));
+                        strRetValue = "推送失败:" + StorerCode + pr.httpCode + pr.message;
+                        AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Error", strRetValue);
+                    }
+                }
+                return strRetValue;
+            }
             else
             {
-                searchsql = @"UPDATE WMS_Set_Config SET Condition = '{3}',ModifyDTM = GETDATE() WHERE CompanyID = '{0}' AND Operator = '{1}' AND Type = 1";
+                strRetValue = "暂不支持拣货信息之外的推送";
+                AlraTiaPublic.SaveErrorLog(connString, CompanyID, WaveBillNo, "Send_OutStorer" + DataType, "Error", strRetValue);
+                return strRetValue;
             }
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            try
-            {
-                DataAccess.TranExecuteNonQuery(trans, string.Format(searchsql
-                             , arParameter[0].ToString().Replace("'", "''")
-                             , arParameter[3].ToString().Replace("'", "''")
-                             , searchnumber.Replace("'", "''")
-                             , printsetting.Replace("'", "''")
-                             )
-                        );
-
-                trans.Commit();
-                strRetVal = "1";
-            }
-            catch (Exception err)
-            {
-                trans.Rollback();
-                return strRetVal = err.Message;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-            return strRetVal;
-
         }
-        #endregion
-        
-        #region 更新产品条码 WMS_UpdateMaterialBarCode
 
-        private DataSet ExecWMS_UpdateMaterialBarCode(string connString, string optionType, string sysLang, DataSet dsParameter)
-        {
-            bool hasError = false;
-
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            IList<string> insertStringList = new List<string>();
-            StringBuilder sbInsert = new StringBuilder();
-
-            foreach (DataRow Dr in dsParameter.Tables[0].Rows)
-            {
-                sbInsert.Clear();
-                sbInsert.Append(" Update SD_Mat_Material Set ModifyDTM = GetDate() ");
-                sbInsert.Append(" Where MaterialID = '" + Dr["MaterialID"].ToString().Replace("'", "''") + "' ");
-                sbInsert.Append(" Update SD_Mat_MaterialParam Set ModifyDTM = GetDate() ");
-                sbInsert.Append(" Where MaterialID = '" + Dr["MaterialID"].ToString().Replace("'", "''") + "' ");
-                sbInsert.Append(" Update SD_Mat_MaterialSize Set BarCode  = '" + Dr["NewBarCode"].ToString().Replace("'", "''") + "' ");
-                sbInsert.Append(" Where MaterialID = '" + Dr["MaterialID"].ToString().Replace("'", "''") + "' and SizeID = '" + Dr["SizeID"].ToString().Replace("'", "''") + "' ");
-                if (optionType.ToUpper() == ("WMS_UpdateMaterialBarCode").ToUpper())
-                {
-                    sbInsert.Append(" Update Wms_MaterialSizeBarDetail Set AllowUsed = 0 ");
-                    sbInsert.Append(" Where CompanyID = '" + Dr["CompanyID"].ToString().Replace("'", "''") + "' and WaveBillNo = '" + Dr["WaveBillNo"].ToString().Replace("'", "''") + "' ");
-                    sbInsert.Append(" and Sequence = '" + Dr["Sequence"].ToString().Replace("'", "''") + "' ");
-                }
-                insertStringList.Add(sbInsert.ToString());
-            }
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            try
-            {
-                DataAccess.TranExecuteNonQuery(trans, insertStringList);
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
-                {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-
-            return ds;
-        }
         #endregion
 
-        #region 作废订单单据状态同步
-        private string ExecWmsUpDateOutBillStatus(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            string strRetVal = string.Empty;
-
-            string strOrderNo = string.Empty;
-            string strBillTypeID = string.Empty;
-            string strCompanyID = string.Empty;
-            string strWmsStatus = string.Empty;
-
-            if (arParameter.Length < 4)
-            {
-                return "-1";
-            }
-            strCompanyID = arParameter[0].ToString();  //公司编码
-            strOrderNo = arParameter[1].ToString();     //订单号
-            strBillTypeID = arParameter[2].ToString();  //单据类型
-            strWmsStatus = arParameter[3].ToString();  //订单状态
-
-            StringBuilder sbBill = new StringBuilder();
-            sbBill.Clear();
-            sbBill.Append(" Insert into #BillListTable(CompanyID,Sequence,SourceBillTypeID,SourceBillNo,WmsStatus) ");
-            sbBill.Append(" Select '" + strCompanyID.Replace("'", "''") + "' CompanyID,'0001' Sequence,'" + strBillTypeID.Replace("'", "''") + "' SourceBillTypeID,'" + strOrderNo.Replace("'", "''") + "' SourceBillNo,'" + strWmsStatus.Replace("'", "''") + "' WmsStatus ");
-
-            strRetVal = AlraTiaPublic.SyncBillWmsStatus(connString, sysLang, new string[] { strCompanyID, sysLang, sbBill.ToString() });
-
-            return strRetVal;
-        }
-        #endregion
-
-        #region 获取爆旦
-        private DataSet ExecWMS_GetMaterialSowingData(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetMaterialSowingData");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 获取拣货相关单据  WMS_GetTaskProjectBillNo
-        private DataSet ExecWMS_GetTaskProjectBillNo(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetTaskProjectBillNo");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 获取拣货核对数据  WMS_GetPickTaskCheckData
-        private DataSet ExecWMS_GetPickTaskCheckData(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetTaskProjectBillNo");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 检验出库单据是否配货完成 WMS_GetCheckSourceBillNo
-        private DataSet ExecWMS_GetCheckSourceBillNo(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetTaskProjectSourceBillNo");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 获取拣货、爆旦来源单据号 WMS_GetTaskProjectSourceBillNo
-        private DataSet ExecWMS_GetTaskProjectSourceBillNo(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetTaskProjectSourceBillNo");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 作业查询获取源单
-        private DataSet ExecWMS_GetTaskProjectSourceBillNo2(string connString, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = new IDbDataParameter[5];
-            var CompanyID = arParameter[0].ToString();              //电商公司
-            var StockID = arParameter[1].ToString();                //仓库
-            var BillTypeID = arParameter[2].ToString();             //单据类型
-            var PersonnelID = arParameter[3].ToString();            //人员
-            dbParams[0] = DataAccess.CreateInParam<string>("@CompanyID", System.Data.DbType.String, 10, CompanyID);
-            dbParams[1] = DataAccess.CreateInParam<string>("@StockID", System.Data.DbType.String, 0, StockID);
-            dbParams[2] = DataAccess.CreateInParam<string>("@BillTypeID", System.Data.DbType.String, 20, BillTypeID);
-            dbParams[3] = DataAccess.CreateInParam<string>("@PersonnelID", System.Data.DbType.String, 20, PersonnelID);
-            dbParams[4] = DataAccess.CreateInParam<string>("@FormLang", System.Data.DbType.String, 2, sysLang);
-            try
-            {
-                return DataAccess.RunProc(connString, dbParams, "spWMS_GetTaskProjectSourceBillNo2");
-
-            }
-            catch (Exception err)
-            {
-                throw err;
-            }
-        }
-        #endregion
-
-        #region 获取产品打印数据 WMS_GetMaterialPrintData
-        private DataSet ExecWMS_GetMaterialPrintData(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetMaterialPrintData");
-            }
-            catch (Exception err)
-            {
-                throw err;
-            }
-            return result;
-        }
-        #endregion
-
-        #region 获取箱码打印数据 WMS_GetPrintBoxLabelData
-        private DataSet ExecWMS_GetPrintBoxLabelData(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetPrintBoxLabelData");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 作废产品
-        private DataSet ExecWMS_DeleteStyleRecDetail(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            bool hasError = false;
-            var dt = new DataTable();
-            var ds = new DataSet();
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            var sqlList = new List<string>();
-            StringBuilder sbSQL = new StringBuilder();
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
-            {
-                ds = DataAccess.TranRunProc("spWMS_DeleteStyleRecDetail", dbParams, trans, strColumn, out strResult);
-
-                if (ds.Tables.Count > 0
-                    && ds.Tables[0].Rows.Count > 0
-                    )
-                {
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    DataTable dtetp = new DataTable();
-                    dtetp.TableName = "dtCheck";
-
-                    ds.Tables.Clear();
-                    if (ds.Tables.Count == 0)
-                    {
-                        ds.Tables.Add(dtetp);
-                    }
-                    ds.Clear();
-                    dtetp.Columns.Clear();
-                    dtetp.Columns.Add();
-                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
-
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds = dt.DataSet;
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
-                {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-            return ds;
-        }
-        #endregion
-
-        #region 作业查询获取数据 WMS_GetScanTaskSearchData
-        private DataSet ExecWMS_GetScanTaskSearchData(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateSearchParam(optionType, arParameter, sysLang);
-
-            DataSet result = null;
-
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetScanTaskSearchData");
-
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-
-        }
-
-        private IDbDataParameter[] CreateSearchParam(string optionType, string[] arParameter, string sysLang)
-        {
-
-            StringBuilder sbStr = new StringBuilder();
-
-            IDbDataParameter[] dbParams = null;
-            if (optionType.ToUpper() == "WMS_GetScanTaskSearchData".ToUpper())
-            {
-                dbParams = new IDbDataParameter[9];
-                dbParams[0] = DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 100, arParameter[0].ToString());
-                dbParams[1] = DataAccess.CreateInParam<string>("@BillNo", DbType.String, 0, arParameter[1].ToString());
-                dbParams[2] = DataAccess.CreateInParam<string>("@BillTypeID", DbType.String, 0, arParameter[2].ToString());
-                dbParams[3] = DataAccess.CreateInParam<string>("@SourceBillNo", DbType.String, 0, arParameter[3].ToString());
-                dbParams[4] = DataAccess.CreateInParam<string>("@SourceBillType", DbType.String, 0, arParameter[4].ToString());
-                dbParams[5] = DataAccess.CreateInParam<string>("@BoxCode", DbType.String, 0, arParameter[5].ToString());
-                dbParams[6] = DataAccess.CreateInParam<string>("@MaterialID", DbType.String, 0, arParameter[6].ToString());
-                dbParams[7] = DataAccess.CreateInParam<string>("@StockID", DbType.String, 0, arParameter[7].ToString());
-                dbParams[8] = DataAccess.CreateInParam<string>("@FormLang", DbType.String, 10, sysLang);
-            }
-
-            return dbParams;
-        }
-        #endregion
-
-        #region 拣货 WMS_MaterialPickTask
+        #region 获取补推的数据
         /// <summary>
-        /// 拣货
+        /// 获取拣货明细或者出货明细数据
         /// </summary>
-        /// <param name="connString"></param>
-        /// <param name="optionType"></param>
-        /// <param name="sysLang"></param>
-        /// <param name="dsParameter"></param>
+        /// <param name="connString">数据库连接</param>
+        /// <param name="arParameter">1公司2库ID3单号4数据类型5推送状态6开始时间字符7结束时间字符</param>
         /// <returns></returns>
-        private DataSet ExecWMS_MaterialPickTask(string connString, string optionType, string sysLang, DataSet dsParameter)
+        public static DataSet Send_GetOutStorer(string connString, string[] arParameter)
         {
-            bool hasError = false;
+            IDbDataParameter[] pms = { AlraTia_Base.GetDBParamString("@CompanyID",50,arParameter[0])
+                                    ,AlraTia_Base.GetDBParamString("@StockID",50,arParameter[1])
+                                    ,AlraTia_Base.GetDBParamString("@WaveBillNo",50,arParameter[2])
+                                    ,AlraTia_Base.GetDBParamInt("@SynStatus",Convert.ToInt32(arParameter[4]))
+                                    ,AlraTia_Base.GetDBParamInt("@DataType",Convert.ToInt32(arParameter[3]))
+                                    ,AlraTia_Base.GetDBParamString("@BeginDate",50,arParameter[5])
+                                    ,AlraTia_Base.GetDBParamString("@EndDate",50,arParameter[6]) };
+            return DBACCESS.DataAccess.RunProc(connString, pms, "spWMS_Send_GetOutStorer");
+        }
+        #endregion
 
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
+        public AlraTia_ScanPublic()
+        {
+        }
 
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = dbParams = CreateUpdateReceiptDetailParam(optionType, dsParameter, sysLang);
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
+        public override string ExecEspecialOperate(string connString, string sysLang, string optionType, string[] arParameter)
+        {
+            string esStr = string.Empty;
+            if (optionType.ToUpper() == "WmsUpDateOutBillStatus".ToUpper())
             {
+                esStr = ExecWmsUpDateOutBillStatus(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_CheckCreatePLBillWCF".ToUpper())
+            {
+                esStr = ExecWMS_CheckCreatePLBillWCF(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "Rec_DeleteBoxDetail4Storer".ToUpper())
+            {
+                esStr = Rec_DeleteBoxDetail4Storer(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "GetWaveBillNoByBoxCode".ToUpper())
+            {
+                esStr = GetWaveBillNoByBoxCode(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "FrmEWMS_PrintParamSet".ToUpper())
+            {
+                esStr = ExecEWMS_PrintParamSet(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "Send_CreateOutStorer".ToUpper())
+            {
+                esStr = Send_CreateOutStorer(connString, arParameter[0], arParameter[1]);
+            }
+            else if (optionType.ToUpper() == "Send_OutStorer".ToUpper())
+            {
+                esStr = Send_OutStorer(connString, arParameter[0], arParameter[1], arParameter[2]);
+            }
+            else if (optionType.ToUpper() == "MaterialTransferStock_UpdateMoveReqBill".ToUpper())
+            {
+                esStr = MaterialTransferStock_UpdateMoveReqBill(connString, arParameter);
+            }
+            else
+            {
+                Exception ef = new Exception("错误的标签!01" + optionType);
+                throw ef;
+            }
+            return esStr;
+        }
 
-                ds = DataAccess.TranRunProc("spWMS_MaterialPickTask", dbParams, trans, strColumn, out strResult);
+        public override string ExecEspecialOperate(string connString, string sysLang, string optionType, DataSet dsParameter)
+        {
+            string esStr = string.Empty;
+            if (optionType.ToUpper() == "xxxxx".ToUpper())
+            {
+                esStr = "错误的标签!02" + optionType;
+            }
+            else
+            {
+                Exception ef = new Exception("错误的标签!03" + optionType);
+                throw ef;
+            }
+            return esStr;
+        }
+        public override DataSet ExecEspecialOperate2(string connString, string sysLang, string optionType, string[] arParameter)
+        {
+            DataSet dataset = new DataSet();
+            StringBuilder sb = new StringBuilder();
+            if (optionType.ToUpper() == "Personnel".ToUpper())
+            {
+                sb.Clear();
+                sb.Append(" Select a.PersonnelID,a.PersonnelCode,a.PersonnelName,b.StockID,b.StockCode,b.StockName,a.IsStocker ");
+                sb.Append(" From Bas_Personnel a ");
+                sb.Append(" Inner Join Bas_Stock b On  a.CompanyID = b.CompanyID and a.StockID = b.StockID ");
+                sb.Append(" Where a.CompanyID = '" + SF(arParameter[0].ToString()) + "' and a.PersonnelCode = '" + SF(arParameter[1].ToString()) + "' ");
+                dataset = DBACCESS.DataAccess.ExecDataSetQuery(connString, sb.ToString());
+            }
+            else if (optionType.ToUpper() == "WMS_MaterialPick".ToUpper())
+            {
+                dataset = ExecWMS_PickBoxDetail(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPickTaskRecData".ToUpper())
+            {
+                dataset = ExecWMS_GetPickTaskRecData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPickTaskOutData".ToUpper())
+            {
+                dataset = ExecWMS_GetPickTaskOutData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPickTaskOutData2".ToUpper())
+            {
+                dataset = ExecWMS_GetPickTaskOutData2(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "OutBoxConfrim_GetPickTaskOutBox".ToUpper())
+            {
+                dataset = OutBoxConfrim_GetPickTaskOutBox(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "OutBoxConfrim_GetPickTaskOutBox2".ToUpper())
+            {
+                dataset = OutBoxConfrim_GetPickTaskOutBox2(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_MaterialOut_BillCancel".ToUpper())
+            {
+                dataset = ExecWMS_MaterialOut_BillCancel(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPrintBoxDetail".ToUpper())
+            {
+                dataset = ExecWMS_GetPrintBoxDetail(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetMaterialSowingData".ToUpper())
+            {
+                dataset = ExecWMS_GetMaterialSowingData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetMaterialSowingData2".ToUpper())
+            {
+                dataset = ExecWMS_GetMaterialSowingData2(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetTaskProjectBillNo".ToUpper())
+            {
+                dataset = ExecWMS_GetTaskProjectBillNo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPickTaskCheckData".ToUpper())
+            {
+                dataset = ExecWMS_GetPickTaskCheckData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetCheckSourceBillNo".ToUpper())
+            {
+                dataset = ExecWMS_GetCheckSourceBillNo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetTaskProjectSourceBillNo".ToUpper())
+            {
+                dataset = ExecWMS_GetTaskProjectSourceBillNo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetMaterialPrintData".ToUpper())
+            {
+                dataset = ExecWMS_GetMaterialPrintData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPrintBoxLabelData".ToUpper())
+            {
+                dataset = ExecWMS_GetPrintBoxLabelData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_DeleteStyleRecDetail".ToUpper())
+            {
+                dataset = ExecWMS_DeleteStyleRecDetail(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetScanTaskSearchData".ToUpper())
+            {
+                dataset = ExecWMS_GetScanTaskSearchData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_SetFinishedTask".ToUpper())
+            {
+                dataset = ExecWMS_SetFinishedTask(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPickTaskCrStockData".ToUpper())
+            {
+                dataset = ExecWMS_GetPickTaskCrStockData(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetPersGroupInfo".ToUpper())
+            {
+                dataset = ExecWMS_GetPersGroupInfo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_UpdateSizeAdjustStorer".ToUpper())//调码打印标签获取数据 WMS_UpdateSizeAdjustStorer
+            {
+                dataset = ExecWMS_UpdateSizeAdjustStorer(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_SizeAdjustPLStatus".ToUpper())
+            {
+                dataset = ExecWMS_SizeAdjustPLStatus(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetBatchSelPersGroupInfo".ToUpper())
+            {
+                dataset = ExecWMS_GetBatchSelPersGroupInfo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_SaveBatchSelPersGroupInfo".ToUpper())
+            {
+                dataset = ExecWMS_SaveBatchSelPersGroupInfo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_CheckPickTask".ToUpper())
+            {
+                dataset = ExecWMS_CheckPickTask(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetBatchShopToExpressInfo".ToUpper())
+            {
+                dataset = ExecWMS_GetBatchShopToExpressInfo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_SaveBatchShopToExpressInfo".ToUpper())
+            {
+                dataset = ExecWMS_SaveBatchShopToExpressInfo(connString, optionType, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "GetStorerInvByStorerCode".ToUpper())
+            {
+                dataset = GetStorerInvByStorerCode(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "GetStorerInvByStorerID".ToUpper())
+            {
+                dataset = GetStorerInvByStorerID(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "CheckRecStorerAndInv".ToUpper())
+            {
+                dataset = CheckRecStorerAndInv(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "Rec_GetBoxDetail4Storer".ToUpper())
+            {
+                dataset = Rec_GetBoxDetail4Storer(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetTaskSourceBillNoAll".ToUpper())
+            {
+                dataset = WMS_GetTaskSourceBillNoAll(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetMaterialPickData4Delete".ToUpper())
+            {
+                dataset = WMS_GetMaterialPickData4Delete(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_DeleteMaterialPickData".ToUpper())
+            {
+                dataset = WMS_DeleteMaterialPickData(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetMaterialSowData4Delete".ToUpper())
+            {
+                dataset = WMS_GetMaterialSowData4Delete(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_DeleteMaterialSowData".ToUpper())
+            {
+                dataset = WMS_DeleteMaterialSowData(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_DeleteMaterialBoxUpData".ToUpper())
+            {
+                dataset = WMS_DeleteMaterialBoxUpData(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "OUT_GetWaveInfoByBoxCode".ToUpper())
+            {
+                dataset = OUT_GetWaveInfoByBoxCode(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetTaskProjectSourceBillNo2".ToUpper())
+            {
+                dataset = ExecWMS_GetTaskProjectSourceBillNo2(connString, sysLang, arParameter);
+            }
+            else if (optionType.ToUpper() == "DeleteSourceBillFromWave".ToUpper())
+            {
+                dataset = DeleteSourceBillFromWave(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "SearchWmsAdjustLog".ToUpper())
+            {
+                dataset = SearchWmsAdjustLog(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "StorerInvQuery".ToUpper())
+            {
+                dataset = StorerInvQuery(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "GetUserPreference".ToUpper())
+            {
+                DataTable dt = GetUserPreference(connString, arParameter[0],arParameter[1], arParameter[2]);
+                dataset = new DataSet();
+                dataset.Tables.Add(dt);
+            }
+            else if (optionType.ToUpper() == "SaveUserPreference".ToUpper())
+            {
+                DataTable dt = SaveUserPreference(connString, arParameter[0], arParameter[1], arParameter[2], arParameter[3], arParameter[4]);
+                dataset = new DataSet();
+                dataset.Tables.Add(dt);
+            }
+            else if (optionType.ToUpper() == "Send_GetOutStorer".ToUpper())
+            {
+                dataset = Send_GetOutStorer(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "MaterialTransferStock_GetBoxDetialIsTransfer".ToUpper())
+            {
+                dataset = MaterialTransferStock_GetBoxDetialIsTransfer(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "SearchPickDetail".ToUpper())
+            {
+                dataset = FrmWMS_SearchPickDetail_SearchPickDetail(connString, arParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_GetMaterialPickData4DeleteByVirtual".ToUpper())
+            {
+                dataset = WMS_GetMaterialPickData4DeleteByVirtual(connString, arParameter);
+            }
+            else
+            {
+                Exception ef = new Exception("错误的标签!04" + optionType);
+                throw ef;
+            }
+            return dataset;
+        }
 
-
-                if (ds.Tables.Count > 0
-                    && ds.Tables[0].Rows.Count > 0
-                    )
+        public override DataSet ExecEspecialOperate2(string connString, string sysLang, string optionType, DataSet dsParameter)
+        {
+            if (optionType.ToUpper() == "UpLoadPosData".ToUpper())
+            {
+                return UpLoadPosData(connString, sysLang, dsParameter);
+            }
+            else if (optionType.ToUpper() == "ChkPOSConnect".ToUpper())
+            {
+                return ChkPOSConnect(connString);
+            }
+            else
+            {
+                DataSet dataset = new DataSet();
+                StringBuilder sb = new StringBuilder();
+                if (optionType.ToUpper() == "spWMS_UpdateReceiptDetail2".ToUpper())
                 {
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    DataTable dtetp = new DataTable();
-                    dtetp.TableName = "dtCheck";
-
-                    ds.Tables.Clear();
-                    if (ds.Tables.Count == 0)
+                    if (dsParameter.Tables.Count == 0)
                     {
-                        ds.Tables.Add(dtetp);
+                        return dataset;
                     }
-                    ds.Clear();
-                    dtetp.Columns.Clear();
-                    dtetp.Columns.Add();
-                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
-
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
+                    dataset = ExecWMS_UpdateReceiptDetail(connString, optionType, sysLang, dsParameter);
                 }
-
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds = dt.DataSet;
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
+                else if (optionType.ToUpper() == "spWMS_UpdateReceiptDetail".ToUpper())
                 {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-
-            return ds;
-        }
-        #endregion
-
-        #region 完成任务 WMS_SetFinishedTask
-        /// <summary>
-        /// 完成任务
-        /// </summary>
-        /// <param name="connString"></param>
-        /// <param name="optionType"></param>
-        /// <param name="sysLang"></param>
-        /// <param name="arParameter"></param>
-        /// <returns></returns>
-        private DataSet ExecWMS_SetFinishedTask(string connString, string optionType, string sysLang, string[] arParameter)
-        {
-            bool hasError = false;
-
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateParam(optionType, arParameter, sysLang);
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
-            {
-
-                ds = DataAccess.TranRunProc("spWMS_SetFinishedTask", dbParams, trans, strColumn, out strResult);
-
-                if (ds.Tables.Count > 0
-                    && ds.Tables[0].Rows.Count > 0
-                    )
-                {
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    DataTable dtetp = new DataTable();
-                    dtetp.TableName = "dtCheck";
-
-                    ds.Tables.Clear();
-                    if (ds.Tables.Count == 0)
+                    if (dsParameter.Tables.Count == 0)
                     {
-                        ds.Tables.Add(dtetp);
+                        return dataset;
                     }
-                    ds.Clear();
-                    dtetp.Columns.Clear();
-                    dtetp.Columns.Add();
-                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
-
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
+                    dataset = ExecWMS_UpdateReceiptDetail(connString, optionType, sysLang, dsParameter);
                 }
-
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds = dt.DataSet;
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
+                else if (optionType.ToUpper() == "WMS_MaterialRecConfirm".ToUpper())
                 {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
-                }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
-            }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-
-            return ds;
-        }
-        #endregion
-
-        #region 获取特征查询 WMS_GetStorerMoveHelp
-        /// <summary>
-        /// 获取特征查询
-        /// </summary>
-        /// <param name="connString"></param>
-        /// <param name="optionType"></param>
-        /// <param name="sysLang"></param>
-        /// <param name="dsParameter"></param>
-        /// <returns></returns>
-        private DataSet ExecWMS_GetStorerMoveHelp(string connString, string optionType, string sysLang, DataSet dsParameter)
-        {
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateReceiptDetailParam(optionType, dsParameter, sysLang);
-
-            DataSet result = null;
-            try
-            {
-                result = DataAccess.RunProc(connString, dbParams, "spWMS_GetStorerMoveHelp");
-            }
-            catch (Exception err)
-            {
-            }
-            return result;
-        }
-        #endregion
-
-        #region 修改箱条码错误 WMS_ModifyBoxCodeError
-        private DataSet ExecWMS_ModifyBoxCodeError(string connString, string optionType, string sysLang, DataSet dsParameter)
-        {
-            bool hasError = false;
-
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            if (dsParameter.Tables[0].Rows.Count == 0)
-            {
-                return ds;
-            }
-
-            IDbDataParameter[] dbParams = null;
-            //根据查询类型（optionType）构建sql参数集（dbParams）
-            dbParams = CreateUpdateReceiptDetailParam(optionType, dsParameter, sysLang);
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
-            {
-                ds = DataAccess.TranRunProc("spWMS_ModifyBoxCodeError", dbParams, trans, strColumn, out strResult);
-
-                if (ds.Tables.Count > 0
-                    && ds.Tables[0].Rows.Count > 0
-                    )
-                {
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
-                }
-
-                if (strResult[0].ToString() == "-1")
-                {
-                    DataTable dtetp = new DataTable();
-                    dtetp.TableName = "dtCheck";
-
-                    ds.Tables.Clear();
-                    if (ds.Tables.Count == 0)
+                    if (dsParameter == null)
                     {
-                        ds.Tables.Add(dtetp);
+                        return dataset;
                     }
-                    ds.Clear();
-                    dtetp.Columns.Clear();
-                    dtetp.Columns.Add();
-                    dtetp.Rows.Add(LgcGetRes.GetInfo("ckSaveError"));
-
-                    hasError = true;
-                    trans.Rollback();
-                    return ds;
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialRecConfirm(connString, optionType, sysLang, dsParameter);
                 }
-
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds = dt.DataSet;
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
+                else if (optionType.ToUpper() == "WMS_MaterialRecConfirmWCF".ToUpper())
                 {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialRecConfirmWCF(connString, optionType, sysLang, dsParameter);
                 }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
+                else if (optionType.ToUpper() == "WMS_MaterialRecConfirmStatus".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialRecConfirmStatus(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialOutConfirm".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialOutConfirm(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialOutConfirmWCF".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialOutConfirmWCF(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialOutConfirmStatus".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialOutConfirmStatus(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialBoxUp".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialBoxUp(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "spWMS_UpdateStyleRecDetail".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_UpdateStyleRecDetail(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_UpdateStorerMove".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_UpdateStorerMove(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_UpdateMaterialBarCode".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_UpdateMaterialBarCode(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_UpdateMaterialBarCodeWCF".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_UpdateMaterialBarCode(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialPickTask".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialPickTask(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_GetStorerMoveHelp".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_GetStorerMoveHelp(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_ModifyBoxCodeError".ToUpper())
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_ModifyBoxCodeError(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialCrStockConfirm".ToUpper()) //拣货物料调整确认
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialCrStockConfirm(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialCrStockConfirmWCF".ToUpper()) //拣货物料调整确认WCF
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialCrStockConfirmWCF(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialCrStockConfirmStatus".ToUpper()) //拣货物料调整确认状态
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialCrStockConfirmStatus(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialCrStock".ToUpper()) //拣货物料调整
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialCrStock(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialSowTask".ToUpper()) //作业播种
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialSowTask(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_SavePersGroupInfo".ToUpper()) //保存工作组信息
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_SavePersGroupInfo(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_CreatePLBillWCF".ToUpper()) //根据波次明细创建装箱单
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_CreatePLBillWCF(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialStorerMvCn".ToUpper()) //店铺调货提交 WMS_MaterialStorerMvCn
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialStorerMvCn(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialPickTask_Cust".ToUpper())//拣货分配和取消 WMS_MaterialPickTask_Cust		
+                {
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialPickTask_Cust(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "WMS_MaterialBoxUp_Cust".ToUpper()) //自定义贴箱单 WMS_MaterialBoxUp_Cust
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = ExecWMS_MaterialBoxUp_Cust(connString, optionType, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "OutBoxConfrim_GetDetail4Split".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = OutBoxConfrim_GetDetail4Split(connString, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "OutBoxConfrim_Confirm_Second".ToUpper())
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = OutBoxConfrim_Confirm_Second(connString, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "OutBoxConfrim_CancelSourceBill".ToUpper()) //拆箱取消 OutBoxConfrim_CancelSourceBill
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = OutBoxConfrim_CancelSourceBill(connString, sysLang, dsParameter);
+                }
+                else if (optionType.ToUpper() == "OutBoxConfrim_FinishSourceBill".ToUpper())//拆箱完成 OutBoxConfrim_FinishSourceBill
+                {
+                    if (dsParameter == null)
+                    {
+                        return dataset;
+                    }
+                    if (dsParameter.Tables.Count == 0)
+                    {
+                        return dataset;
+                    }
+                    dataset = OutBoxConfrim_FinishSourceBill(connString, sysLang, dsParameter);
+                }
+                else
+                {
+                    Exception ef = new Exception("错误的标签!05" + optionType);
+                    throw ef;
+                }
+                return dataset;
             }
-            finally
-            {
-                DataAccess.Close(conn);
-            }
-
-            return ds;
         }
-        #endregion
-
-        #region 正品补货确认 WMS_MaterialCrStockConfirm
-        private DataSet ExecWMS_MaterialCrStockConfirm(string connString, string optionType, string sysLang, DataSet dsParameter)
+        public override DataSet ExecEspecialOperate2(string connString, string sysLang, string optionType, string[] arParameter, DataSet dsParameter)
         {
-            bool hasError = false;
-
-            DataTable dt = new DataTable();
-            DataSet ds = new DataSet();
-
-            var errorMessage = new List<string>();
-            var errorMessageDataSet = new List<string>();
-
-
-            /// 默认值
-            ds.Tables.Add(dt);
-
-            IList<string> insertStringList = new List<string>();
-            StringBuilder sbInsert = new StringBuilder();
-
-            foreach (DataRow Dr in dsParameter.Tables[0].Rows)
+            if (optionType.ToUpper() == "Comm_CheckStorerInv".ToUpper())
             {
-                sbInsert.Clear();
-                sbInsert.Append(" Update Wms_PickTaskCrStockDetail Set OutStatus  = '1' ");
-                sbInsert.Append(" Where CompanyID = '" + Dr["CompanyID"].ToString().Replace("'", "''") + "' and BillNo = '" + Dr["BillNo"].ToString().Replace("'", "''") + "' and IsNull(OutStatus,'0')  = '0' ");
-                sbInsert.Append(" and SourceBillNo = '" + Dr["SourceBillNo"].ToString().Replace("'", "''") + "' and SourceBillTypeID = '" + Dr["SourceBillTypeID"].ToString().Replace("'", "''") + "' ");
-
-                insertStringList.Add(sbInsert.ToString());
+                return Comm_CheckStorerInv(connString, sysLang, arParameter, dsParameter);
             }
-
-            var conn = DataAccess.GetConn(connString);
-            var trans = DataAccess.OpenTrans(conn);
-
-            var strColumn = new string[] { "@RetVal" };  //返回值值
-            var strResult = new string[1];
-
-            try
+            else if (optionType.ToUpper() == "OutBoxConfrim_Confirm_Third".ToUpper())
             {
-                DataAccess.TranExecuteNonQuery(trans, insertStringList);
-                trans.Commit();
-            }
-            catch (Exception err)
-            {
-                ds.Clear();
-                dt.Columns.Clear();
-                dt.Columns.Add();
-
-                if (hasError)
+                if (dsParameter == null)
                 {
-                    dt.Rows.Add(LgcGetRes.GetInfo("ckSaveBill2ResultDataSet"));
-                    trans.Rollback();
-                    return ds;
+                    return null;
                 }
-                trans.Rollback();
-                dt.Rows.Add(err.Message);
-                return ds;
+                else if (dsParameter.Tables.Count == 0)
+                {
+                    return null;
+                }
+                return OutBoxConfrim_Confirm_Third(connString, sysLang, arParameter, dsParameter);
             }
-            finally
+            else if (optionType.ToUpper() == "WMS_UpdateStorerMove2".ToUpper())
             {
-                DataAccess.Close(conn);
+                if (dsParameter.Tables.Count == 0)
+                {
+                    return null;
+                }
+                return ExecWMS_UpdateStorerMove2(connString, optionType, sysLang, arParameter, dsParameter);
             }
-
-            return ds;
+            else if (optionType.ToUpper() == "MaterialTransferStock_CheckStorerInv".ToUpper())
+            {
+                if (dsParameter == null || dsParameter.Tables.Count == 0)
+                {
+                    return null;
+                }
+                return MaterialTransferStock_CheckStorerInv(connString, arParameter, dsParameter);
+            }
+            else if (optionType.ToUpper() == "MaterialTransferStock_CreateMoveReqBill".ToUpper())
+            {
+                if (dsParameter == null || dsParameter.Tables.Count == 0)
+                {
+                    return null;
+                }
+                return MaterialTransferStock_CreateMoveReqBill(connString, arParameter, dsParameter);
+            }
+            else if (optionType.ToUpper() == "MaterialTransferStock_CreatePickTaskBillNoTransfer".ToUpper())
+            {
+                if (dsParameter == null || dsParameter.Tables.Count == 0)
+                {
+                    return null;
+                }
+                return MaterialTransferStock_CreatePickTaskBillNoTransfer(connString, arParameter, dsParameter);
+            }
+            else if (optionType.ToUpper() == "WMS_DeleteMaterialPickDataByVirtual".ToUpper())
+            {
+                if (dsParameter == null || dsParameter.Tables.Count == 0)
+                {
+                    return null;
+                }
+                return WMS_DeleteMaterialPickDataByVirtual(connString, arParameter, dsParameter);
+            }
+            else
+            {
+                Exception ef = new Exception("错误的标签!06" + optionType);
+                throw ef;
+            }
         }
-        #endregion
-
     }
-
 }
