@@ -24,12 +24,12 @@ namespace AlraTia
             string strRetValue = Send_CreateOutStorer(connString, CompanyID, WaveBillNo);
             if ("0" == DataType)
             {
-                string sqIDataType = @"
+                string sqlData = @"
 SELECT *
 FROM   WMS_Send_OutStorer
 WHERE  CompanyID = '{0}' AND WaveBillNo = '{1}' AND DataType = '{2}' AND SendStatus <> 1
 ";
-                DataTable dtData = DBACCESS.DataAccess.ExecDataTableQuery(connString, string.Format(sqIDataType, SF(CompanyID), SF(WaveBillNo), SF(DataType)));
+                DataTable dtData = DBACCESS.DataAccess.ExecDataTableQuery(connString, string.Format(sqlData, SF(CompanyID), SF(WaveBillNo), SF(DataType)));
                 if (isNull(dtData))
                 {
                     return strRetValue;
