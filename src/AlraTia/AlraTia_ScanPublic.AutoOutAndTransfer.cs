@@ -107,7 +107,7 @@ namespace AlraTia
             DataSet dsReturn = new DataSet();
             IDbDataParameter[] paramExec;
             IList<string> ilSql = new List<string>();
-            StringBuilder sbError = new StringBuilder();
+            StringBuilder sbSql = new StringBuilder();
             string CompanyID = arParameter[0].ToString();
             string StockID = arParameter[1].ToString();
             string strSelectSql = string.Format(@"SELECT DISTINCT A.CompanyID,''BoxCode,A.BillNo,B.SourceBillNo,B.SourceBillTypeID INTO #tbMaster FROM dbo.Wms_PickTaskMaster A
@@ -151,10 +151,10 @@ namespace AlraTia
             {
                 #region 调用出库确认存储过程
 
-                sbError.Clear();
+                sbSql.Clear();
                 
-                sbError.Append(@" Create Table #Wms_MaterialBoxDetail(ID int, MaterialID nvarchar(40), SizeID nvarchar(20), ShipQty Int, RemainQty Int) ");
-                ilSql.Add(sbError.ToString());
+                sbSql.Append(@" Create Table #Wms_MaterialBoxDetail(ID int, MaterialID nvarchar(40), SizeID nvarchar(20), ShipQty Int, RemainQty Int) ");
+                ilSql.Add(sbSql.ToString());
 
                 DataAccess.TranExecuteNonQuery(tran, ilSql);
 
@@ -170,17 +170,17 @@ namespace AlraTia
                     DataRow[] drBoxDetail = dsMaster_BodyBillData.Tables[1]
                         .Select(@" SourceBillNo = '" + EscapeSqlText(SourceBillNo) + "' and SourceBillTypeID = '" + EscapeSqlText(SourceBillTypeID) + "'");
 
-                    sbError.Clear();
-                    sbError.Append(@" Delete From #Wms_MaterialBoxDetail ");
-                    ilSql.Add(sbError.ToString());
+                    sbSql.Clear();
+                    sbSql.Append(@" Delete From #Wms_MaterialBoxDetail ");
+                    ilSql.Add(sbSql.ToString());
 
                     foreach (DataRow pdr in drBoxDetail)
                     {
-                        sbError.Clear();
-                        sbError.Append(@" Insert into #Wms_MaterialBoxDetail(ID, MaterialID, SizeID, ShipQty, RemainQty) ");                                             
-                        sbError.Append(" Select '" + pdr["Sequence"].ToString() + "','" + pdr["MaterialID"].ToString().Replace("'", "''") + "','" + EscapeSqlText(pdr["SizeID"].ToString()) + "'," + pdr["Qty"].ToString() + ",0");
+                        sbSql.Clear();
+                        sbSql.Append(@" Insert into #Wms_MaterialBoxDetail(ID, MaterialID, SizeID, ShipQty, RemainQty) ");                                             
+                        sbSql.Append(" Select '" + pdr["Sequence"].ToString() + "','" + pdr["MaterialID"].ToString().Replace("'", "''") + "','" + EscapeSqlText(pdr["SizeID"].ToString()) + "'," + pdr["Qty"].ToString() + ",0");
                         
-                        ilSql.Add(sbError.ToString());
+                        ilSql.Add(sbSql.ToString());
                     }
                     
                     DataAccess.TranExecuteNonQuery(tran, ilSql);
