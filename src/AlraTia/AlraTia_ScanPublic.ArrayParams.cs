@@ -26,7 +26,7 @@ namespace AlraTia
                 arPar[2] = DataAccess.CreateInParam("@PersonnelID", DbType.String, 100, arParameter[2].ToString());
                 arPar[3] = DataAccess.CreateInParam("@Operator", DbType.String, 100, arParameter[3].ToString());
                 arPar[4] = DataAccess.CreateInParam("@BillNo", DbType.String, 100, arParameter[4].ToString());
-                arPar[5] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 1, Convert.ToInt32(-1));
+                arPar[5] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 1, -1);
                 arPar[6] = DataAccess.CreateInParam("@FormLang", DbType.String, 10, sysLang);
             }
             //获取拣货任务单行记录
@@ -82,7 +82,7 @@ namespace AlraTia
                 arPar[2] = DataAccess.CreateInParam("@StockID", DbType.String, 20, arParameter[2].ToString());
                 arPar[3] = DataAccess.CreateInParam("@BoxCount", DbType.Int32, 20, Convert.ToInt32(arParameter[3].ToString()));
                 arPar[4] = DataAccess.CreateInParam("@OperType", DbType.String, 20, arParameter[4].ToString());
-                arPar[5] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, Convert.ToInt32(-1));
+                arPar[5] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, -1);
             }
             //获取仓库库位分播数据
             else if (optionType.ToUpper() == "WMS_GetMaterialSowingData".ToUpper())
@@ -174,7 +174,7 @@ namespace AlraTia
                 arPar[3] = DataAccess.CreateInParam("@PersonnelID", DbType.String, 0, arParameter[3].ToString());
                 arPar[4] = DataAccess.CreateInParam("@Operator", DbType.String, 0, arParameter[4].ToString());
                 arPar[5] = DataAccess.CreateInParam("@FormLang", DbType.String, 10, sysLang);
-                arPar[6] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, Convert.ToInt32(-1));
+                arPar[6] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, -1);
             }
             //更新拣货任务单明细完成任务
             else if (optionType.ToUpper() == "WMS_SetFinishedTask".ToUpper())
@@ -187,7 +187,7 @@ namespace AlraTia
                 arPar[4] = DataAccess.CreateInParam("@PersonnelID", DbType.String, 0, arParameter[4].ToString());
                 arPar[5] = DataAccess.CreateInParam("@TaskType", DbType.String, 0, arParameter[5].ToString());
                 arPar[6] = DataAccess.CreateInParam("@FormLang", DbType.String, 10, sysLang);
-                arPar[7] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, Convert.ToInt32(-1));
+                arPar[7] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, -1);
             }
             //获取拣货任务单退仓记录
             else if (optionType.ToUpper() == "WMS_GetPickTaskCrStockData".ToUpper())
@@ -212,7 +212,7 @@ namespace AlraTia
                 arPar[2] = DataAccess.CreateInParam("@Operator", DbType.String, 20, arParameter[2].ToString());
                 arPar[3] = DataAccess.CreateInParam("@AdjustType", DbType.String, 20, arParameter[3].ToString());
                 arPar[4] = DataAccess.CreateInParam("@FormLang", DbType.String, 10, sysLang);
-                arPar[5] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, Convert.ToInt32(-1));
+                arPar[5] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, -1);
             }
             //判断是否需要创建配料单
             else if (optionType.ToUpper() == "WMS_CheckCreatePLBillWCF".ToUpper())
@@ -246,7 +246,7 @@ namespace AlraTia
                 arPar[1] = DataAccess.CreateInParam("@BillSql", DbType.String, 0, arParameter[2].ToString());
                 arPar[2] = DataAccess.CreateInParam("@Operator", DbType.String, 0, arParameter[1].ToString());
                 arPar[3] = DataAccess.CreateInParam("@FormLang", DbType.String, 0, sysLang);
-                arPar[4] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, Convert.ToInt32(-1));
+                arPar[4] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, -1);
             }
             //更新零售业务拣货任务单
             else if (optionType.ToUpper() == "WMS_CheckPickTask".ToUpper())
@@ -272,7 +272,7 @@ namespace AlraTia
                 arPar[1] = DataAccess.CreateInParam("@BillSql", DbType.String, 0, arParameter[2].ToString());
                 arPar[2] = DataAccess.CreateInParam("@Operator", DbType.String, 0, arParameter[1].ToString());
                 arPar[3] = DataAccess.CreateInParam("@FormLang", DbType.String, 0, sysLang);
-                arPar[4] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, Convert.ToInt32(-1));
+                arPar[4] = DataAccess.CreateInOutParam("@RetVal", DbType.Int32, 0, -1);
             }
             // 批量查询门店直发指定快递任务
             else if (optionType.ToUpper() == "WMS_GetBatchShopToExpressInfo".ToUpper())
