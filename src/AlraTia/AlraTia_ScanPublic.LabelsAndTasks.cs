@@ -225,7 +225,7 @@ namespace AlraTia
             try
             {
                 DataAccess.TranExecuteNonQuery(trans, strInsert);
-                DataAccess.TranExecuteNonQuery(trans, (IList<string>)strSaveList);
+                DataAccess.TranExecuteNonQuery(trans, strSaveList);
 
                 ds = DataAccess.TranRunProc("spWMS_UpdateStorerUpDownDetail", dbParams, trans, strColumn, out strResult);
 
