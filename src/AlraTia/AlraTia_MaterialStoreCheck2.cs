@@ -20,7 +20,7 @@ namespace AlraTia
 
          public override DataSet SaveBill2(string connString, string sysLang, DataSet fieldDataSet, DataSet changeDataSet)
         {
-            string _sCompanyID_oldValue = string.Empty;
+            string _sCompanyID = string.Empty;
             string _sMaterialID_oldValue = string.Empty;
             string _sBillTypeID = string.Empty;
             string _sWaveBillNo = string.Empty;
@@ -38,16 +38,16 @@ namespace AlraTia
             {
                 DataAccess.TranExecuteNonQuery(_cDBTransaction, _cArrListSql);
 
-                _sCompanyID_oldValue = changeDataSet.Tables[0].Rows[0]["CompanyID"].ToString();
+                _sCompanyID = changeDataSet.Tables[0].Rows[0]["CompanyID"].ToString();
                 _sBillTypeID = changeDataSet.Tables[0].Rows[0]["BillTypeID"].ToString();
                 _sWaveBillNo = changeDataSet.Tables[0].Rows[0]["WaveBillNo"].ToString();
-                DataTable m_PickM = DataAccess.TranExecDataTableQuery(_cDBTransaction, "Select CheckType From Wms_PickTaskMaster Where CompanyID='" + _sCompanyID_oldValue.Replace("'", "''") + "' And BillNo='" + _sWaveBillNo.Replace("'", "''") + "'");
+                DataTable m_PickM = DataAccess.TranExecDataTableQuery(_cDBTransaction, "Select CheckType From Wms_PickTaskMaster Where CompanyID='" + _sCompanyID.Replace("'", "''") + "' And BillNo='" + _sWaveBillNo.Replace("'", "''") + "'");
                 _sCheckType = m_PickM.Rows[0][0].ToString().Trim();
 
                 //更改进度时间及数量
                 for (int i = 0; i < changeDataSet.Tables[0].Rows.Count; i++)
                 {
-                    DataAccess.TranExecuteNonQuery(_cDBTransaction, "Update Wms_PickTaskPerson Set InQty=Isnull(InQty,0)+" + Convert.ToDecimal(changeDataSet.Tables[0].Rows[i]["Qty"].ToString().Trim(), CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",BegDate=Isnull(BegDate,Getdate()),TaskStatus='1'  Where CompanyID='" + _sCompanyID_oldValue.Replace("'", "''") + "' And BillNo='" + _sWaveBillNo.Replace("'", "''") + "' And PersonnelID='" + changeDataSet.Tables[0].Rows[i]["PersonnelID"].ToString().Trim().Replace("'", "''") + "' And TaskType='11'");
+                    DataAccess.TranExecuteNonQuery(_cDBTransaction, "Update Wms_PickTaskPerson Set InQty=Isnull(InQty,0)+" + Convert.ToDecimal(changeDataSet.Tables[0].Rows[i]["Qty"].ToString().Trim(), CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",BegDate=Isnull(BegDate,Getdate()),TaskStatus='1'  Where CompanyID='" + _sCompanyID.Replace("'", "''") + "' And BillNo='" + _sWaveBillNo.Replace("'", "''") + "' And PersonnelID='" + changeDataSet.Tables[0].Rows[i]["PersonnelID"].ToString().Trim().Replace("'", "''") + "' And TaskType='11'");
                 }
                 _cDBTransaction.Commit();
                 
