@@ -681,7 +681,7 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
             DataSet ds = new DataSet();
             DataTable dt_tmp = new DataTable();
 
-            string CompanyID = "";
+            string StockID = "";
             string DiffStockID = "";
 
             //创建物料数量循环表
@@ -796,7 +796,7 @@ END
                     if (IsNull(dt_tran))
                         continue;
 
-                    CompanyID = dt_tran.Rows[0]["StockID"].ToString(); ;
+                    StockID = dt_tran.Rows[0]["StockID"].ToString(); ;
                     DiffStockID = dt_tran.Rows[0]["DiffStockID"].ToString();
 
                     //删除不需要字段
@@ -814,7 +814,7 @@ END
                     //转调拨申请单
                     IDbDataParameter[] parameter = {
                                                        DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 10, arParameter[0])
-                                                      ,DataAccess.CreateInParam<string>("@StockID", DbType.String, 40, CompanyID)
+                                                      ,DataAccess.CreateInParam<string>("@StockID", DbType.String, 40, StockID)
                                                       ,DataAccess.CreateInParam<string>("@DifStockID", DbType.String, 40, DiffStockID)                        
                                                       ,DataAccess.CreateInParam<string>("@Operator", DbType.String, 40, arParameter[1])
                                                       ,DataAccess.CreateInParam<string>("@BillNo", DbType.String, 40, arParameter[2])  
