@@ -232,16 +232,16 @@ namespace AlraTia
         private string LoopPickTaskDiff(string connString, string optionType, string sysLang, DataSet ds)
         {
             string retstr = "";
-            DataTable errorinfterfacetable = ds.Tables[0];
+            DataTable dtParam = ds.Tables[0];
             using (IDbConnection trans_conn = DataAccess.GetConn(connString))
             {
                 IDbTransaction trans = DataAccess.OpenTrans(trans_conn);
                 try
                 {
                     IDbDataParameter[] parameter = {
-                                      GetDBParamString("@CompanyID", 50 , errorinfterfacetable.Rows[0]["CompanyID"].ToString())
-                                     ,GetDBParamString("@StockID", 50 ,errorinfterfacetable.Rows[0]["StockID"].ToString())
-                                     ,GetDBParamString("@BillNo", 50 ,errorinfterfacetable.Rows[0]["BillNo"].ToString())               
+                                      GetDBParamString("@CompanyID", 50 , dtParam.Rows[0]["CompanyID"].ToString())
+                                     ,GetDBParamString("@StockID", 50 ,dtParam.Rows[0]["StockID"].ToString())
+                                     ,GetDBParamString("@BillNo", 50 ,dtParam.Rows[0]["BillNo"].ToString())               
                     };
                     DataSet dsresult = DataAccess.TranRunProc("spWMS_LoopPickTaskDiff", parameter, trans);
                     if (!IsNull(dsresult))
