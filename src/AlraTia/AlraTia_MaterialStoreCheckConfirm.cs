@@ -652,7 +652,7 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
             try
             {
                 DataAccess.TranExecuteNonQuery(tran, sql);
-                DataAccess.TranExecuteNonQuery(tran, (IList<string>)listSql);
+                DataAccess.TranExecuteNonQuery(tran, listSql);
                 ds = DataAccess.TranRunProc("spWMS_Bas_StoreCheckConfirmImport2", parameter, tran, arrOutParm, ref arrRetVal);
                 if (arrRetVal[0].ToString() == "-1")
                 {
@@ -809,7 +809,7 @@ END
 
                     //清空临时表创建物料数量循环表
                     DataAccess.TranExecuteNonQuery(tran, " TRUNCATE TABLE #MatSizeQty");
-                    DataAccess.TranExecuteNonQuery(tran, (IList<string>)tran_listSql);
+                    DataAccess.TranExecuteNonQuery(tran, tran_listSql);
 
                     //转调拨申请单
                     IDbDataParameter[] parameter = {
