@@ -452,7 +452,7 @@ INNER JOIN dbo.Wms_PickTaskCheckDetail B ON B.CompanyID = A.CompanyID AND A.Stor
 WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}' 
 
 ";
-                string tempvalue = DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[2]), SqlSafe(arParameter[1])));
+                DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[2]), SqlSafe(arParameter[1])));
             }
             catch (Exception ex)
             {
