@@ -232,16 +232,16 @@ namespace AlraTia
         private string LoopPickTaskDiff(string connString, string optionType, string sysLang, DataSet ds)
         {
             string retstr = "";
-            DataTable errorinfterfacetable = ds.Tables[0];
+            DataTable dtParam = ds.Tables[0];
             using (IDbConnection trans_conn = DataAccess.GetConn(connString))
             {
                 IDbTransaction trans = DataAccess.OpenTrans(trans_conn);
                 try
                 {
                     IDbDataParameter[] parameter = {
-                                      GetDBParamString("@CompanyID", 50 , errorinfterfacetable.Rows[0]["CompanyID"].ToString())
-                                     ,GetDBParamString("@StockID", 50 ,errorinfterfacetable.Rows[0]["StockID"].ToString())
-                                     ,GetDBParamString("@BillNo", 50 ,errorinfterfacetable.Rows[0]["BillNo"].ToString())               
+                                      GetDBParamString("@CompanyID", 50 , dtParam.Rows[0]["CompanyID"].ToString())
+                                     ,GetDBParamString("@StockID", 50 ,dtParam.Rows[0]["StockID"].ToString())
+                                     ,GetDBParamString("@BillNo", 50 ,dtParam.Rows[0]["BillNo"].ToString())               
                     };
                     DataSet dsresult = DataAccess.TranRunProc("spWMS_LoopPickTaskDiff", parameter, trans);
                     if (!IsNull(dsresult))
@@ -452,7 +452,7 @@ INNER JOIN dbo.Wms_PickTaskCheckDetail B ON B.CompanyID = A.CompanyID AND A.Stor
 WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}' 
 
 ";
-                string tempvalue = DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[2]), SqlSafe(arParameter[1])));
+                DataAccess.ExecuteScalar<string>(connString, string.Format(sqlStr, SqlSafe(arParameter[0]), SqlSafe(arParameter[2]), SqlSafe(arParameter[1])));
             }
             catch (Exception ex)
             {
@@ -652,7 +652,7 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
             try
             {
                 DataAccess.TranExecuteNonQuery(tran, sql);
-                DataAccess.TranExecuteNonQuery(tran, (IList<string>)listSql);
+                DataAccess.TranExecuteNonQuery(tran, listSql);
                 ds = DataAccess.TranRunProc("spWMS_Bas_StoreCheckConfirmImport2", parameter, tran, arrOutParm, ref arrRetVal);
                 if (arrRetVal[0].ToString() == "-1")
                 {
@@ -681,7 +681,7 @@ WHERE A.CompanyID = '{0}' AND A.StockID = '{1}' AND B.BillNo = '{2}'
             DataSet ds = new DataSet();
             DataTable dt_tmp = new DataTable();
 
-            string CompanyID = "";
+            string StockID = "";
             string DiffStockID = "";
 
             //创建物料数量循环表
@@ -796,7 +796,7 @@ END
                     if (IsNull(dt_tran))
                         continue;
 
-                    CompanyID = dt_tran.Rows[0]["StockID"].ToString(); ;
+                    StockID = dt_tran.Rows[0]["StockID"].ToString(); ;
                     DiffStockID = dt_tran.Rows[0]["DiffStockID"].ToString();
 
                     //删除不需要字段
@@ -809,12 +809,12 @@ END
 
                     //清空临时表创建物料数量循环表
                     DataAccess.TranExecuteNonQuery(tran, " TRUNCATE TABLE #MatSizeQty");
-                    DataAccess.TranExecuteNonQuery(tran, (IList<string>)tran_listSql);
+                    DataAccess.TranExecuteNonQuery(tran, tran_listSql);
 
                     //转调拨申请单
                     IDbDataParameter[] parameter = {
                                                        DataAccess.CreateInParam<string>("@CompanyID", DbType.String, 10, arParameter[0])
-                                                      ,DataAccess.CreateInParam<string>("@StockID", DbType.String, 40, CompanyID)
+                                                      ,DataAccess.CreateInParam<string>("@StockID", DbType.String, 40, StockID)
                                                       ,DataAccess.CreateInParam<string>("@DifStockID", DbType.String, 40, DiffStockID)                        
                                                       ,DataAccess.CreateInParam<string>("@Operator", DbType.String, 40, arParameter[1])
                                                       ,DataAccess.CreateInParam<string>("@BillNo", DbType.String, 40, arParameter[2])  
