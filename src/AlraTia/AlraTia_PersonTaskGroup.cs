@@ -117,12 +117,12 @@ namespace AlraTia
 
         public static IDbDataParameter GetDBParamString(string paramName, int size, string value)
         {
-            int num = 0;
+            int paramSize = 0;
             if (size > 0 && value.Length < size)
             {
-                num = size;
+                paramSize = size;
             }
-            return DataAccess.CreateInParam<String>(paramName, DbType.String, num, value);
+            return DataAccess.CreateInParam<String>(paramName, DbType.String, paramSize, value);
         }
         public static bool isNull(DataTable dt)
         {
