@@ -300,16 +300,16 @@ ORDER BY BillTypeID, BillNo, VendCustID, OutStockID
             string billNo = string.Empty;
             if (optionType.Trim() == "GetBillNo")
             {
-                string BillNo = arParameter[1] + arParameter[2];
+                string billNoPrefix = arParameter[1] + arParameter[2];
 
-                string[] args = { SqlText(BillNo), SqlText(arParameter[0]), SqlText(BillNo) };
+                string[] args = { SqlText(billNoPrefix), SqlText(arParameter[0]), SqlText(billNoPrefix) };
 
                 sql = "Select Isnull(Max(BillNo),'{0}000') From Wms_PickTaskMaster Where CompanyID = '{1}' And BillNo Like '{2}%'";
                 billNo = DataAccess.ExecuteScalar<string>(connString, string.Format(sql, args));
 
                 int n = 0;
                 int.TryParse(billNo.Substring(billNo.Length - 3, 3), out n);
-                billNo = BillNo + DataAccess.ExecuteScalar<string>(connString, "SELECT TOP 1 ISNULL(CValue,'') FROM dbo.SDI_Config WHERE SysTpye='BillNo' AND CKey='BoCiBillNo'") + (n + 1).ToString("000");
+                billNo = billNoPrefix + DataAccess.ExecuteScalar<string>(connString, "SELECT TOP 1 ISNULL(CValue,'') FROM dbo.SDI_Config WHERE SysTpye='BillNo' AND CKey='BoCiBillNo'") + (n + 1).ToString("000");
             }
 
             return billNo;
