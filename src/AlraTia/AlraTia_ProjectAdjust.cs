@@ -113,16 +113,16 @@ namespace AlraTia
         private DataSet GetOut_BillTable(string connString, string sysLang, string optionType, string[] arParameter)
         {
             DataSet dataSetRet = new DataSet();
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             StringBuilder sbSql1 = new StringBuilder();
 
             if (optionType.Trim() == "GetOut_BillTable")
             {
-                strAllGzlist = @" 
+                strSql = @" 
 Select * From vwWMS_OutInBill As A
 Where A.CompanyID = '{0}' And A.OutStockID = '{1}'  And A.InStockID = '{2}' {3} And A.BillStatus = 4 And Isnull(A.WmsStatus,'0') <= '1' 
 Order By BillTypeID, BillNo ";
-                DataTable dataTableSmall = DataAccess.ExecDataTableQuery(connString, string.Format(strAllGzlist, EscapeSql(arParameter[0]),
+                DataTable dataTableSmall = DataAccess.ExecDataTableQuery(connString, string.Format(strSql, EscapeSql(arParameter[0]),
                     EscapeSql(arParameter[2]), EscapeSql(arParameter[3]), arParameter[4]));
 
                 if (dataTableSmall.DataSet != null)
@@ -148,12 +148,12 @@ Order By BillTypeID, BillNo ";
         private DataSet GetOutUsedBill(string connString, string sysLang, string optionType, string[] arParameter)
         {
             DataSet dataSetRet = new DataSet();
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             if (optionType.Trim() == "GetOutUsedBill")
             {
-                strAllGzlist = @" Declare @CompanyID Varchar(20) Set @CompanyID = '{0}'
+                strSql = @" Declare @CompanyID Varchar(20) Set @CompanyID = '{0}'
                         Select Distinct SourceBillNo From Wms_PickTaskCrStockDetail As A Where A.CompanyID = @CompanyID And A.OutStatus < 4 ";
-                DataTable dataTableSmall = DataAccess.ExecDataTableQuery(connString, string.Format(strAllGzlist, EscapeSql(arParameter)));
+                DataTable dataTableSmall = DataAccess.ExecDataTableQuery(connString, string.Format(strSql, EscapeSql(arParameter)));
                 if (dataTableSmall.DataSet != null)
                 {
                     dataTableSmall.DataSet.Tables.Remove(dataTableSmall);
@@ -174,7 +174,7 @@ Order By BillTypeID, BillNo ";
         private DataSet GetOutBillSize(string connString, string sysLang, string optionType, string[] arParameter)
         {
             DataSet ds = null;
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
 
             if (optionType.Trim() == "GetOutBillSize")
             {
@@ -203,15 +203,15 @@ Order By BillTypeID, BillNo ";
         private DataSet GetStorerMatInvInfo(string connString, string sysLang, string optionType, string[] arParameter)
         {
             DataSet ds = null;
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             if (optionType.Trim() == "GetStorerMatInvInfo")
             {
-                strAllGzlist = @" 
+                strSql = @" 
 Exec spWms_Inv_GetMaterialStorerInv @CompanyID, @StockID, @MaterialCon, @MatConIsMat, @ExtentCodes ";
                 IDbDataParameter[] parms = { DataAccess.CreateInParam("@CompanyID", DbType.String, 20, arParameter[0]), DataAccess.CreateInParam("@StockID", DbType.String, 20, arParameter[1]),
                                              DataAccess.CreateInParam("@MaterialCon", DbType.String, 0, arParameter[2]), DataAccess.CreateInParam("@MatConIsMat", DbType.String, 1, arParameter[3]),
                                              DataAccess.CreateInParam("@ExtentCodes", DbType.String, 10, arParameter[4]) };
-                ds = DataAccess.ExecDataSetQuery(connString, strAllGzlist, parms);
+                ds = DataAccess.ExecDataSetQuery(connString, strSql, parms);
             }
             return ds;
         }

@@ -150,14 +150,14 @@ namespace AlraTia
         /// <returns></returns>
         private string PersonDelete(string connString, string sysLang, string optionType, string[] arParameter)
         {
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             string strRetVal = "0";
             if (optionType.Trim() == "PersonDelete")
             {
 
-                strAllGzlist = @"If Exists(Select Top 1 1 From Wms_PickTaskPerson Where CompanyID = '{0}' And BillNo = '{1}' And Sequence = '{2}' And TaskStatus = 0)
+                strSql = @"If Exists(Select Top 1 1 From Wms_PickTaskPerson Where CompanyID = '{0}' And BillNo = '{1}' And Sequence = '{2}' And TaskStatus = 0)
                         Begin Delete Wms_PickTaskPerson Where CompanyID = '{0}' And BillNo = '{1}' And Sequence = '{2}' End";
-                int rowCount = DataAccess.ExecuteNonQuery(connString, string.Format(strAllGzlist, EscapeSql(arParameter)));
+                int rowCount = DataAccess.ExecuteNonQuery(connString, string.Format(strSql, EscapeSql(arParameter)));
                 if (rowCount <= 0)
                 {
                     strRetVal = LgcGetRes.GetInfo("TipTaskStatusHaveChange");
@@ -177,14 +177,14 @@ namespace AlraTia
         /// <returns></returns>
         private string UpdateRechecker(string connString, string sysLang, string optionType, string[] arParameter)
         {
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             string strRetVal = "0";
             if (optionType.Trim() == "UpdateRechecker")
             {
 
-                strAllGzlist = @"If Exists(Select Top 1 1 From Wms_PickTaskPerson Where CompanyID = '{0}' And BillNo = '{1}' And Sequence = '{2}' And TaskStatus = 0)
+                strSql = @"If Exists(Select Top 1 1 From Wms_PickTaskPerson Where CompanyID = '{0}' And BillNo = '{1}' And Sequence = '{2}' And TaskStatus = 0)
                         Begin Update Wms_PickTaskPerson Set PersonnelID = '{3}' Where CompanyID = '{0}' And BillNo = '{1}' And Sequence = '{2}' End";
-                int rowCount = DataAccess.ExecuteNonQuery(connString, string.Format(strAllGzlist, EscapeSql(arParameter)));
+                int rowCount = DataAccess.ExecuteNonQuery(connString, string.Format(strSql, EscapeSql(arParameter)));
                 if (rowCount <= 0)
                 {
                     strRetVal = LgcGetRes.GetInfo("TipTaskStatusHaveChange");
@@ -204,12 +204,12 @@ namespace AlraTia
         /// <returns></returns>
         private string DeleteProjectTask(string connString, string sysLang, string optionType, string[] arParameter)
         {
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             string strRetVal = "0";
             if (optionType.Trim() == "DeleteProjectTask")
             {
 
-                strAllGzlist = @"
+                strSql = @"
 Declare @CompanyID nvarchar(40), @BillNo Nvarchar(40), @StockID Nvarchar(40)
 Select @CompanyID = '{0}', @BillNo = '{1}', @StockID = '{2}'
 
@@ -266,7 +266,7 @@ Begin
 END
 Commit Tran
 ";
-                int intResult = DataAccess.ExecuteScalar<int>(connString, string.Format(strAllGzlist, EscapeSql(arParameter)));
+                int intResult = DataAccess.ExecuteScalar<int>(connString, string.Format(strSql, EscapeSql(arParameter)));
                 if (intResult <= 0)
                 {
                     strRetVal = LgcGetRes.GetInfo("TipProjectHasStartForDel");
@@ -304,12 +304,12 @@ Commit Tran
         private DataSet GetSowingStorerInfo(string connString, string sysLang, string optionType, string[] arParameter)
         {
             DataSet dataSetRet = new DataSet();
-            string strAllGzlist = string.Empty;
+            string strSql = string.Empty;
             if (optionType.Trim() == "GetSowingStorerInfo")
             {
-                strAllGzlist = @" Select ExchangeObject, SourceBillNo, SowingStorerID From Wms_PickTaskPickDetail 
+                strSql = @" Select ExchangeObject, SourceBillNo, SowingStorerID From Wms_PickTaskPickDetail 
 Where CompanyID = '{0}' And BillNo = '{1}' Group By ExchangeObject, SourceBillNo, SowingStorerID ";
-                DataTable dataTableSmall = DataAccess.ExecDataTableQuery(connString, string.Format(strAllGzlist, EscapeSql(arParameter)));
+                DataTable dataTableSmall = DataAccess.ExecDataTableQuery(connString, string.Format(strSql, EscapeSql(arParameter)));
 
                 if (dataTableSmall.DataSet != null)
                 {
