@@ -172,11 +172,11 @@ namespace AlraTia
         /// <returns></returns>
         private string StartTask(string connString, string sysLang, string optionType, string[] arParameter)
         {
-            string retValue = string.Empty;
+            string strSql = string.Empty;
 
             if (optionType.Trim() == "StartTask")
             {
-                retValue = "Update Wms_PickTaskPerson Set BegDate = Getdate(), TaskStatus = 1, EndDate = Null Where CompanyID = '{0}' And BillNo = '{1}' And PersonnelID = '{2}' And Sequence = '{3}' And TaskStatus = 0 \r\n"
+                strSql = "Update Wms_PickTaskPerson Set BegDate = Getdate(), TaskStatus = 1, EndDate = Null Where CompanyID = '{0}' And BillNo = '{1}' And PersonnelID = '{2}' And Sequence = '{3}' And TaskStatus = 0 \r\n"
                         + "                        Update Wms_PickTaskPerson Set TaskStatus = 1, EndDate = Null Where CompanyID = '{0}' And BillNo = '{1}' And PersonnelID = '{2}' And Sequence = '{3}' And TaskStatus = 2 \r\n"
                         + "                        Declare @TaskType varchar(10)\r\n"
                         + "Select @TaskType = '{5}'\r\n"
@@ -195,7 +195,7 @@ namespace AlraTia
                         + "\tUpdate Wms_PickTaskContainBillList Set SyncStatus = @TaskType Where CompanyID = '{0}' And BillNo = '{1}'  \r\n"
                         + "\t\tAnd Direction = 1 And SyncStatus < @TaskType\r\n"
                         + "End ";
-                DataAccess.ExecuteScalar<string>(connString, string.Format(retValue, SqlValues(arParameter)));
+                DataAccess.ExecuteScalar<string>(connString, string.Format(strSql, SqlValues(arParameter)));
 
             }
 
@@ -215,13 +215,13 @@ namespace AlraTia
         /// <returns></returns>
         private string FinishTask(string connString, string sysLang, string optionType, string[] arParameter)
         {
-            string retValue = string.Empty;
+            string strSql = string.Empty;
 
 
             if (optionType.Trim() == "FinishTask")
             {
-                retValue = "Update Wms_PickTaskPerson Set EndDate = Getdate(), TaskStatus = 2 Where CompanyID = '{0}' And BillNo = '{1}' And PersonnelID = '{2}' And Sequence = '{3}'";
-                DataAccess.ExecuteScalar<string>(connString, string.Format(retValue, SqlValues(arParameter)));
+                strSql = "Update Wms_PickTaskPerson Set EndDate = Getdate(), TaskStatus = 2 Where CompanyID = '{0}' And BillNo = '{1}' And PersonnelID = '{2}' And Sequence = '{3}'";
+                DataAccess.ExecuteScalar<string>(connString, string.Format(strSql, SqlValues(arParameter)));
 
             }
 
@@ -266,18 +266,18 @@ namespace AlraTia
         /// <returns></returns>
         private string UpdatePerTaskStatus(string connString, string sysLang, string optionType, string[] arParameter)
         {
-            string retValue = string.Empty;
+            string strSql = string.Empty;
 
 
             if (optionType.Trim() == "UpdatePerTaskStatus")
             {
-                retValue = "Update B Set B.SyncStatus = 1\r\n"
+                strSql = "Update B Set B.SyncStatus = 1\r\n"
                         + "From Wms_PickTaskMaster As A\r\n"
                         + "Inner Join Wms_PickTaskPerson As B On A.CompanyID = B.CompanyID And A.BillNo = B.BillNo \r\n"
                         + "Where A.CompanyID = @CompanyID And A.BillNo = @BillNo And B.PersonnelID = @PersonnelID "
                         + "And B.TaskType In ({0}) {1}";
                 List<IDbDataParameter> parms = new List<IDbDataParameter> { DataAccess.CreateInParam("@CompanyID", DbType.String, 50, arParameter[0]), DataAccess.CreateInParam("@BillNo", DbType.String, 50, arParameter[1]), DataAccess.CreateInParam("@PersonnelID", DbType.String, 50, arParameter[2]) };
-                DataAccess.ExecuteScalar<string>(connString, string.Format(retValue, SqlInParams(arParameter[3], "TaskType", parms), arParameter[4]), parms.ToArray());
+                DataAccess.ExecuteScalar<string>(connString, string.Format(strSql, SqlInParams(arParameter[3], "TaskType", parms), arParameter[4]), parms.ToArray());
 
             }
 
