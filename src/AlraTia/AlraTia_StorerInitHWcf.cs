@@ -10,20 +10,20 @@ namespace AlraTia
     public class AlraTia_StorerInitHWcf : Lgc_Bill_SubBase
     {
         #region wcf
-        public override string ExecEspecialOperate(string connString, string sysLang, string optionType, string[] dsParameter)
+        public override string ExecEspecialOperate(string connString, string sysLang, string optionType, string[] arParameter)
         {
             string serurnV = "0";
             if (optionType.ToUpper() == "CheckInitStorerAudit".ToUpper())
             {
-                serurnV = CheckInitStorerAudit(connString, optionType, sysLang, dsParameter);
+                serurnV = CheckInitStorerAudit(connString, optionType, sysLang, arParameter);
             }
             if (optionType.ToUpper() == "CheckInitStorerBackAudit".ToUpper())
             {
-                serurnV = CheckInitStorerBackAudit(connString, optionType, sysLang, dsParameter);
+                serurnV = CheckInitStorerBackAudit(connString, optionType, sysLang, arParameter);
             }
             if (optionType.ToUpper() == "UpdateInitStorerFlag".ToUpper())
             {
-                serurnV = UpdateInitStorerFlag(connString, optionType, sysLang, dsParameter);
+                serurnV = UpdateInitStorerFlag(connString, optionType, sysLang, arParameter);
             }
             return serurnV;
         }
